@@ -92,7 +92,7 @@ public sealed class FinPack
             foreach (var r in RetiredLines)
                 if (l.Head == r.Head && l.Line == r.Line)
                 {
-                    l.Head = r.ToHead; l.Line = r.ToLine;
+                    l.Head = r.ToHead; l.Line = r.ToLine; l.Migrated = true;
                     if (l.Cfs.Length == 0 || l.Cfs == "none") l.Cfs = "";
                     moved++;
                     break;

@@ -1,3 +1,4 @@
+using JalriVex.Core.Scrutiny;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -102,6 +103,33 @@ public sealed class Engagement
     public EngLetterDoc EngLetter { get; set; } = new();
     public MrlLetter Mrl { get; set; } = new();
     public AuditReportDoc Report { get; set; } = new();
+
+    /// <summary>The net signed balance of the mapped ledgers by the section of their head (INCOME,
+    /// EXPENSES and the rest) in this engagement's format pack; empty until a trial balance is in.</summary>
+    public Dictionary<string, double> FinTotals
+    {
+        get
+        {
+            var totals = new Dictionary<string, double>();
+            if (!FinMeta.TryGetValue("pack", out var id)) return totals;
+            var pack = Financials.FinPack.Load(id);
+            foreach (var l in FinLedgers.Where(l => l.Mapped && pack.ByName.ContainsKey(l.Head)))
+            {
+                var section = pack.ByName[l.Head].Section;
+                totals[section] = totals.GetValueOrDefault(section) + l.Signed;
+            }
+            return totals;
+        }
+    }
+
+    /// <summary>The head and note line a ledger of this trial balance is grouped under, found by
+    /// its name; empty where it is not on the trial balance or not grouped.</summary>
+    public (string Head, string Line) ResolveFinLine(string ledger)
+    {
+        var key = Financials.FinGrouping.NormLedger(ledger);
+        var l = FinLedgers.FirstOrDefault(x => Financials.FinGrouping.NormLedger(x.Name) == key);
+        return l is null ? ("", "") : (l.Head, l.Line);
+    }
 }
 
 /// <summary>Sign-off trail for OM section 8.</summary>
@@ -183,6 +211,13 @@ public sealed class FinLedger
 
     public double Signed => System.Math.Round(Debit - Credit, 2);
     public bool Mapped => Head.Length > 0 && Line.Length > 0;
+    /// <summary>The prior-year balance under the names the comparisons read it by; the trial balance
+    /// carries one prior-year figure, nil where there is none.</summary>
+    public double OpeningPy => Py ?? 0;
+    public double ClosingPy => Py ?? 0;
+    /// <summary>Moved by the format pack from a retired heading to where that content now sits, so its
+    /// prior-year figure was reported under another heading.</summary>
+    public bool Migrated { get; set; }
 }
 
 /// <summary>A tax payment challan checked against the books.</summary>

@@ -147,6 +147,8 @@ public sealed class AisDocument
 /// </summary>
 public sealed class AisException : Exception
 {
-    public AisException(string message, bool locked = false) : base(message) => Locked = locked;
+    public AisException(string message, bool locked = false, bool userCaused = false) : base(message) => (Locked, UserCaused) = (locked, userCaused);
     public bool Locked { get; }
+    /// <summary>The fix is in what the user gave (the PAN or date of birth in the client master), not in the file.</summary>
+    public bool UserCaused { get; }
 }

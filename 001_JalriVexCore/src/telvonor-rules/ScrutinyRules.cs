@@ -1,6 +1,4 @@
-using JalriVex.Core.Extract;
 using JalriVex.Core.Financials;
-using JalriVex.Core.Rules;
 
 namespace JalriVex.Core.Scrutiny;
 
@@ -233,8 +231,8 @@ public static partial class ScrutinyRules
         {
             var rev = c.Revenue; var prevRev = c.PriorRevenue;
             if (rev <= 0 || prevRev <= 0) continue;
-            var cur = g.Sum(m => m.Signed) / rev * 100;
-            var prior = g.Sum(m => m.Py!.Value) / prevRev * 100;
+            var cur = -g.Sum(m => m.Signed) / rev * 100;
+            var prior = -g.Sum(m => m.Py!.Value) / prevRev * 100;
             if (Math.Abs(cur - prior) < 2) continue;
             s.Raise(
                 $"{g.Key} is {cur:N1}% of revenue this year against {prior:N1}% last year — {cur - prior:+0.0;-0.0} points.",

@@ -101,7 +101,7 @@ public sealed class DuesTab
         // beside the row it was read from.
         foreach (var r in rows.Where(r => r.Caution.Length > 0))
         {
-            panel.Children.Add(Ui.Text($"{Pretty(r.Period)} — {r.Caution}", 10.5, c: "muted"));
+            panel.Children.Add(Ui.Text($"{Pretty(r.Period)} — {r.Caution}", 10.5, color: "muted"));
             ((TextBlock)panel.Children[^1]).TextWrapping = TextWrapping.Wrap;
             ((TextBlock)panel.Children[^1]).Margin = new Thickness(0, 2, 0, 0);
         }
@@ -169,8 +169,8 @@ public sealed class DuesTab
             Wrapped2(Ui.Text(verdict, 11.5)),
         };
         var rows = detail.Split('\n', System.StringSplitOptions.RemoveEmptyEntries);
-        foreach (var r in rows.Take(4)) lines.Add(Wrapped2(Ui.Text("   " + r, 10.5, c: "muted")));
-        if (rows.Length > 4) lines.Add(Wrapped2(Ui.Text($"   …and {rows.Length - 4} more.", 10.5, c: "muted")));
+        foreach (var r in rows.Take(4)) lines.Add(Wrapped2(Ui.Text("   " + r, 10.5, color: "muted")));
+        if (rows.Length > 4) lines.Add(Wrapped2(Ui.Text($"   …and {rows.Length - 4} more.", 10.5, color: "muted")));
 
         return Ui.VStack(3, lines.ToArray());
     }
@@ -295,7 +295,7 @@ public sealed class DuesTab
             foreach (var (i, f) in fields.Index())
             {
                 int r = i / cells, c = (i % cells) * 2;
-                Put(g, r, c, Ui.Text(f.label, 9.5, c: "muted"));
+                Put(g, r, c, Ui.Text(f.label, 9.5, color: "muted"));
                 var v = Ui.Text(f.value, 10.5);
                 v.FontFamily = Ui.Mono;
                 Put(g, r, c + 1, v);

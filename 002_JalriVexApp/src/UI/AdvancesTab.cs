@@ -20,7 +20,7 @@ public sealed class AdvancesTab(DocumentSession session, EngagementWindow win)
     private bool Locked => win.IsLocked;
 
     private readonly StackPanel _body = new();
-    private readonly TextBlock _badge = Ui.Text("", 12, foreground: "muted");     // rebuilt by SetBadge
+    private readonly TextBlock _badge = Ui.Text("", 12, color: "muted");     // rebuilt by SetBadge
     private readonly Reg.Derived _derived = new();
     private readonly Border _summary = new();                 // the classification summary's host, refilled in place
 
@@ -104,7 +104,7 @@ public sealed class AdvancesTab(DocumentSession session, EngagementWindow win)
             Reg.C("MOC", 96, (a) => MocCell(a)),
             Reg.Flex("Remarks", (a) => Reg.Text(() => a.Remarks, v => { a.Remarks = v; session.MarkDirty(); }, Locked, true), 1),
         ];
-        _body.Children.Add(Ui.Text("One row per borrower account examined. Record the classification the branch has applied and the classification the audit concludes on; where they differ, or the provision differs, raise a Memorandum of Changes — it is filed as an uncorrected misstatement of the branch returns and prints on the MOC tab.", 12, foreground: "muted"));
+        _body.Children.Add(Ui.Text("One row per borrower account examined. Record the classification the branch has applied and the classification the audit concludes on; where they differ, or the provision differs, raise a Memorandum of Changes — it is filed as an uncorrected misstatement of the branch returns and prints on the MOC tab.", 12, color: "muted"));
         FrameworkElement grid = Reg.Build(Eng.Advances, cols, Locked, Delete, "No advances recorded. Add the accounts selected for examination against the branch's cut-off.");
         grid.Margin = new Thickness(0, 10, 0, 0); _body.Children.Add(grid);
         _summary.Child = Eng.Advances.Count > 0 ? Summary() : null; _derived.Add(delegate { _summary.Child = Eng.Advances.Count > 0 ? Summary() : null; });
@@ -147,10 +147,10 @@ public sealed class AdvancesTab(DocumentSession session, EngagementWindow win)
             rows.Add(Ui.Text($"{g.Key}: {g.Count()} account(s) · balance {g.Sum(a => Reg.Parse(a.Balance)):N0} · " +
                 $"provision per audit {g.Sum(a => Reg.Parse(a.ProvisionAudit)):N0}"));
         double diff = Eng.Advances.Sum(a => Reg.Parse(a.ProvisionAudit) - Reg.Parse(a.ProvisionBranch));
-        rows.Add(Ui.Text($"Aggregate provision per audit less provision per branch: {diff:N0}", foreground: Math.Abs(diff) > 0.005 ? "danger" : "muted"));
+        rows.Add(Ui.Text($"Aggregate provision per audit less provision per branch: {diff:N0}", color: Math.Abs(diff) > 0.005 ? "danger" : "muted"));
         int unraised = Eng.Advances.Count(a => Differs(a) && Eng.Misstatements.All(m => m.Id != a.MocId));
-        if (unraised > 0) rows.Add(Ui.Text($"{unraised} account(s) differ from the branch with no Memorandum of Changes raised.", foreground: "danger"));
-        rows.Add(Ui.Text("IRAC percentages in this app are transcribed from a secondary reproduction of the RBI Master Circular and are marked unverified. Check the classification and the provision against the current-year Master Circular before reporting.", 11.5, foreground: "muted"));
+        if (unraised > 0) rows.Add(Ui.Text($"{unraised} account(s) differ from the branch with no Memorandum of Changes raised.", color: "danger"));
+        rows.Add(Ui.Text("IRAC percentages in this app are transcribed from a secondary reproduction of the RBI Master Circular and are marked unverified. Check the classification and the provision against the current-year Master Circular before reporting.", 11.5, color: "muted"));
         return Reg.Panel(Ui.VStack(6, [.. rows]));
     }
 

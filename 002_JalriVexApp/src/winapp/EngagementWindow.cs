@@ -19,7 +19,7 @@ namespace JalriVex.App.Windows;
 public sealed class EngagementWindow : Window
 {
     private readonly DocumentSession _session;
-    private readonly TextBlock _saveState = Ui.Text("", 12, colour: "muted");
+    private readonly TextBlock _saveState = Ui.Text("", 12, color: "muted");
     private Button _lockBtn;
     private Border _lockBanner;
     private TextBlock _lockBannerText;
@@ -105,7 +105,7 @@ public sealed class EngagementWindow : Window
         var topbar = new DockPanel();
 
         var firm = Ui.Text(_session.Doc.CompanyName.ToUpperInvariant(), 10.5, true, "muted");
-        var client = Ui.Display(Eng.Label, 19, bold: true, colour: "text");
+        var client = Ui.Display(Eng.Label, 19, bold: true, color: "text");
         var accent = Eng.Profile.AccentKey;
         var typeCue = Icons.Labelled(Icons.ForType(Eng.Profile.AuditType), accent,
             Ui.Stamp(Eng.Profile.Stamp, accent, 8.5), iconSize: 15, gap: 6);
@@ -146,7 +146,7 @@ public sealed class EngagementWindow : Window
         topbar.Children.Add(topRow);
 
         _lockBannerText = Ui.Text("LOCKED — this engagement is read-only. Use Unlock in the top bar to make changes.",
-            11, bold: true, colour: "lock_banner_fg");
+            11, bold: true, color: "lock_banner_fg");
 
         var lockBannerContent = Icons.Labelled(
             "M7,11 H17 V19 H7 Z  M9.5,11 V8.5 A2.5,2.5 0 0 1 14.5,8.5 V11",
@@ -215,7 +215,7 @@ BuildStrip();var first=_currentLetter!=null&&_sections.Any(s=>s.Letter==_current
         var row = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Bottom };
         foreach (var s in _sections)
         {
-            var caption = Ui.Text(s.Short(), 11, bold: true, colour: "text");
+            var caption = Ui.Text(s.Short(), 11, bold: true, color: "text");
             caption.VerticalAlignment = VerticalAlignment.Center;
             caption.TextWrapping = TextWrapping.NoWrap;
             var inner = new Border
@@ -432,20 +432,20 @@ BuildStrip();var first=_currentLetter!=null&&_sections.Any(s=>s.Letter==_current
     /// folder of signed copies recorded against the file.</summary>
     private FrameworkElement DocumentCard(string title, string blurb, string finKey, Button open)
     {
-        var status = Ui.Text("", 11, colour: "muted");
+        var status = Ui.Text("", 11, color: "muted");
         void Count() { int n = _session.Doc.AttachmentsFor(Eng.Id, "fin", finKey).Count();
             status.Text = n == 0 ? "No signed copy on file" : $"{n} signed cop{(n == 1 ? "y" : "ies")} on file"; }
         Count();
         var head = new DockPanel();
         DockPanel.SetDock(open, Dock.Right);
         head.Children.Add(open);
-        var titleText = Ui.Text(title, 13, bold: true, colour: "text");
+        var titleText = Ui.Text(title, 13, bold: true, color: "text");
         titleText.TextWrapping = TextWrapping.Wrap;
         var titles = Ui.VStack(1, titleText, status);
         head.Children.Add(titles);
         var folder = new Tabs.AttachmentPanel(_session, Eng.Id, "fin", finKey, IsLocked, compact: true)
             { Margin = new Thickness(0, 6, 0, 0) };
-        var card = Ui.Card(Ui.VStack(6, head, Ui.Text(blurb, 11, colour: "muted"), folder), 14);
+        var card = Ui.Card(Ui.VStack(6, head, Ui.Text(blurb, 11, color: "muted"), folder), 14);
         card.Loaded += (_, _) => { _session.Changed -= Count; _session.Changed += Count; Count(); };
         card.Unloaded += (_, _) => _session.Changed -= Count;
         return Ui.Tile(card, 400);

@@ -65,7 +65,7 @@ public static class FinModule
         eng.FinMeta["pack_version"] = pack.Version;
         eng.FinMeta["ingested"] = DateTime.Now.ToString("s");
         eng.FinMeta["source"] = Path.GetFileName(path);
-        eng.FinMeta.TryAdd("rounding", FinancialsWorkbook.Rounding[0].Id);
+        eng.FinMeta.TryAdd("rounding", FinancialsWorkbook.Rounding[0].Label);
         eng.FinMeta["warnings"] = string.Join("\n", imported.Warnings);
 
         FinGrouping.ApplySuggestions(doc, eng, pack);

@@ -760,7 +760,7 @@ public static class FinancialsWorkbook
         }
         ws.Dropdown($"B3:B{2 + OobRows}", name: "Ledgers", reject: true,
             style: "warning", title: "A ledger not in the trial balance",
-            body: "That name is not in the trial balance. If it is a new ledger, add the same name in a spare row of 'Grouping & TB' and group it, or the entry will not reach the statements.");
+            msg: "That name is not in the trial balance. If it is a new ledger, add the same name in a spare row of 'Grouping & TB' and group it, or the entry will not reach the statements.");
         int row = 3 + OobRows;
         ws.At(row, 2, "Net of all entries (must be nil)").Bold();
         ws.At(row, 3, $"=SUM(C3:C{row - 1})").Num(Num).Bold();

@@ -2,8 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using JalriVex.Core.Scrutiny;
-using JalriVex.Core.Scrutiny.DaybookReader;
-using JalriVex.Core.Scrutiny.ImportReader;
+using static JalriVex.Core.Scrutiny.DaybookReader;
 namespace JalriVex.Core.Fjt;
 /// <summary>
 /// Everything the counterparty tests need in one place: the parties, what each one did in the
@@ -57,6 +56,7 @@ public sealed partial class PartyContext
     public bool HasPans => AnyField(r => r.Pan);
     public bool HasAddresses => AnyField(r => r.Address);
     public bool HasCreated => Masters.Values.Any(m => m.Rows.Any(HasCreatedDate));
+    private static bool HasCreatedDate(MasterRow r) => r.CreatedOn != null;
     public bool HasInvoiceNumbers => Items.Any(i => i.Invoice.Length > 0);
     public bool HasMapping => Eng != null && Eng.FinLedgers.Any(l => l.Mapped);
 

@@ -48,10 +48,10 @@ public sealed class PartySink
         Party? party = null,
         string partyName = "", string kind = "",
         string other = "",
-        double amount = 0,
-        DateTime? date = null, string voucherType = "", string voucherNo = "",
-        IEnumerable<string>? lines = null,
-        string? severity = null)
+        double Amount = 0,
+        DateTime? Created = null, string VoucherType = "", string VoucherNo = "",
+        IEnumerable<string>? Where = null,
+        string? Confidence = null)
     {
         Raised++;
         if (Raised > _cap) { Dropped++; return; }
@@ -60,16 +60,16 @@ public sealed class PartySink
             Rule    = Rule.Id,
             Family  = Rule.Family,
             Title   = Rule.Title,
-            Severity = severity ?? Rule.Severity,
+            Severity = Confidence ?? Rule.Severity,
             Party   = partyName.Length > 0 ? partyName : party?.Label ?? "",
             Kind    = kind.Length > 0 ? kind : party?.Kind ?? "",
             Other   = other,
-            VoucherType = voucherType,
-            VoucherNo   = voucherNo,
-            Date    = date?.ToString("yyyy-MM-dd") ?? "",
-            Amount  = amount,
+            VoucherType = VoucherType,
+            VoucherNo   = VoucherNo,
+            Date    = Created?.ToString("yyyy-MM-dd") ?? "",
+            Amount  = Amount,
             Detail  = detail,
-            Lines   = (lines ?? Enumerable.Empty<string>()).Take(40).ToList(),
+            Lines   = (Where ?? Enumerable.Empty<string>()).Take(40).ToList(),
         });
     }
 }

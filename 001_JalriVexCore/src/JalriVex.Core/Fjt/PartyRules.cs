@@ -290,7 +290,7 @@ public static class PartyRules
             "twice.",
             (c, s) =>
             {
-                foreach (var (g, rows) in Sharing(Everyone(c), r => PartyIds.CheckGstin(r.Gstin, null).Ok ? PartyIds.Alnum(r.Gstin) : ""))
+                foreach (var (g, rows) in Sharing(Everyone(c), r => PartyIds.CheckGstin(r.Gstin, null).Valid ? PartyIds.Alnum(r.Gstin) : ""))
                     s.Raise($"GSTIN {g} is on {rows.Count} master records: " +
                             string.Join("; ", rows.Select(r => $"“{r.Name}”")) + ".",
                         null, rows[0].Name, rows[0].Kind, rows[1].Name,
@@ -313,7 +313,7 @@ public static class PartyRules
                 foreach (var r in Everyone(c))
                 {
                     var pan = PartyIds.Pan(r.Pan);
-                    if (!PartyIds.CheckPan(pan).Ok) continue;
+                    if (!PartyIds.CheckPan(pan).Valid) continue;
                     var name = " " + r.Name.ToLowerInvariant() + " ";
                     foreach (var (kw, ok) in shapes)
                     {
@@ -621,7 +621,7 @@ public static class PartyRules
         .. Duplicates.Strategies.Select((st, i) => new PartyRule("D" + (i + 1), "D",
             DupTitle(st.Key), PNeeds.Book, DupWhy(st.Key),
             (c, s) => RaiseDup(c, s, st.Key),
-            st.Band >= 85 ? "high" : st.Band >= 70 ? "medium" : "low", false)),
+            st.Weight >= 85 ? "high" : st.Weight >= 70 ? "medium" : "low", false)),
 
         new("D7", "D", "Standing charges withheld from the pair list", PNeeds.Book,
             "Twelve months of rent at one amount is sixty-six pairs, every one of them " +
@@ -676,7 +676,7 @@ public static class PartyRules
         foreach (var p in c.Dup.Pairs)
         {
             var why = p.Reasons.Count > 0 ? p.Reasons[0] : "";
-            if (Duplicates.Strategies.First(x => x.Key == strategy).Reason != why) continue;
+            if (Duplicates.Strategies.First(x => x.Key == strategy).Catches != why) continue;
             var info = new List<string> { p.A.Describe, p.B.Describe, "" };
             info.Add("Raised because: " + string.Join("; ", p.Reasons) + ".");
             if (p.Weighed.Count > 0) info.Add("Weighed: " + string.Join("; ", p.Weighed) + ".");
@@ -908,7 +908,7 @@ public static class PartyRules
     public static readonly PartyRule[] All =
         [.. FamilyA, .. FamilyM, .. FamilyG, .. FamilyD, .. FamilyB];
 
-    public static readonly (string Id, string Title, string Asks)[] Families =
+    public static readonly (string key, string caption, string who)[] Families =
     [
         ("A", "The masters against the book", "Are these the masters of this book, and how much of it do they name?"),
         ("M", "Identity and master hygiene", "PAN, GSTIN, and whether a record identifies anybody."),

@@ -47,5 +47,5 @@ public sealed class Entitlements
     /// <summary>The upsell line shown where a gated action is refused.</summary>
     public string UpsellFor(string what)
         => $"{what} is not included in your {(Tier.Length > 0 ? Tier + " " : "")}plan.\n\n"
-           + $"Contact {Brand.Company} to add it — {Brand.Website}";
+           + $"Contact {Brand.Vendor} to add it — {Brand.Site}";
 }

@@ -141,7 +141,7 @@ namespace JalriVex.Core.Pdf
 
         // ------------------------------------------------------------------ files in and out
 
-        internal static PdfDocument Open(byte[] bytes, string password, PdfDocumentOpenMode mode)
+        internal static PdfDocument Open(byte[] bytes, string password, PdfDocumentOpenMode mode = PdfDocumentOpenMode.Modify)
         {
             var ms = new MemoryStream(bytes, writable: false);
             return password is { Length: > 0 }

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using JalriVex.Core.Catalogs;
 using JalriVex.Core.Dues;
-using JalriVex.Core.Materiality;
-using JalriVex.Core.Workpapers;
 
 namespace JalriVex.Core.PeerReview;
 
@@ -79,9 +77,9 @@ public static class PrFlight
         {
             case "eng_letter":
                 if (!eng.Profile.Has(Mod.EngLetter)) return (true, "not applicable to this engagement type");
-                if (!ICAI.Commentary.EngLetter.Applies(doc, eng))
+                if (!EngLetter.Applies(doc, eng))
                     return (true, "covered by the letter on "
-                        + ICAI.Commentary.EngLetter.CoveredBy(doc, eng).Label);
+                        + EngLetter.CoveredBy(doc, eng).Label);
                 if (eng.EngLetter.Date.Trim().Length > 0 || eng.EngLetter.Paras.Count > 0)
                     return (true, "drawn on the ENG LETTER tab");
                 return (Eft("fin_rep_engletter"), Eft("fin_rep_engletter") ? "filed as an annexure" : "neither drawn nor filed");
@@ -133,7 +131,7 @@ public static class PrFlight
     static void Standards(ClientDocument doc, Engagement eng, string reportDate, List<PrFinding> f)
     {
         // SA 210 — the engagement letter.
-        if (eng.Profile.Has(Mod.EngLetter) && ICAI.Commentary.EngLetter.Applies(doc, eng))
+        if (eng.Profile.Has(Mod.EngLetter) && EngLetter.Applies(doc, eng))
         {
             bool drawn = eng.EngLetter.Paras.Count > 0 || eng.EngLetter.Date.Trim().Length > 0;
             f.Add(new PrFinding("sa210", GStandards, "SA 210 — terms of the audit engagement",

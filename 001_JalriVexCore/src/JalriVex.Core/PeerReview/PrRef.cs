@@ -8,6 +8,7 @@ namespace JalriVex.Core.PeerReview
     // chart of accounts with the reporting framework that follows from it,
     // the engagement types, and the PU's own document-checklist prompts.
 
+#if PRREF_OWN_MANDATE
     /// <summary>The statute itself (SS 95-97, 81E).</summary>
     public sealed record PrMandate(
         List<PrKeyLabel> Phases, List<PrKeyLabel> RosterSeats,
@@ -27,6 +28,7 @@ namespace JalriVex.Core.PeerReview
         string Framework,
         bool FrameworkDecided,
         string Note);
+#endif
 
     public sealed record PrTypes(
         string Src, List<PrKeyLabel> Items, string Note);

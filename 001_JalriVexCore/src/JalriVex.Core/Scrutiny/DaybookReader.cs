@@ -278,6 +278,14 @@ public static partial class DaybookReader
         return amt;
     }
 
+    /// <summary>Whether an "altered" cell marks the line as changed after it was made: "Yes", the word itself, a date or a count above nought. Blank, "No" and nought do not.</summary>
+    private static bool IsAltered(string cell)
+    {
+        var v = cell.Trim().ToLowerInvariant();
+        if (v.Length == 0 || v is "no" or "n" or "false" or "-") return false;
+        return TrialBalanceImport.Num(v) is not { } n || n != 0;
+    }
+
     /// <summary>Lines put back together into vouchers by type, number and date, in the order each voucher was first seen.</summary>
     public static List<Voucher> Group(IEnumerable<DayRow> rows)
     {

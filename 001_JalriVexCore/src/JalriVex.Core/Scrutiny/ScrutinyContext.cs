@@ -1,6 +1,5 @@
 using JalriVex.Core;
 using JalriVex.Core.Financials;
-using JalriVex.Core.Statutory;
 
 namespace JalriVex.Core.Scrutiny;
 
@@ -45,6 +44,8 @@ public sealed class ScrutinyThresholds
     /// <summary>Fixed national holidays as MM-dd; Sundays count as holidays too (see IsHoliday).</summary>
     public List<string> Holidays { get; set; } = new() { "01-26", "08-15", "10-02" };
     public int BurstPerMinute { get; set; } = 20;
+    /// <summary>The fewest vouchers in one minute that make a burst: more than <see cref="BurstPerMinute"/>.</summary>
+    public int BulkMinVouchers => BurstPerMinute + 1;
     public int RareUserEntries { get; set; } = 5;
 
     /// <summary>A Sunday or one of the fixed holidays.</summary>
@@ -144,6 +145,7 @@ public sealed class ScrutinyContext
     public FinLedger Led(DayRow r) => Led(r.Ledger);
     /// <summary>The head this engagement put a ledger under; "" when there's no mapping or no head.</summary>
     public string HeadOf(string ledger) => Led(ledger)?.Head ?? "";
+    public string H(string ledger) => HeadOf(ledger);
     public string LineOf(string ledger) => Led(ledger)?.Line ?? "";
     public FinHead HeadRec(string ledger)
     {
@@ -153,6 +155,10 @@ public sealed class ScrutinyContext
     public int SignOf(string ledger) => HeadRec(ledger)?.Sign ?? 0;
     public string StatementOf(string ledger) => HeadRec(ledger)?.Statement ?? "";
     public string SectionOf(string ledger) => HeadRec(ledger)?.Section ?? "";
+
+    /// <summary>Revenue on the trial balance this year and last, as positive figures.</summary>
+    public double Revenue => -(Eng?.FinLedgers.Where(ScrutinyRules.IsRevenue).Sum(l => l.Signed) ?? 0);
+    public double PriorRevenue => -(Eng?.FinLedgers.Where(ScrutinyRules.IsRevenue).Sum(l => l.Py ?? 0) ?? 0);
 
     public string CfsOf(string ledger)
     {

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using JalriVex.Core.Financials;
-using JalriVex.Core.Model;
 
 public static partial class ScrutinyRules
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using JalriVex.Core.Financials;
-using JalriVex.Core.Models;
-using JalriVex.Core.Vouchers;
 
 namespace JalriVex.Core.Scrutiny
 {
@@ -20,7 +18,7 @@ namespace JalriVex.Core.Scrutiny
         /// <summary>s.40A(3) limb one: a single cash payment above the limit.</summary>
         public static void CashPaymentLimit(ScrutinyContext c, Sink s)
         {
-            foreach (var v in CashVouchers(c, inflow: true))
+            foreach (var v in CashVouchers(c, outflow: true))
             foreach (var l in v.Legs.Where(l => l.Amount > 0 && !c.IsCashOnHand(l.Ledger)))
             {
                 double limit = IsTransporter(c, l) ? ScrutinyThresholds.CashPaymentTransporter
@@ -38,7 +36,7 @@ namespace JalriVex.Core.Scrutiny
         /// <summary>s.40A(3) aggregated: split into two smaller ones of the same day.</summary>
         public static void CashPaymentAggregated(ScrutinyContext c, Sink s)
         {
-            foreach (var g in CashVouchers(c, inflow: true)
+            foreach (var g in CashVouchers(c, outflow: true)
                      .SelectMany(v => v.Legs.Where(l => l.Amount > 0 && !c.IsCashOnHand(l.Ledger)).Select(l => (v, l)))
                      .GroupBy(x => (x.l.Date, x.l.Ledger.NormLedger())))
             {
@@ -60,7 +58,7 @@ namespace JalriVex.Core.Scrutiny
         /// <summary>s.269ST: 2,00,000 or more received in cash.</summary>
         public static void CashReceiptLimit(ScrutinyContext c, Sink s)
         {
-            foreach (var g in CashVouchers(c, inflow: false)
+            foreach (var g in CashVouchers(c, inflow: true)
                      .SelectMany(v => v.Legs.Where(l => l.Amount < 0 && !c.IsCashOnHand(l.Ledger)).Select(l => (v, l)))
                      .GroupBy(x => (x.l.Date, x.l.Ledger.NormLedger())))
             {
@@ -76,7 +74,7 @@ namespace JalriVex.Core.Scrutiny
         /// <summary>s.269SS: a loan or deposit taken in cash at 20,000 or more.</summary>
         public static void CashLoanTaken(ScrutinyContext c, Sink s)
         {
-            foreach (var v in CashVouchers(c, inflow: false))
+            foreach (var v in CashVouchers(c, inflow: true))
             foreach (var l in v.Legs.Where(l => l.Amount < 0 && l.Abs >= ScrutinyThresholds.LoanCashLimit && IsLoanLedger(c, l.Ledger)))
             {
                 s.Raise($"{Rs(l.Abs)} taken in cash from {l.Ledger} on {D(v.Date)} — a loan or deposit " +
@@ -88,7 +86,7 @@ namespace JalriVex.Core.Scrutiny
         /// <summary>s.269T: the same repayment made in cash.</summary>
         public static void CashLoanRepaid(ScrutinyContext c, Sink s)
         {
-            foreach (var v in CashVouchers(c, inflow: true))
+            foreach (var v in CashVouchers(c, outflow: true))
             foreach (var l in v.Legs.Where(l => l.Amount > 0 && l.Amount >= ScrutinyThresholds.LoanCashLimit && IsLoanLedger(c, l.Ledger)))
             {
                 s.Raise($"{Rs(l.Amount)} repaid in cash to {l.Ledger} on {D(v.Date)} — at or above the " +
@@ -101,7 +99,7 @@ namespace JalriVex.Core.Scrutiny
         public static void CashForImmovableProperty(ScrutinyContext c, Sink s)
         {
             var words = new[] { "land", "building", "property", "flat", "plot", "site", "immovable", "sale deed" };
-            foreach (var v in CashVouchers(c, inflow: false).Where(v => words.Any(w => v.Narration.Contains(w, StringComparison.OrdinalIgnoreCase))))
+            foreach (var v in CashVouchers(c, inflow: true).Where(v => words.Any(w => v.Narration.Contains(w, StringComparison.OrdinalIgnoreCase))))
             {
                 if (v.Value < ScrutinyThresholds.LoanCashLimit) continue;
                 s.Raise($"{v.Label} takes {Rs(v.Value)} in cash and its narration names immovable " +

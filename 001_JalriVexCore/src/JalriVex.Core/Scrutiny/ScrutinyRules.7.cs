@@ -1,5 +1,4 @@
 using JalriVex.Core.Financials;
-using JalriVex.Core.Parsing;
 
 namespace JalriVex.Core.Scrutiny;
 

@@ -3,41 +3,17 @@ namespace JalriVex.Core.Scrutiny;
 using System.Collections.Generic;
 using System.Linq;
 using JalriVex.Core.Financials;
-using JalriVex.Core.Reconcile;
 
 /// <summary>
 /// The rule bodies.
 /// </summary>
 public static partial class ScrutinyRules
 {
-    static readonly ScrutinyRule[] FamilyA =
-    [
-        ("A1", "Error", "The daybook does not balance to zero as a whole", "Eng.FinLedgers + A1", DaybookBalances),
-        ("A2", "Error", "A voucher's legs do not sum to zero", "Eng.FinLedgers + A2", VouchersBalance),
-        ("A3", "Error", "Movements on every ledger reconcile to the trial balance (daybook completeness)", "Eng.FinLedgers + A3", MovementTiesToTrialBalance),
-        ("A6", "Error", "A ledger posted to in the daybook is not on the trial balance", "Eng.FinLedgers + A6", DaybookLedgerOnTrialBalance),
-        ("A4", "Error", "A ledger moved in the trial balance with no entries in the daybook", "Eng.FinLedgers + A4", TrialBalanceMovementInDaybook),
-        ("A5", "Error", "Entries dated outside the financial year", "Eng.FinLedgers + A5", EntriesInYear),
-        ("A7", "Warning", "Voucher-number gaps within a series", "Vouchers", VoucherNumberGaps),
-    ];
-
-    static readonly ScrutinyRule[] FamilyB;
-    static readonly ScrutinyRule[] FamilyC;
-    static readonly ScrutinyRule[] FamilyD;
-    static readonly ScrutinyRule[] FamilyE;
-    static readonly ScrutinyRule[] FamilyF;
-    static readonly ScrutinyRule[] FamilyG;
-    static readonly ScrutinyRule[] FamilyH;
-    static readonly ScrutinyRule[] FamilyI;
-
-    public static readonly string[] Retired;
-    public static readonly ScrutinyRule[] All;
-    public static readonly (string, string, string)[] Families;
-
     /// <summary>True where the ledger name reads as a suspense or holding account.</summary>
     internal static bool IsSuspenseLike(string name) =>
         new[] { "suspense", "difference", "temporary", "provisional", "unadjusted", "misc" }
             .Any(w => name.Contains(w, System.StringComparison.OrdinalIgnoreCase));
+    static bool zw(string name) => IsSuspenseLike(name);
 
     static void DaybookBalances(ScrutinyContext c, Sink s)
     {

@@ -1,5 +1,3 @@
-using JalriVex.Core.Excel;
-using JalriVex.Core.Engagements;
 
 namespace JalriVex.Core.Scrutiny;
 

@@ -5,7 +5,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using JalriVex.Core.Epm;
 
 namespace JalriVex.Core.Reminders;
 

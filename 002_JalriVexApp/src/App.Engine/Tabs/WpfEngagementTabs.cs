@@ -4,7 +4,7 @@ using JalriVex.Core.Engine;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Ui = JalriVex.App.Theme.Ui;
+using Ui = JalriVex.App.Ui;
 
 namespace JalriVex.App.Tabs;
 

@@ -75,7 +75,7 @@ public sealed class EngagementDialog : Window
             firmText = combo; firmTextGet = () => combo.Text;
         }
         else { var box = Ui.Input(existing?.FirmName ?? ""); firmText = box; firmTextGet = () => box.Text; }
-        var notes = Ui.Input(existing?.EngagementNotes ?? "", multiline: true);
+        var notes = Ui.Input(existing?.EngagementNotes ?? "", multi: true);
         var verLabel = Ui.Text("", 11.5, false, "muted");
         verLabel.TextWrapping = TextWrapping.Wrap;
 

@@ -47,9 +47,9 @@ public static partial class Reg
         bool hasDelete = onDelete is not null && !locked;
         if (hasDelete) grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(30) });
         grid.RowDefinitions.Add(new RowDefinition());
-        dmi(Ui.Text("#", 10, heavy: true, "accent"), 0, 0);
+        dmi(Ui.Text("#", 10, bold: true, "accent"), 0, 0);
         foreach (var (i, c) in cols.Index())
-            dmi(Ui.Text(c.Header.ToUpperInvariant(), 10, heavy: true, "accent"), 0, i + 1);
+            dmi(Ui.Text(c.Header.ToUpperInvariant(), 10, bold: true, "accent"), 0, i + 1);
         int gridRow = 1;
         foreach (var (n, item) in rows.Index())
         {
@@ -99,7 +99,7 @@ public static partial class Reg
         var input = Text(get, set, locked, multiline);
         input.Margin = new Thickness(0, 2, 0, 0);
         input.MinWidth = 120;
-        var cap = Ui.Text(caption.ToUpperInvariant(), 9.5, heavy: true, "muted");
+        var cap = Ui.Text(caption.ToUpperInvariant(), 9.5, bold: true, "muted");
         var panel = Ui.VStack(0, cap, input);
         panel.Tag = star;
         return panel;
@@ -112,7 +112,7 @@ public static partial class Reg
         box.Content = label;
         box.Margin = new Thickness(0, 4, 0, 0);
         box.HorizontalAlignment = HorizontalAlignment.Left;
-        var cap = Ui.Text(caption.ToUpperInvariant(), 9.5, heavy: true, "muted");
+        var cap = Ui.Text(caption.ToUpperInvariant(), 9.5, bold: true, "muted");
         var panel = Ui.VStack(0, cap, box);
         panel.Tag = star;
         return panel;
@@ -135,7 +135,7 @@ public static partial class Reg
             Grid.SetColumn(f, i);
             grid.Children.Add(f);
         }
-        var h = Ui.Text(heading.ToUpperInvariant(), 9.5, heavy: true, "accent");
+        var h = Ui.Text(heading.ToUpperInvariant(), 9.5, bold: true, "accent");
         var stack = Ui.VStack(4, h, grid);
         stack.Margin = new Thickness(10, 7, 10, 9);
         var cardbar = new Border { Child = stack, BorderThickness = new Thickness(2, 0, 0, 0) };

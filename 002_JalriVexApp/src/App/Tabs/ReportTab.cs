@@ -143,11 +143,11 @@ public sealed class ReportTab
         }
     }
 
-    private static TextBlock L(string t) => Ui.Text(t, 10.5, bold: true, tone: "accent");
+    private static TextBlock L(string t) => Ui.Text(t, 10.5, bold: true, color: "accent");
 
     private static TextBlock Note(string t)
     {
-        var b = Ui.Text(t, 11.5, tone: "muted");
+        var b = Ui.Text(t, 11.5, color: "muted");
         b.TextWrapping = TextWrapping.Wrap;
         return b;
     }
@@ -260,7 +260,7 @@ public sealed class ReportTab
         DockPanel.SetDock(badge, Dock.Right);
         head.Children.Add(badge);
         var title = Ui.Text(line.Clause.Length > 0 ? line.Clause + "  " + line.Title : line.Title,
-            11.5, bold: true, tone: "text");
+            11.5, bold: true, color: "text");
         title.TextWrapping = TextWrapping.Wrap;
         head.Children.Add(title);
 
@@ -277,7 +277,7 @@ public sealed class ReportTab
 
         var stack = Ui.VStack(6, head, obs);
         if (line.Edited)
-            stack.Children.Add(Ui.Text("Reworded — not the standard wording for this answer.", 10.5, tone: "accent2"));
+            stack.Children.Add(Ui.Text("Reworded — not the standard wording for this answer.", 10.5, color: "accent2"));
 
         var card = Ui.Card(stack, pad: 12);
         card.Margin = new System.Windows.Thickness(0, 0, 0, 8);

@@ -116,7 +116,7 @@ public sealed class StatementsTab(DocumentSession session, Engagement eng, Windo
         stamp.Margin = new Thickness(0, 0, 10, 0);
         panel.Children.Add(stamp);
 
-        var name = Ui.Text(pack.Name, 12, colorKey: "muted");
+        var name = Ui.Text(pack.Name, 12, color: "muted");
         name.TextWrapping = TextWrapping.Wrap;
         name.VerticalAlignment = VerticalAlignment.Center;
         panel.Children.Add(name);
@@ -255,7 +255,7 @@ public sealed class StatementsTab(DocumentSession session, Engagement eng, Windo
             Ui.Text("Group it in Excel", 13, true),
             Wrapped("Take the sheet out, fill in the Major Head and Note Line columns — copy and paste a whole column at a time, the dropdowns and the note-line lists travel with it — then bring it back. Amounts are checked on the way in and cannot be edited there.", "muted"),
             buttons);
-        body.Children.Add(Ui.Card(howTo, padding: 12));
+        body.Children.Add(Ui.Card(howTo, pad: 12));
 
         var gridTitle = Ui.Text("Or group here — and read back what came in from Excel", 13, true);
         gridTitle.Margin = new Thickness(0, 18, 0, 2);
@@ -290,7 +290,7 @@ public sealed class StatementsTab(DocumentSession session, Engagement eng, Windo
         var actions = Ui.HStack(6, fill);
         DockPanel.SetDock(actions, Dock.Right);
         bar.Children.Add(actions);
-        var find = Ui.Text("Find:", 11, colorKey: "muted");
+        var find = Ui.Text("Find:", 11, color: "muted");
         bar.Children.Add(Ui.HStack(10,
             tabs,
             find,
@@ -541,7 +541,7 @@ public sealed class StatementsTab(DocumentSession session, Engagement eng, Windo
         go.ToolTip = ready ? "Write the financial statements workbook"
             : "Every ledger with a balance has to be grouped first";
 
-        var row = Ui.HStack(10, Ui.Text("Figures shown as:", 12, colorKey: "muted"), rounding, go);
+        var row = Ui.HStack(10, Ui.Text("Figures shown as:", 12, color: "muted"), rounding, go);
         row.Margin = new Thickness(0, 12, 0, 0);
         foreach (FrameworkElement child in row.Children)
             child.VerticalAlignment = VerticalAlignment.Center;
@@ -600,7 +600,7 @@ public sealed class StatementsTab(DocumentSession session, Engagement eng, Windo
         stamp.Margin = new Thickness(0, 0, 10, 0);
         line.Children.Add(stamp);
 
-        var summ = Ui.Text(summary, 11, colorKey: "muted");
+        var summ = Ui.Text(summary, 11, color: "muted");
         DockPanel.SetDock(summ, Dock.Right);
         summ.VerticalAlignment = VerticalAlignment.Center;
         line.Children.Add(summ);
@@ -614,7 +614,7 @@ public sealed class StatementsTab(DocumentSession session, Engagement eng, Windo
 
     private static TextBlock Wrapped(string text, string colorKey = "text")
     {
-        var block = Ui.Text(text, 12, colorKey: colorKey);
+        var block = Ui.Text(text, 12, color: colorKey);
         block.TextWrapping = TextWrapping.Wrap;
         block.Margin = new Thickness(0, 2, 0, 0);
         return block;

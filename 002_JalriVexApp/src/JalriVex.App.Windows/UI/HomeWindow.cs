@@ -22,14 +22,14 @@ public sealed class HomeWindow : Window
     private readonly FrameworkElement _libraryStrip;
     private readonly StackPanel _libraryBlock = new();
     private readonly StackPanel _searchBlock = new();
-    private readonly TextBlock _registerHead = Ui.Text(Spaced("YOUR FILES"), size: 10.5, bold: true, ink: "muted");
+    private readonly TextBlock _registerHead = Ui.Text(Spaced("YOUR FILES"), size: 10.5, bold: true, color: "muted");
     private readonly Border _despatch = new() { Visibility = Visibility.Collapsed, Cursor = Cursors.Hand };
     private TextBox? _search;
     private string _q = "";
     private const int SearchFrom = 8;
     private const double CardW = 300;
     private const double CardH = 176;
-    private readonly TextBlock _tally = Ui.Text("", size: 11, ink: "muted");
+    private readonly TextBlock _tally = Ui.Text("", size: 11, color: "muted");
     private int _libTotal, _libShown;
     private LibraryBeacon.Found? _offer;
     private bool _probed;
@@ -64,7 +64,7 @@ public sealed class HomeWindow : Window
         DockPanel.SetDock(rule, Dock.Top);
         root.Children.Add(rule);
         var date = Ui.Text(Spaced(DateTime.Now.ToString("dddd, d MMMM yyyy").ToUpperInvariant()),
-            size: 9.5, ink: "muted");
+            size: 9.5, color: "muted");
         date.Margin = new Thickness(1, 7, 0, 0);
         DockPanel.SetDock(date, Dock.Top);
         root.Children.Add(date);
@@ -133,7 +133,7 @@ public sealed class HomeWindow : Window
 
         var banner = Ui.Text(
             "LICENCE EXPIRED  ·  READ-ONLY  —  everything opens and reads; nothing can be created, changed, printed or exported",
-            size: 11, bold: true, ink: "danger");
+            size: 11, bold: true, color: "danger");
         banner.TextWrapping = TextWrapping.Wrap;
         banner.Margin = new Thickness(0, 10, 0, 0);
         return Ui.VStack(0, row, banner);
@@ -154,14 +154,14 @@ public sealed class HomeWindow : Window
             var has = rights.Has(tool.Key);
             var key = tool.Key;
             var ink = has ? tool.Ink : "muted";
-            var name = Ui.Display(tool.Name, size: 13, bold: true, ink: "text");
+            var name = Ui.Display(tool.Name, size: 13, bold: true, color: "text");
             name.TextWrapping = TextWrapping.Wrap;
             name.TextTrimming = TextTrimming.CharacterEllipsis;
             name.MaxHeight = Ui.Fs(38);
             var info = has
                 ? tool.Tagline
                 : "not in your " + (rights.Tier.Length > 0 ? rights.Tier.ToLowerInvariant() + " " : "") + "plan";
-            var tagline = Ui.Text(info, size: 10.5, ink: "muted");
+            var tagline = Ui.Text(info, size: 10.5, color: "muted");
             tagline.TextWrapping = TextWrapping.Wrap;
             tagline.Margin = new Thickness(0, 2, 0, 0);
             var lines = Ui.VStack(0, name, tagline);
@@ -197,7 +197,7 @@ public sealed class HomeWindow : Window
             wrap.Children.Add(Ui.Tile(card, 240));
             card.VerticalAlignment = VerticalAlignment.Stretch;
         }
-        var shelfHead = Ui.Text(Spaced("TOOLS"), size: 10.5, bold: true, ink: "muted");
+        var shelfHead = Ui.Text(Spaced("TOOLS"), size: 10.5, bold: true, color: "muted");
         shelfHead.Margin = new Thickness(0, 14, 0, 8);
         var shelfRule = Ui.Rule("border");
         shelfRule.Margin = new Thickness(0, 10, 0, 0);
@@ -232,7 +232,7 @@ public sealed class HomeWindow : Window
                 App.SwitchTheme(chosen);
         };
         var a = typeof(App).Assembly.GetName().Version!;
-        var version = Ui.Text($"v{a.Major}.{a.Minor}.{a.Build}.{a.Revision}", size: 10, ink: "muted");
+        var version = Ui.Text($"v{a.Major}.{a.Minor}.{a.Build}.{a.Revision}", size: 10, color: "muted");
         version.FontFamily = Ui.Mono;
         version.VerticalAlignment = VerticalAlignment.Center;
         var portals = Ui.HStack(0,
@@ -258,7 +258,7 @@ public sealed class HomeWindow : Window
 
     private static FrameworkElement Link(string text, string tip, Action go)
     {
-        var l = Ui.Display(text, size: 11.5, ink: "accent");
+        var l = Ui.Display(text, size: 11.5, color: "accent");
         l.Cursor = Cursors.Hand;
         l.ToolTip = Ui.Tip(tip, width: 340);
         l.VerticalAlignment = VerticalAlignment.Center;
@@ -271,7 +271,7 @@ public sealed class HomeWindow : Window
     /// <summary>The middot between two footer links.</summary>
     private static FrameworkElement Dot()
     {
-        var d = (FrameworkElement)Ui.Text("   ·   ", size: 11, ink: "muted");
+        var d = (FrameworkElement)Ui.Text("   ·   ", size: 11, color: "muted");
         d.VerticalAlignment = VerticalAlignment.Center;
         return d;
     }
@@ -294,9 +294,9 @@ public sealed class HomeWindow : Window
             facts.Add($"{s.Held} held{(s.GoesAt is { } g ? $", going out at {g:HH:mm}" : "")}");
         if (s.Stuck > 0) facts.Add($"{s.Stuck} cannot be sent");
         if (s.SkippedToday > 0) facts.Add($"{s.SkippedToday} passed over");
-        var mark = Ui.Text("DESPATCH", size: 10, bold: true, ink: "accent2");
+        var mark = Ui.Text("DESPATCH", size: 10, bold: true, color: "accent2");
         mark.VerticalAlignment = VerticalAlignment.Center;
-        var summary = Ui.Text(string.Join("  ·  ", facts) + "   ›", size: 11.5, ink: "text");
+        var summary = Ui.Text(string.Join("  ·  ", facts) + "   ›", size: 11.5, color: "text");
         summary.VerticalAlignment = VerticalAlignment.Center;
         _despatch.Child = Ui.HStack(12, mark, summary);
         _despatch.Padding = new Thickness(0, 10, 0, 10);
@@ -489,7 +489,7 @@ public sealed class HomeWindow : Window
 
     private static TextBlock Meta(string text, string ink, double size = 10)
     {
-        var t = Ui.Text(text, size: size, ink: ink);
+        var t = Ui.Text(text, size: size, color: ink);
         t.FontFamily = Ui.Mono;
         t.TextTrimming = TextTrimming.CharacterEllipsis;
         if (text.Length == 0) t.Visibility = Visibility.Collapsed;
@@ -526,7 +526,7 @@ public sealed class HomeWindow : Window
         _search.MinWidth = 280;
         _search.ToolTip = Ui.Tip("Filter by client name or file name", width: 340);
         // The empty field names what it is for; the hint sits in the grid, clear of the magnifier.
-        var hint = Ui.Text("Search clients", size: 12, ink: "muted");
+        var hint = Ui.Text("Search clients", size: 12, color: "muted");
         hint.Margin = new Thickness(33, 0, 0, 0); hint.VerticalAlignment = VerticalAlignment.Center;
         hint.IsHitTestVisible = false;
         _search.TextChanged += (_, _) =>
@@ -569,7 +569,7 @@ public sealed class HomeWindow : Window
             DockPanel.SetDock(action, Dock.Right);
             row.Children.Add(action);
         }
-        var t = Ui.Text(title, size: 10.5, bold: true, ink: "muted");
+        var t = Ui.Text(title, size: 10.5, bold: true, color: "muted");
         t.VerticalAlignment = VerticalAlignment.Center;
         t.TextTrimming = TextTrimming.CharacterEllipsis;
         row.Children.Add(t);
@@ -578,7 +578,7 @@ public sealed class HomeWindow : Window
 
     private static TextBlock Note(string text, string colour = "muted")
     {
-        var n = Ui.Text(text, size: 12, ink: colour);
+        var n = Ui.Text(text, size: 12, color: colour);
         n.Margin = new Thickness(0, 10, 0, 2);
         n.TextWrapping = TextWrapping.Wrap;
         return n;
@@ -606,7 +606,7 @@ public sealed class HomeWindow : Window
             label.Children.Add(badge);
         }
         var heading = Ui.Display(title.Length > 0 ? title : Path.GetFileNameWithoutExtension(path),
-            size: 15.5, bold: true, ink: "text");
+            size: 15.5, bold: true, color: "text");
         heading.TextWrapping = TextWrapping.Wrap;
         heading.TextTrimming = TextTrimming.CharacterEllipsis;
         heading.MaxHeight = Ui.Fs(44);

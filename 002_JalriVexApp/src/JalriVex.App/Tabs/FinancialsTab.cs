@@ -256,7 +256,7 @@ public sealed class FinancialsTab
         var statusButtons = Ui.StatusButtons(Catalog.Statuses.FinChecklist, () => st.Status,
             s => { st.Status = s; _session.MarkDirty(); fcRail?.SetResourceReference(Border.BackgroundProperty, "C." + JalriVex.App.Theme.ThemeManager.StatusKey(s)); }, enabled: !Locked);
         statusButtons.Margin = new Thickness(0, 6, 0, 6);
-        var obs = Ui.Input(st.Text ?? "", multiline: true);
+        var obs = Ui.Input(st.Text ?? "", multi: true);
         obs.MinHeight = 60;
         obs.IsEnabled = !Locked;
         obs.TextChanged += (_, _) => { st.Text = obs.Text; _session.MarkDirty(); };

@@ -158,7 +158,7 @@ public sealed class IfcTab
             _session.MarkDirty(); UpdateBadge();
         }, !Locked && !qNa);
         var naBtn = Ui.Button(qNa ? "CLEAR N/A" : "N/A", () => { }, qNa ? "DangerButton" : "GhostButton"); naBtn.FontSize = 10; naBtn.IsEnabled = !Locked;
-        var comment = Ui.Input(ans?.Comment ?? "", multiline: true); comment.MinHeight = 44; comment.IsEnabled = !Locked;
+        var comment = Ui.Input(ans?.Comment ?? "", multi: true); comment.MinHeight = 44; comment.IsEnabled = !Locked;
         comment.TextChanged += (_, _) => { Ensure(secKey, qKey).Comment = comment.Text; _session.MarkDirty(); };
         // N/A BEFORE the handler so `card` is definitely-assigned when the lambda reads it.
         System.Windows.Controls.Border card = null!;

@@ -97,10 +97,10 @@ public sealed class PeerReviewTool
     {
         var title = Ui.Display("Peer review", 24);
         var sub = afm.InEngagement
-            ? Ui.HStack(0, Ui.Text(afm.ClientName, 13), Ui.Text("   ·   " + afm.Eng.Label, 13, ink: "muted"))
-            : Ui.HStack(0, Ui.Text(FirmName(), 13), Ui.Text("   ·   the practice unit", 13, ink: "muted"));
+            ? Ui.HStack(0, Ui.Text(afm.ClientName, 13), Ui.Text("   ·   " + afm.Eng.Label, 13, color: "muted"))
+            : Ui.HStack(0, Ui.Text(FirmName(), 13), Ui.Text("   ·   the practice unit", 13, color: "muted"));
 
-        var design = Ui.Text(PrCatalog.VersionLine.Replace(" · ", Environment.NewLine), 10.5, ink: "muted");
+        var design = Ui.Text(PrCatalog.VersionLine.Replace(" · ", Environment.NewLine), 10.5, color: "muted");
         design.FontFamily = Ui.Mono;
         design.TextAlignment = TextAlignment.Right;
         design.VerticalAlignment = VerticalAlignment.Bottom;
@@ -146,7 +146,7 @@ public sealed class PeerReviewTool
         var scan = Ui.Button(_scanning ? "SCANNING…" : "SCAN THE LIBRARY", Scan, "PrimaryButton");
         scan.IsEnabled = !_scanning;
         var folder = FirmLibrary.IsConfigured ? FirmLibrary.Folder : App.Prefs.DashboardFolder;
-        var folderText = Ui.Text(folder.Length > 0 ? folder : "No library or dashboard folder is set up yet.", 11, ink: "muted");
+        var folderText = Ui.Text(folder.Length > 0 ? folder : "No library or dashboard folder is set up yet.", 11, color: "muted");
         folderText.FontFamily = Ui.Mono;
         folderText.VerticalAlignment = VerticalAlignment.Center;
         outer.Children.Add(Ui.HStack(12, scan, folderText));
@@ -246,7 +246,7 @@ public sealed class PeerReviewTool
     {
         var outer = new StackPanel();
         outer.Children.Add(Ui.Text(run.Client + "   ·   " + run.Engagement, 13));
-        var summary = Ui.Text(run.Summary, 12.5, ink: "muted");
+        var summary = Ui.Text(run.Summary, 12.5, color: "muted");
         summary.TextWrapping = TextWrapping.Wrap;
         summary.Margin = new Thickness(0, 4, 0, 14);
         outer.Children.Add(summary);
@@ -270,13 +270,13 @@ public sealed class PeerReviewTool
         stamp.Margin = new Thickness(0, 2, 12, 0);
 
         var headline = Ui.Text(f.Title, 12.5, true);
-        var gap = Ui.Text(f.Verdict, 12, ink: "text");
+        var gap = Ui.Text(f.Verdict, 12, color: "text");
         gap.TextWrapping = TextWrapping.Wrap;
         gap.Margin = new Thickness(0, 3, 0, 0);
         var text = Ui.VStack(0, headline, gap);
         if (f.Detail.Trim().Length > 0)
         {
-            var detail = Ui.Text(f.Detail.Trim(), 11.5, ink: "muted");
+            var detail = Ui.Text(f.Detail.Trim(), 11.5, color: "muted");
             detail.TextWrapping = TextWrapping.Wrap;
             detail.FontFamily = Ui.Mono;
             var box = new Border { Child = detail, Padding = new Thickness(10, 8, 10, 8), Margin = new Thickness(0, 8, 0, 0) };
@@ -338,7 +338,7 @@ public sealed class PeerReviewTool
         word.FontSize = 11;
         var note = Ui.Text("This paper says what is on file and what is not. It does not say the engagement is ready for " +
                            "peer review — that is the reviewer's conclusion, and nothing here is a substitute for it.",
-                           11.5, ink: "muted");
+                           11.5, color: "muted");
         note.TextWrapping = TextWrapping.Wrap;
         note.VerticalAlignment = VerticalAlignment.Center;
         var buttons = Ui.HStack(8, word, print);
@@ -487,7 +487,7 @@ public sealed class PeerReviewTool
             }
             case "table":
             {
-                var table = Ui.Input(Answer(item.Key), wrap: true);
+                var table = Ui.Input(Answer(item.Key), multi: true);
                 table.MinHeight = 62;
                 table.LostFocus += (_, _) => { _practice.Answers[item.Key] = table.Text; SavePractice(); };
                 answer = table;
@@ -495,7 +495,7 @@ public sealed class PeerReviewTool
             }
             default:
             {
-                var input = Ui.Input(Answer(item.Key), wrap: true);
+                var input = Ui.Input(Answer(item.Key), multi: true);
                 input.MinHeight = 54;
                 input.LostFocus += (_, _) => { _practice.Answers[item.Key] = input.Text; SavePractice(); };
                 answer = input;
@@ -515,7 +515,7 @@ public sealed class PeerReviewTool
         _practice.Remarks.TryGetValue(item.Key, out var remark);
         var box = Ui.Input(remark ?? "");
         box.LostFocus += (_, _) => { _practice.Remarks[item.Key] = box.Text; SavePractice(); };
-        stack.Children.Add(Ui.VStack(3, Ui.Text("Additional remarks / clarification", 10.5, ink: "muted"), box));
+        stack.Children.Add(Ui.VStack(3, Ui.Text("Additional remarks / clarification", 10.5, color: "muted"), box));
 
         return new Border { Child = stack, Margin = indent };
     }
@@ -546,7 +546,7 @@ public sealed class PeerReviewTool
             _ => null,
         };
         if (fact is null) return null;
-        var t = Ui.Text(fact, 11, ink: "ink1");
+        var t = Ui.Text(fact, 11, color: "ink1");
         t.TextWrapping = TextWrapping.Wrap;
         var box = new Border { Child = t, Padding = new Thickness(10, 6, 10, 6), Margin = new Thickness(0, 6, 0, 0), BorderThickness = new Thickness(3, 0, 0, 0) };
         box.SetResourceReference(Border.BorderBrushProperty, "C.ink1");
@@ -673,7 +673,7 @@ public sealed class PeerReviewTool
         verdict.TextWrapping = TextWrapping.Wrap;
         var head = new DockPanel { Margin = new Thickness(0, 6, 0, 12) };
         // The docked block must be added before the fill child for Dock.Right to take.
-        var versionRow = Ui.HStack(8, Ui.Text("Version", 11, ink: "muted"), pick);
+        var versionRow = Ui.HStack(8, Ui.Text("Version", 11, color: "muted"), pick);
         versionRow.VerticalAlignment = VerticalAlignment.Center;
         DockPanel.SetDock(versionRow, Dock.Right);
         head.Children.Add(versionRow);
@@ -714,7 +714,7 @@ public sealed class PeerReviewTool
         outer.Children.Add(grid);
 
         var note = Ui.Text("This is the firm's own self-evaluation on ICAI's published scale. The app computes the arithmetic " +
-                           "and nothing else — it does not score the firm, and no answer here is taken from a client file.", 11.5, ink: "muted");
+                           "and nothing else — it does not score the firm, and no answer here is taken from a client file.", 11.5, color: "muted");
         note.TextWrapping = TextWrapping.Wrap;
         note.Margin = new Thickness(0, 14, 0, 0);
         outer.Children.Add(note);
@@ -728,7 +728,7 @@ public sealed class PeerReviewTool
         var label = Ui.Text(item.Label, 12);
         label.TextWrapping = TextWrapping.Wrap;
         var marks = Ui.Text(item.Kind.StartsWith("negative") ? $"{points}" : $"{points} / {item.Max}", 11,
-            ink: points < 0 ? "danger" : "muted");
+            color: points < 0 ? "danger" : "muted");
         marks.FontFamily = Ui.Mono;
         marks.VerticalAlignment = VerticalAlignment.Top;
         marks.Margin = new Thickness(12, 2, 0, 0);
@@ -740,7 +740,7 @@ public sealed class PeerReviewTool
             "parts" => Parts(item),
             "negative" or "per" => Counter(item),
             "annex" => Annex(item),
-            _ => Ui.Text("(not scored)", 11, ink: "muted"),
+            _ => Ui.Text("(not scored)", 11, color: "muted"),
         };
 
         var stack = Ui.VStack(6, label, body);
@@ -777,10 +777,10 @@ public sealed class PeerReviewTool
     private UIElement PerYear(AqmmItem item)
     {
         var outer = new StackPanel();
-        outer.Children.Add(Ui.Text("One answer for each financial year of the review period.", 10.5, ink: "muted"));
+        outer.Children.Add(Ui.Text("One answer for each financial year of the review period.", 10.5, color: "muted"));
         for (var year = 0; year < 3; year++)
         {
-            var yearLabel = Ui.Text($"Year {year + 1}", 11, ink: "muted");
+            var yearLabel = Ui.Text($"Year {year + 1}", 11, color: "muted");
             yearLabel.VerticalAlignment = VerticalAlignment.Center;
             yearLabel.Width = 60;
             var row = Ui.HStack(6, yearLabel, Bands(item, Aqmm.YearKey(item, year)));
@@ -818,7 +818,7 @@ public sealed class PeerReviewTool
         box.LostFocus += (_, _) => { _practice.AqmmAnswers[item.Key] = box.Text.Trim(); SavePractice(); Rebuild(); };
         var why = Ui.Text(item.Kind == "negative"
             ? $"how many — {item.Per} each, not worse than {item.Cap}"
-            : $"how many — {item.Per} each, up to {item.Max}", 10.5, ink: "muted");
+            : $"how many — {item.Per} each, up to {item.Max}", 10.5, color: "muted");
         why.VerticalAlignment = VerticalAlignment.Center;
         return Ui.HStack(8, box, why);
     }
@@ -827,7 +827,7 @@ public sealed class PeerReviewTool
     {
         var outer = new StackPanel();
         outer.Children.Add(Ui.Text("Presence is the format existing. Implementation is scored only where it is implemented in 100% " +
-                                   "of the top 20 assurance assignments by billing — the model's own wording, which is why they are two answers.", 10.5, ink: "muted"));
+                                   "of the top 20 assurance assignments by billing — the model's own wording, which is why they are two answers.", 10.5, color: "muted"));
         var grid = new Grid { Margin = new Thickness(0, 8, 0, 0) };
         foreach (var w in new[] { 5.0, 1.2, 1.6 })
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(w, GridUnitType.Star) });
@@ -849,8 +849,8 @@ public sealed class PeerReviewTool
         oi.Width = 70;
         op.LostFocus += (_, _) => { _practice.AqmmAnswers[Aqmm.RowKey(item, other.Key, false)] = op.Text.Trim(); SavePractice(); Rebuild(); };
         oi.LostFocus += (_, _) => { _practice.AqmmAnswers[Aqmm.RowKey(item, other.Key, true)] = oi.Text.Trim(); SavePractice(); Rebuild(); };
-        outer.Children.Add(Ui.HStack(8, Ui.Text("how many present", 10.5, ink: "muted"), op,
-            Ui.Text("how many implemented", 10.5, ink: "muted"), oi));
+        outer.Children.Add(Ui.HStack(8, Ui.Text("how many present", 10.5, color: "muted"), op,
+            Ui.Text("how many implemented", 10.5, color: "muted"), oi));
 
         var rev = item.Review;
         var cb = new CheckBox
@@ -895,7 +895,7 @@ public sealed class PeerReviewTool
         foreach (var ph in m.Phases)
         {
             var t = Ui.Text(ph.Phase + " — " + ph.DateText, 12, true);
-            var c = Ui.Text(ph.Covers, 11.5, ink: "muted"); c.TextWrapping = TextWrapping.Wrap;
+            var c = Ui.Text(ph.Covers, 11.5, color: "muted"); c.TextWrapping = TextWrapping.Wrap;
             outer.Children.Add(new Border { Child = Ui.VStack(3, t, c), Margin = new Thickness(0, 0, 0, 12) });
         }
         outer.Children.Add(Para("Source: " + m.Src));
@@ -905,7 +905,7 @@ public sealed class PeerReviewTool
         foreach (var grp in PrCatalog.Ref.PuDocuments.Groups)
         {
             outer.Children.Add(Ui.Text(grp.Name, 12, true));
-            var lines = Ui.Text(string.Join("\n", grp.Items.Select((i, n) => $"{n + 1,3}. {i.Label}")), 11, ink: "muted");
+            var lines = Ui.Text(string.Join("\n", grp.Items.Select((i, n) => $"{n + 1,3}. {i.Label}")), 11, color: "muted");
             lines.FontFamily = Ui.Mono;
             lines.Margin = new Thickness(0, 4, 0, 12);
             outer.Children.Add(lines);
@@ -988,7 +988,7 @@ public sealed class PeerReviewTool
 
     private static TextBlock Para(string text)
     {
-        var t = Ui.Text(text, 11.5, ink: "muted");
+        var t = Ui.Text(text, 11.5, color: "muted");
         t.TextWrapping = TextWrapping.Wrap;
         t.Margin = new Thickness(0, 0, 0, 10);
         return t;
@@ -1012,7 +1012,7 @@ public sealed class PeerReviewTool
 
     private static TextBlock Money(decimal? v)
     {
-        var t = Ui.Text(v?.ToString("N0") ?? "—", 11.5, ink: v is null ? "muted" : "text");
+        var t = Ui.Text(v?.ToString("N0") ?? "—", 11.5, color: v is null ? "muted" : "text");
         t.FontFamily = Ui.Mono;
         t.TextAlignment = TextAlignment.Right;
         t.Margin = new Thickness(0, 3, 10, 3);
@@ -1021,7 +1021,7 @@ public sealed class PeerReviewTool
 
     private static TextBlock Num(int n, string ink)
     {
-        var t = Ui.Text(n.ToString(), 11.5, ink: ink);
+        var t = Ui.Text(n.ToString(), 11.5, color: ink);
         t.FontFamily = Ui.Mono;
         t.TextAlignment = TextAlignment.Right;
         t.Margin = new Thickness(0, 3, 10, 3);
@@ -1030,7 +1030,7 @@ public sealed class PeerReviewTool
 
     private static TextBlock Link(string text, Action onClick)
     {
-        var t = Ui.Text(text, 11.5, ink: "accent");
+        var t = Ui.Text(text, 11.5, color: "accent");
         t.Cursor = Cursors.Hand;
         t.TextWrapping = TextWrapping.Wrap;
         t.Margin = new Thickness(0, 3, 10, 3);
@@ -1054,7 +1054,7 @@ public sealed class PeerReviewTool
         var box = Ui.Input(value);
         box.Width = width;
         box.LostFocus += (_, _) => { set(box.Text); SavePractice(); };
-        var l = Ui.Text(label, 10.5, ink: "muted");
+        var l = Ui.Text(label, 10.5, color: "muted");
         var f = Ui.VStack(3, l, box);
         f.Margin = new Thickness(0, 0, 14, 10);
         return f;

@@ -399,7 +399,7 @@ public sealed class SamplingTool
                 if (rows[i].Count(c => c.Trim().Length > 0) >= 2 && rows[i + 1].Any(c => c.Trim().Length > 0)) { _headerRow = i; break; }
 
             _sheet = rows; _sheetPath = path;
-            _headers = rows[_headerRow].Select((h, i) => h.Trim().Length > 0 ? h.Trim() : "Column " + XlsxBook.Col(i)).ToList();
+            _headers = rows[_headerRow].Select((h, i) => h.Trim().Length > 0 ? h.Trim() : "Column " + XlsxBook.Col(i + 1)).ToList();
             Guess(rows);
 
             _from = $"{Path.GetFileName(path)} · {rows.Count - _headerRow - 1:N0} rows";

@@ -175,7 +175,7 @@ public sealed class ScrutinyTool
 
     private FrameworkElement Heading()
     {
-        var title = Ui.Display("Ledger scrutiny", 24, weight: true);
+        var title = Ui.Display("Ledger scrutiny", 24, bold: true);
         FrameworkElement who;
         if (ago.InEngagement)
         {
@@ -371,7 +371,7 @@ public sealed class ScrutinyTool
 
     private FrameworkElement SlotRow(Slot slot)
     {
-        var title = Ui.Text(slot.Title, 12, weight: true);
+        var title = Ui.Text(slot.Title, 12, bold: true);
         title.Width = 220;
         title.VerticalAlignment = VerticalAlignment.Center;
 
@@ -421,7 +421,7 @@ public sealed class ScrutinyTool
     /// <summary>Grouping is derived inside the read, so there is nothing to ask for here beyond saying so.</summary>
     private static FrameworkElement Derived(string title, string got, string why, string missingWhy)
     {
-        var t = Ui.Text(title, 12, weight: true);
+        var t = Ui.Text(title, 12, bold: true);
         t.Width = 220;
         t.VerticalAlignment = VerticalAlignment.Center;
         bool have = got.Length > 0;

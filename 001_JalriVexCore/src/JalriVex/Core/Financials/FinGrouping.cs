@@ -25,7 +25,7 @@ public static class FinGrouping
     public const string SheetName = "Grouping";
 
     /// <summary>Lower-case comparison key with everything but letters, digits and spaces stripped.</summary>
-    public static string NormLedger(string name) =>
+    public static string NormLedger(this string name) =>
         Regex.Replace(name.ToLowerInvariant(), @"[^a-z0-9 ]", "").Trim();
 
     /// <summary>The most recent engagement older than <paramref name="eng"/> that has ledgers.</summary>
@@ -150,13 +150,13 @@ public static class FinGrouping
     internal static void AddMappingValidations(
         XlsxBook.Sheet ws, int firstRow, int lastRow, string headCol, string lineCol, string cfsCol)
     {
-        ws.Dropdown($"{headCol}{firstRow}:{headCol}{lastRow}", "Heads", warn: true,
+        ws.Dropdown($"{headCol}{firstRow}:{headCol}{lastRow}", "Heads", reject: true,
             style: "warning", title: "Not in the head list",
             msg: "That is not a head of this format. A formula is fine if what it works out to is a valid head; anything else is refused when the sheet is imported.");
-        ws.Dropdown($"{lineCol}{firstRow}:{lineCol}{lastRow}", $"INDIRECT(VLOOKUP(${headCol}{firstRow},HeadMap,2,0))", warn: true,
+        ws.Dropdown($"{lineCol}{firstRow}:{lineCol}{lastRow}", $"INDIRECT(VLOOKUP(${headCol}{firstRow},HeadMap,2,0))", reject: true,
             style: "warning", title: "A note line of your own",
             msg: "That is not one of this head's lines — it will be added as a line of its own in this head's note. Continue?");
-        ws.Dropdown($"{cfsCol}{firstRow}:{cfsCol}{lastRow}", "CFSTags", warn: true,
+        ws.Dropdown($"{cfsCol}{firstRow}:{cfsCol}{lastRow}", "CFSTags", reject: true,
             style: "warning", title: "Not a cash-flow tag",
             msg: "That is not one of the cash-flow tags. Leave it blank to use the note line's own tag; anything else is refused when the sheet is imported.");
     }

@@ -32,7 +32,7 @@ public static class ReminderDates
     /// <summary>Advance tax instalments for the year starting in
     /// <paramref name="fyStartYear"/>: 15% by 15 June, 45% by 15 September,
     /// 75% by 15 December, 100% by 15 March.</summary>
-    public static IEnumerable<(DateTime Due, string Text)> AdvanceTax(int fyStartYear)
+    public static IEnumerable<(DateTime date, string label)> AdvanceTax(int fyStartYear)
     {
         yield return (new(fyStartYear, 6, 15), "first instalment — 15% of the estimated tax");
         yield return (new(fyStartYear, 9, 15), "second instalment — 45% cumulative");
@@ -55,7 +55,7 @@ public static class ReminderDates
 
     /// <summary>The (year, month) pairs within <c>from..to</c> for monthly
     /// rules.</summary>
-    public static IEnumerable<(int Year, int Month)> Months(DateTime from, DateTime to)
+    public static IEnumerable<(int year, int month)> Months(DateTime from, DateTime to)
     {
         var m = new DateTime(from.Year, from.Month, 1);
         while (m <= to)
@@ -123,8 +123,8 @@ public static class ReminderDates
     /// <summary>“quarter ended 30 September 2025”.</summary>
     public static string QuarterLabel(DateTime quarterEnd) => $"quarter ended {quarterEnd:dd MMMM yyyy}";
 
-    private static DateTime NextMonth(int year, int month) => new DateTime(year, month, 1).AddMonths(1);
+    internal static DateTime NextMonth(int year, int month) => new DateTime(year, month, 1).AddMonths(1);
 
-    private static DateTime OnDay(DateTime inMonth, int day) =>
+    internal static DateTime OnDay(DateTime inMonth, int day) =>
         new(inMonth.Year, inMonth.Month, Math.Min(day, DateTime.DaysInMonth(inMonth.Year, inMonth.Month)));
 }

@@ -9,6 +9,11 @@ public static partial class ScrutinyRules
     static IEnumerable<IGrouping<string, DayRow>> ByLedger(ScrutinyContext c) => c.Rows.GroupBy(r => FinGrouping.NormLedger(r.Ledger));
     static double Median(IEnumerable<double> xs) { var a = xs.Select(Math.Abs).Where(x => x > 0).OrderBy(x => x).ToArray(); return a.Length == 0 ? 0 : a[a.Length / 2]; }
     static string H(ScrutinyContext c, string ledger) => c.HeadOf(ledger);
+    /// <summary>A ledger grouped under a revenue head: revenue from operations or other income.</summary>
+    internal static bool IsRevenue(FinLedger m) => m.Mapped && (m.Head.Contains("Revenue", StringComparison.OrdinalIgnoreCase) || m.Head.Contains("Other Income", StringComparison.OrdinalIgnoreCase));
+    /// <summary>Whether a ledger's head or note line names the tag.</summary>
+    static bool HeadTagMatches((string Head, string Line) at, string tag)
+        => at.Head.Contains(tag, StringComparison.OrdinalIgnoreCase) || at.Line.Contains(tag, StringComparison.OrdinalIgnoreCase);
 
     // Strips the longest common prefix/suffix, leaving any digits at their edges in place.
     static List<string> Unaffixed(List<string> written)
@@ -48,15 +53,15 @@ public static partial class ScrutinyRules
         foreach (var d in debits) foreach (var cr in credits) yield return d + "|" + cr;
     }
 
-    /// <summary>Cash-handling vouchers, filtered by direction of the cash leg.</summary>
-    static IEnumerable<Voucher> CashVouchers(ScrutinyContext c, bool paying)
-        => c.Paired.Where(v => v.Legs.Any(l => c.IsCashOnHand(l.Ledger) && (paying ? l.Amount < 0 : l.Amount > 0)));
+    /// <summary>Cash-handling vouchers, filtered by direction of the cash leg: cash coming in, going out, or both.</summary>
+    static IEnumerable<Voucher> CashVouchers(ScrutinyContext c, bool inflow = false, bool outflow = false)
+        => c.Paired.Where(v => v.Legs.Any(l => c.IsCashOnHand(l.Ledger) && (inflow && l.Amount > 0 || outflow && l.Amount < 0)));
 
     static bool IsTransporter(ScrutinyContext c, DayRow l) => c.Tagged(l.Ledger, "Freight", "Carriage", "Transport", "Lorry", "Truck");
     static bool IsLoanLedger(ScrutinyContext c, string ledger) => c.HeadIs(ledger, "Borrowings", "Loans") || c.LineIs(ledger, "Loan", "Deposit", "Unsecured Loan");
 
     /// <summary>Rows whose narration contains any of the words, excluding cash and bank ledgers.</summary>
-    static IEnumerable<DayRow> Keyword(ScrutinyContext c, IEnumerable<string> words)
+    static IEnumerable<DayRow> Keyword(ScrutinyContext c, params string[] words)
     {
         var list = words.ToArray();
         return c.Rows.Where(r => r.Narration.Length > 0 && list.Any(w => r.Narration.Contains(w, StringComparison.OrdinalIgnoreCase))

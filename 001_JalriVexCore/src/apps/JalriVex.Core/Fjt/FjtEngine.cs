@@ -62,7 +62,7 @@ public static class FjtEngine
         var sink = new PartySink(exceptions, man.Cap);
         var barred = false;                         // Family A found the masters do not describe this book
 
-        foreach (var family in PartyRules.Families.Select(f => f.Ord))
+        foreach (var family in PartyRules.Families.Select(f => f.key))
         {
             if (family != "A" && barred)
             {

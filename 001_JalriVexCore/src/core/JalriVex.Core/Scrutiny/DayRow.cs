@@ -25,6 +25,9 @@ public sealed record DayRow(
     public double Credit => Amount < 0 ? -Amount : 0;
     /// <summary>The magnitude of the amount.</summary>
     public double Abs => Math.Abs(Amount);
+    /// <summary>When and by whom the line was entered, under the trail's own names.</summary>
+    public DateTime? LastModified => EnteredAt;
+    public string LastModifiedText => EnteredBy;
 
     // Display-only fields for the Party / Invoice / GSTIN columns; the text ones default to the
     // empty string.

@@ -127,7 +127,7 @@ public sealed class QualityTab
         };
 
         var stack = Ui.HStack(10,
-            Ui.Text("DATE OF THE CONCLUSION", 9.5, muted: true),
+            Ui.Text("DATE OF THE CONCLUSION", 9.5, color: "muted"),
             Reg.Date(() => Q.PartnerConclusionAt,
                 v => { Q.PartnerConclusionAt = v; _session.MarkDirty(); Rebuild(); }, Locked));
         stack.Margin = new Thickness(0, 8, 0, 0);
@@ -138,7 +138,7 @@ public sealed class QualityTab
                           + $"{Fmt(ReportDate)}). SA 220.17 requires it on or before that date."));
         else if (Q.PartnerConclusion.Trim().Length == 0)
             rows.Add(Ui.Text("Not recorded. Without it the file does not carry the one conclusion the "
-                             + "whole report rests on.", 12.5, muted: true));
+                             + "whole report rests on.", 12.5, color: "muted"));
 
         return Panel(rows);
     }
@@ -168,10 +168,10 @@ public sealed class QualityTab
             Reg.Field("Reviewer appointed", () => Q.ReviewerName,
                 v => { Q.ReviewerName = v; _session.MarkDirty(); SetBadge(); }, Locked, 2)));
         var reviewerDates = Ui.HStack(10,
-            Ui.Text("APPOINTED ON", 9.5, muted: true),
+            Ui.Text("APPOINTED ON", 9.5, color: "muted"),
             Reg.Date(() => Q.ReviewerAppointedAt,
                 v => { Q.ReviewerAppointedAt = v; _session.MarkDirty(); }, Locked),
-            Ui.Text("REVIEW COMPLETED ON", 9.5, muted: true),
+            Ui.Text("REVIEW COMPLETED ON", 9.5, color: "muted"),
             Reg.Date(() => Q.CompletedAt,
                 v => { Q.CompletedAt = v; _session.MarkDirty(); Rebuild(); }, Locked));
         reviewerDates.Margin = new Thickness(0, 8, 0, 4);

@@ -23,7 +23,7 @@ public sealed class ActivationWindow : Window
 
   private readonly TextBox _key = Ui.Input("");
   private readonly Button _activate;
-  private readonly TextBlock _status = Ui.Text("", 12, role: "danger");
+  private readonly TextBlock _status = Ui.Text("", 12, color: "danger");
   private bool _formatting;
 
   public ActivationWindow(string reason)
@@ -87,7 +87,7 @@ public sealed class ActivationWindow : Window
   /// The key box preceded by its fixed JAJC- prefix (matching the printed form).
   private FrameworkElement KeyRow()
   {
-    var prefix = Ui.Text("JAJC -", 16, bold: true, role: "text");
+    var prefix = Ui.Text("JAJC -", 16, bold: true, color: "text");
     prefix.FontFamily = Ui.Mono;
     prefix.VerticalAlignment = VerticalAlignment.Center;
     var row = new DockPanel();

@@ -1,5 +1,4 @@
 using System.Globalization;
-using JalriVex.Core.Xlsx;
 
 namespace JalriVex.Core.Conso;
 

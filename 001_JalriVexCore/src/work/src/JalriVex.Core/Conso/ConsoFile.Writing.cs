@@ -1,4 +1,3 @@
-using JalriVex.Core.Xlsx;
 
 namespace JalriVex.Core.Conso;
 

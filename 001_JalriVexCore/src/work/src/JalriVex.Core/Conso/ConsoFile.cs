@@ -1,4 +1,3 @@
-using JalriVex.Core.Xlsx;
 using System.Text.RegularExpressions;
 
 namespace JalriVex.Core.Conso;
