@@ -127,7 +127,7 @@ public sealed class DuesTab
     private FrameworkElement Answers(List<ChallanRow> rows)
     {
         var p = Eng.Profile;
-        var found = DuesFindings.For(rows, Eng.FinancialYear, p.Has(Mod.ESIC));
+        var found = DuesFindings.For(rows, Eng.FinancialYear, p.Has(Mod.Caro));
 
         var panel = new List<UIElement>();
         foreach (var f in found)
@@ -135,7 +135,7 @@ public sealed class DuesTab
             var act = DuesWrite.For(f, _session, Eng, _win, Locked, Rebuild);
             panel.Add(Answer(f.Title, f.Verdict, f.Detail,
                 f.Clean ? "status_done" : "warn",
-                act?.action.ToUpperInvariant(), act?.onClick));
+                act?.Label.ToUpperInvariant(), act?.Do));
         }
 
         if (panel.Count == 0) panel.Add(Wrapped("Nothing to report from the challans on file."));
@@ -220,7 +220,7 @@ public sealed class DuesTab
                 if (fields.Count > 0)
                     sb.Append("<tr><td colspan='7' style='font-size:8.5pt;padding-left:16px'>" +
                         string.Join(" &nbsp;·&nbsp; ",
-                            fields.Select(f => $"<b>{Esc(f.label)}</b> {Esc(f.value)}")) + "</td></tr>");
+                            fields.Select(f => $"<b>{Esc(f.Label)}</b> {Esc(f.Shown)}")) + "</td></tr>");
             }
             sb.Append($"<tr><td colspan='4'><b>Total</b></td><td class='num'><b>{g.Sum(r => r.Amount):N2}</b></td>" +
                 "<td></td><td></td></tr></table>");

@@ -108,7 +108,7 @@ public sealed class EngagementWindow : Window
         var client = Ui.Display(Eng.Label, 19, bold: true, color: "text");
         var accent = Eng.Profile.AccentKey;
         var typeCue = Icons.Labelled(Icons.ForType(Eng.Profile.AuditType), accent,
-            Ui.Stamp(Eng.Profile.Stamp, accent, 8.5), iconSize: 15, gap: 6);
+            Ui.Stamp(Eng.Profile.Stamp, accent, 8.5), size: 15, gap: 6);
         typeCue.VerticalAlignment = VerticalAlignment.Center;
         typeCue.Margin = new Thickness(14, 3, 0, 0);
         var clientRow = new StackPanel { Orientation = Orientation.Horizontal };
@@ -150,7 +150,7 @@ public sealed class EngagementWindow : Window
 
         var lockBannerContent = Icons.Labelled(
             "M7,11 H17 V19 H7 Z  M9.5,11 V8.5 A2.5,2.5 0 0 1 14.5,8.5 V11",
-            "lock_banner_fg", Ui.Detach(_lockBannerText), iconSize: 14, gap: 8);
+            "lock_banner_fg", Ui.Detach(_lockBannerText), size: 14, gap: 8);
 
         _lockBanner = new Border { Padding = new Thickness(24, 7, 24, 7), Child = lockBannerContent };
         _lockBanner.SetResourceReference(Border.BackgroundProperty, "C.lock_banner_bg");
@@ -170,7 +170,7 @@ public sealed class EngagementWindow : Window
 void AddNamed(string title,string shortName,Func<FrameworkElement> build,bool detail=false)=>Add(title,()=>shortName,build,detail);
 void AddIf(Mod m,string title,string shortName,Func<FrameworkElement> build,bool detail=false){if(P.Has(m))Add(title,()=>shortName,build,detail);}
 
-AddIf(Mod.PreAuditDocs,"Pre-Audit Documents","PRE-AUDIT",()=>new PreAuditTab(_session,this).Build());
+AddIf(Mod.PreAudit,"Pre-Audit Documents","PRE-AUDIT",()=>new PreAuditTab(_session,this).Build());
 AddIf(Mod.Financials,"Financials","FINANCIALS",()=>new FinancialsTab(_session,this).Build());
 AddIf(Mod.ConsolDocs,"Consolidation Documents","CONSOL DOCS",()=>ChecklistTabs.BuildConsol(_session,this),detail:true);
 AddIf(Mod.Variance,"BS & P&L Variance","VARIANCE",()=>new VarianceTab(_session,this).Build());
@@ -178,25 +178,25 @@ AddIf(Mod.Materiality,"Materiality & Misstatements","MATERIALITY",()=>new Materi
 AddIf(Mod.Risk,"Risk Assessment — SA 315 / SA 330","RISK",()=>new RiskTab(_session,this).Build());
 AddIf(Mod.Workpapers,P.Workpapers.TabTitle,P.Workpapers.ShortName,()=>new WorkpapersTab(_session,this).Build(),detail:true);
 if(JalriVex.Core.Catalogs.Catalog.IsForm26(Eng))AddNamed("Form No. 26 — Schedules","SCHEDULES",()=>new SchedulesTab(_session,this).Build());
-AddIf(Mod.DeedChecklist,"Deed & Constitution","DEED",()=>ChecklistTabs.BuildDeed(_session,this),detail:true);
-AddIf(Mod.Sch3Checklist,"Schedule III","SCH III",()=>ChecklistTabs.BuildSch3(_session,this),detail:true);
+AddIf(Mod.Deed,"Deed & Constitution","DEED",()=>ChecklistTabs.BuildDeed(_session,this),detail:true);
+AddIf(Mod.Sch3,"Schedule III","SCH III",()=>ChecklistTabs.BuildSch3(_session,this),detail:true);
 if(P.Has(Mod.Ifc))Add("IFC Checklist",()=>$"IFC{(Eng.IfcNa?" (N/A)":"")}",()=>new IfcTab(_session,this).Build(),detail:true);
 if(P.Has(Mod.Caro))Add("CARO Checklist",()=>$"CARO{(Eng.CaroNa?" (N/A)":"")}",()=>ChecklistTabs.BuildCaro(_session,this),detail:true);
 AddIf(Mod.LegalSec,"Legal & Secretarial","LEGAL & SEC",()=>ChecklistTabs.BuildLegalSec(_session,this),detail:true);
 AddIf(Mod.Advances,"Advances & IRAC Classification","ADVANCES",()=>new AdvancesTab(_session,this).Build());
 AddIf(Mod.Lfar,"Long Form Audit Report","LFAR",()=>ChecklistTabs.BuildLfar(_session,this),detail:true);
-AddIf(Mod.BankCerts,"Certificates","CERTIFICATES",()=>ChecklistTabs.BuildBankCerts(_session,this),detail:true);
+AddIf(Mod.Certificates,"Certificates","CERTIFICATES",()=>ChecklistTabs.BuildBankCerts(_session,this),detail:true);
 AddIf(Mod.GhoshJilani,"Ghosh & Jilani Committee Compliance","GHOSH & JILANI",()=>ChecklistTabs.BuildGhoshJilani(_session,this),detail:true);
 AddIf(Mod.TrustCompliance,"Registration & Compliance","REGISTRATION",()=>ChecklistTabs.BuildTrustCompliance(_session,this),detail:true);
-if(P.Has(Mod.ScrutinyDues)&&(Eng.Challans.Count>0))AddNamed("Statutory Dues","DUES",()=>new DuesTab(_session,this).Build());
-if(P.Has(Mod.ScrutinyLedger)&&(Eng.Scrutiny.Any||Eng.Fjt.Any))AddNamed("Ledger Scrutiny","SCRUTINY",()=>new ScrutinyTab(_session,this).Build());
+if(P.Has(Mod.Dues)&&(Eng.Challans.Count>0))AddNamed("Statutory Dues","DUES",()=>new DuesTab(_session,this).Build());
+if(P.Has(Mod.Scrutiny)&&(Eng.Scrutiny.Any||Eng.Fjt.Any))AddNamed("Ledger Scrutiny","SCRUTINY",()=>new ScrutinyTab(_session,this).Build());
 AddIf(Mod.Confirmations,"External Confirmations — SA 505","CONFIRMATIONS",()=>new ConfirmationsTab(_session,this).Build());
 if(P.Has(Mod.RelatedParties)&&(!Eng.IsConsol||Eng.RelatedParties.Count>0||Eng.RelatedPartyTxns.Count>0))AddNamed("Related Parties — SA 550","RELATED PARTIES",()=>new RelatedPartyTab(_session,this).Build());
 if(P.Has(Mod.Components)&&(Eng.IsConsol||Eng.Components.Count>0))AddNamed("Components & Branch Auditors — SA 600","COMPONENTS",()=>new ComponentsTab(_session,this).Build());
 AddIf(Mod.Moc,"Memorandum of Changes","MOC",()=>new MisstatementsTab(_session,this).BuildMoc());
 if(P.Has(Mod.Workpapers)&&!P.Has(Mod.Materiality))AddNamed("Misstatements — SA 450","MISSTATEMENTS",()=>new MisstatementsTab(_session,this).BuildStandalone());
 AddIf(Mod.GoingConcern,"Going Concern & Representations — SA 570 / SA 580","GOING CONCERN",()=>ChecklistTabs.BuildGoingConcern(_session,this),detail:true);
-AddIf(Mod.QualityMgmt,"Quality Management — SA 220","QUALITY",()=>new QualityTab(_session,this).Build());
+AddIf(Mod.Quality,"Quality Management — SA 220","QUALITY",()=>new QualityTab(_session,this).Build());
 AddNamed("Open Points & Completion","OPEN POINTS",()=>new OpenPointsTab(_session,this).Build());
 AddNamed("Review & Annexures","REVIEW",()=>new ReviewTab(_session,this).Build());
 
@@ -400,8 +400,8 @@ BuildStrip();var first=_currentLetter!=null&&_sections.Any(s=>s.Letter==_current
                 return AuxButton("mrl", "OPEN",
                     "Management Representation Letter — SA 580",
                     () => new MrlTab(_session, this).Build());
-            case "fin_rep_main" when Eng.Profile.Report != ReportKind.Section3cb3cd:
-            case "fin_tax_3cb" when Eng.Profile.Report == ReportKind.Section3cb3cd:
+            case "fin_rep_main" when Eng.Profile.Report != ReportKind.Form3CD:
+            case "fin_tax_3cb" when Eng.Profile.Report == ReportKind.Form3CD:
                 // One window per document — both rows open the same report window.
                 return AuxButton("report", "OPEN", JalriVex.Core.AuditReport.Title(Eng), () =>
                     new ReportTab(_session, this).Build(ReportTab.Part.Main));
@@ -443,7 +443,7 @@ BuildStrip();var first=_currentLetter!=null&&_sections.Any(s=>s.Letter==_current
         titleText.TextWrapping = TextWrapping.Wrap;
         var titles = Ui.VStack(1, titleText, status);
         head.Children.Add(titles);
-        var folder = new Tabs.AttachmentPanel(_session, Eng.Id, "fin", finKey, IsLocked, compact: true)
+        var folder = new Tabs.AttachmentPanel(_session, Eng.Id, "fin", finKey, IsLocked)
             { Margin = new Thickness(0, 6, 0, 0) };
         var card = Ui.Card(Ui.VStack(6, head, Ui.Text(blurb, 11, color: "muted"), folder), 14);
         card.Loaded += (_, _) => { _session.Changed -= Count; _session.Changed += Count; Count(); };

@@ -32,7 +32,7 @@ public sealed class Entitlements
 
     /// <summary>Whether the seat's plan covers an engagement type and — for
     /// Ind AS work — the accounting standard set.</summary>
-    public bool Covers(string? auditType, string? accountingStandard)
+    public bool Covers(string? auditType, string? accountingStandard = null)
         => (auditType is null || !EngagementFeatures.TryGetValue(auditType, out var f) || Has(f))
         && (accountingStandard != "Ind AS" || Has(IndAs));
 

@@ -68,7 +68,7 @@ public sealed record PdfShape(
     /// Takes a document's shape, counted the same way <see cref="Of(PdfDocument, long, int)"/>
     /// counts one. Null when the file cannot be opened: the shape is context, never the
     /// reason a measurement fails.
-    public static PdfShape? Of(byte[] pdf, string password)
+    public static PdfShape? Of(byte[] pdf, string? password = null)
     {
         try
         {

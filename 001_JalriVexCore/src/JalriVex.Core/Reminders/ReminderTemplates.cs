@@ -105,7 +105,7 @@ public static class ReminderTemplates
             new[] { (ye.AddMonths(6), ReminderDates.FyLabel(ye)) }),
 
         Annualish("itr", "Return of income", "", Anyone, (c, ye) =>
-            new[] { (c.TaxAudit ? ye.AddMonths(7) : new DateTime(ye.Year, 7, 31), ReminderDates.FyLabel(ye)) }),
+            new[] { (c.TaxAudit || c.EntityType == "company" ? ye.AddMonths(7) : new DateTime(ye.Year, 7, 31), ReminderDates.FyLabel(ye)) }),
 
         Annualish("dir3kyc", "DIR-3 KYC — directors' KYC", "", CompaniesAndLlps, (c, ye) =>
             new[] { (new DateTime(ye.Year, 9, 30), ReminderDates.FyLabel(ye)) }),

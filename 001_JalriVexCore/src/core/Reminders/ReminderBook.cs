@@ -166,8 +166,8 @@ public static class ReminderRun
     }
 
     /// <summary>What to send now, what is already overdue, what is still to come, and what has no address to go to.
-    /// On a <paramref name="firstRun"/>, dates that are already overdue are left out altogether.</summary>
-    public static ReminderPlan Plan(ReminderBook book, DateTime today, bool firstRun)
+    /// With <paramref name="respectHolding"/> (the first run), dates that are already overdue are left out altogether.</summary>
+    public static ReminderPlan Plan(ReminderBook book, DateTime today, bool respectHolding)
     {
         var claimed = book.Claimed.ToHashSet(StringComparer.Ordinal);
         var from = today.Date.AddDays(-LookBackDays);
@@ -185,7 +185,7 @@ public static class ReminderRun
                 if (item.RemindOn > today.Date) coming.Add(item);
                 else if (item.When.Due.Date < today.Date)
                 {
-                    if (!firstRun) skipped.Add(item);
+                    if (!respectHolding) skipped.Add(item);
                 }
                 else if (!hasAddress) noAddress.Add(item);
                 else now.Add(item);

@@ -1,6 +1,5 @@
 using JalriVex.App.Theme;
 using JalriVex.Core;
-using JalriVex.Core.Engine;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -346,7 +345,7 @@ public sealed class MaterialityTab(Services.DocumentSession session, Windows.Eng
         foreach (var b in MaterialityCalc.Benchmarks)
             h.Append($"<tr><td>{b.Label}</td><td>{Fmt(MaterialityCalc.Num(eng, b.Key+"_cy"))}</td>"
                    + $"<td>{Fmt(MaterialityCalc.Num(eng, b.Key+"_py"))}</td>"
-                   + $"<td>{Pct(b.Key+"_pct", b.Pct)}%</td><td>{Fmt(MaterialityCalc.Planned(eng, b.Key, "cy"))}</td>"
+                   + $"<td>{Pct(b.Key+"_pct", b.DefPct)}%</td><td>{Fmt(MaterialityCalc.Planned(eng, b.Key, "cy"))}</td>"
                    + $"<td>{Fmt(MaterialityCalc.Planned(eng, b.Key, "py"))}</td></tr>");
         h.Append("</table>");
         var bn = MaterialityCalc.Benchmarks.First(b => b.Key == MaterialityCalc.BenchKey(eng)).Label;

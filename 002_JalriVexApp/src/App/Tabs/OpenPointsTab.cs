@@ -86,7 +86,7 @@ public sealed class OpenPointsTab
     {
         _outstanding.Children.Clear();
 
-        var outstanding = Catalogs.Outstanding.For(_session.Doc, Eng);
+        var outstanding = JalriVex.Core.Catalogs.Outstanding.For(_session.Doc, Eng);
         int openPoints = Eng.OpenPoints.Count(p => !p.Cleared);
 
         var toggle = Ui.Button("", () => { _showOutstanding = !_showOutstanding; RebuildOutstanding(); }, "GhostButton");
@@ -129,7 +129,7 @@ public sealed class OpenPointsTab
 
     /// One section's outstanding items: how many, the first few of them, and a way to the tab
     /// that owns them.
-    private System.Windows.Controls.Border OutstandingTile(string section, List<Catalogs.OpenItem> items)
+    private System.Windows.Controls.Border OutstandingTile(string section, List<JalriVex.Core.Catalogs.OpenItem> items)
     {
         var panel = new System.Windows.Controls.DockPanel { Margin = new System.Windows.Thickness(0, 0, 0, 8) };
         var count = Ui.Stamp(items.Count.ToString(), "danger");
@@ -169,7 +169,7 @@ public sealed class OpenPointsTab
     }
 
     /// One outstanding item: what is missing, and the rule behind it. Label left, reason right.
-    private static System.Windows.UIElement OutstandingRow(Catalogs.OpenItem it)
+    private static System.Windows.UIElement OutstandingRow(JalriVex.Core.Catalogs.OpenItem it)
     {
         var grid = new System.Windows.Controls.Grid { Margin = new System.Windows.Thickness(0, 3, 0, 0) };
         grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
@@ -387,7 +387,7 @@ public sealed class OpenPointsTab
               "<th style=\"width:30%\">Point / query</th><th style=\"width:26%\">Resolution</th>" +
               "<th>Status</th><th>Raised</th></tr>" + rows + "</table>";
 
-        var items = Catalogs.Outstanding.For(_session.Doc, Eng);
+        var items = JalriVex.Core.Catalogs.Outstanding.For(_session.Doc, Eng);
         string outstandingRows = string.Join("", items.Select((it, i) =>
             $"<tr><td class=\"num\">{i + 1}</td><td>{HtmlPrinter.Esc(it.Section)}</td>" +
             $"<td class=\"obs\">{HtmlPrinter.Esc(it.Label)}</td><td>{HtmlPrinter.Esc(it.Why)}</td></tr>"));

@@ -167,13 +167,13 @@ public sealed class ReportTab
     {
         _editor.Children.Add(Note(Eng.Profile.Report switch
         {
-            ReportKind.TaxReport when Catalog.IsForm26(Eng) =>
+            ReportKind.Form3CD when Catalog.IsForm26(Eng) =>
                 "The report on the right is Form No. 26, written from this file. Fill in below only what the file cannot know — whether Part A or Part B applies, the observations under Part B paragraph 3(a), the effect of an audit qualification on income or book profit, and the qualifications on the particulars.",
-            ReportKind.TaxReport =>
+            ReportKind.Form3CD =>
                 "The report on the right is written from this file. Fill in below only what the file cannot know — whether Form 3CA or 3CB applies, and the observations and qualifications under paragraph 3(a).",
-            ReportKind.PaReport =>
+            ReportKind.BankBranch =>
                 "The report on the right is written from this file: the bank and the branch, the opinion, and the Memorandum of Changes still outstanding decide every paragraph of it. Fill in below only what the file cannot know — the matter behind a modification, and the emphases and other matters.",
-            ReportKind.ForeignLedger =>
+            ReportKind.Trust =>
                 "The report on the right is the notified form the engagement says applies, written from this file: the observations against the individual Annexure clauses and the opinion in force decide what it says. Fill in below only what the file cannot know — the reasons for a qualification on the accounts.",
             _ =>
                 "The report on the right is written from this file: the framework, whether a cash flow statement is presented, whether the audit is standalone or consolidated, and the opinion decide every paragraph of it, in the ICAI format. Fill in below only what the file cannot know — the matter behind a modification, the notes referred to, the emphases and the key audit matters.",
@@ -190,7 +190,7 @@ public sealed class ReportTab
                 "Each one prints as \"We draw attention to Note … which describes …. Our opinion is not modified in respect of this matter.\" Raised here only; nothing else in the file implies an emphasis.",
                 Eng.Report.Eom, "NOTE", "THE MATTER EMPHASISED"));
 
-            if (Eng.Profile.Report == ReportKind.StatutoryAudit)
+            if (Eng.Profile.Report == ReportKind.CompaniesAct)
                 _editor.Children.Add(Matters("Key Audit Matters — SA 701",
                     "Only listed companies and the companies SA 701 is applied to report key audit matters. Leave this empty and the section — and the paragraph about it in our responsibilities — stays out of the report.",
                     Eng.Report.Kam, "MATTER", "HOW IT WAS ADDRESSED IN THE AUDIT"));
@@ -326,9 +326,9 @@ public sealed class ReportTab
         };
 
         basisWrap.Children.Add(Ui.VStack(3,
-            L(Eng.Profile.Report == ReportKind.TaxReport
+            L(Eng.Profile.Report == ReportKind.Form3CD
                 ? (Catalog.IsForm26(Eng) ? "OBSERVATIONS / COMMENTS / DISCREPANCIES — FORM No. 26, PART B PARA 3(a)" : "OBSERVATIONS / QUALIFICATIONS — FORM 3CB PARA 3(a)")
-                : Eng.Profile.Report == ReportKind.ForeignLedger
+                : Eng.Profile.Report == ReportKind.Trust
                     ? "OBSERVATIONS / QUALIFICATIONS ON THE ACCOUNTS, AND THE REASONS FOR THEM"
                     : "BASIS FOR MODIFICATION — THE MATTER, ITS EFFECT AND THE AMOUNT"),
             basis));
@@ -370,7 +370,7 @@ public sealed class ReportTab
             suggestion);
 
         // Cash-flow exemption — only for statutory and consolidated audits.
-        if (Eng.Profile.Report is ReportKind.StatutoryAudit or ReportKind.ConsolidatedAudit)
+        if (Eng.Profile.Report is ReportKind.CompaniesAct)
         {
             var cfField = Reg.Text(() => Eng.CashFlowNaReason,
                 v => { Eng.CashFlowNaReason = v; _session.MarkDirty(); }, Locked, multi: false);
@@ -409,7 +409,7 @@ public sealed class ReportTab
             Ui.VStack(3, L("M. NO."), Field(() => Eng.Report.Mno, v => Eng.Report.Mno = v, 90)),
             Ui.VStack(3, L("UDIN"), Field(() => Eng.Report.Udin, v => Eng.Report.Udin = v, 170))));
 
-        if (!Eng.IsTax && Eng.Profile.Report == ReportKind.StatutoryAudit)
+        if (!Eng.IsTax && Eng.Profile.Report == ReportKind.CompaniesAct)
         {
             when.Children.Add(Ui.Rule("border", 14, 10));
             when.Children.Add(Note(
@@ -557,7 +557,7 @@ public sealed class ReportTab
         {
             Part.Ifc => ("fin_rep_ifc", "SIGNED ANNEXURE B — INTERNAL FINANCIAL CONTROLS", "The s.143(3)(i) report as issued with the main report."),
             Part.Caro => ("fin_rep_caro", "SIGNED ANNEXURE A — CARO 2020", "The CARO 2020 annexure as issued with the main report."),
-            _ => Eng.Profile.Report == ReportKind.TaxReport
+            _ => Eng.Profile.Report == ReportKind.Form3CD
                 ? ("fin_tax_3cb", Catalog.IsForm26(Eng) ? "SIGNED FORM No. 26" : "SIGNED FORM 3CA / 3CB", "The report as issued, signed and with the UDIN generated.")
                 : ("fin_rep_main", $"SIGNED {AuditReport.ShortTitle(Eng).ToUpperInvariant()}", "The report as issued, signed and with the UDIN generated."),
         };

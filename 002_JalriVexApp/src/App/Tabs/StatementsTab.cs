@@ -87,7 +87,7 @@ public sealed class StatementsTab(DocumentSession session, Engagement eng, Windo
     {
         var state = FinModule.Status(Doc, Eng);
 
-        if (state.Step == FinModule.Step.Scope)
+        if (state.Step == FinModule.Step.NotAvailable)
         {
             _page!.Children.Add(Ui.Card(Ui.VStack(8,
                 Ui.Display("No format for these statements", 15, true),
@@ -99,7 +99,7 @@ public sealed class StatementsTab(DocumentSession session, Engagement eng, Windo
         _page!.Children.Add(Masthead(state));
         _page.Children.Add(StepOne(state));
 
-        if (state.Step != FinModule.Step.Ingest)
+        if (state.Step != FinModule.Step.NoTrialBalance)
         {
             _page.Children.Add(StepTwo(state));
             _page.Children.Add(StepThree(state));
@@ -130,10 +130,10 @@ public sealed class StatementsTab(DocumentSession session, Engagement eng, Windo
     {
         var body = new StackPanel();
         body.Children.Add(StepHead(1, "Trial balance",
-            state.Step == FinModule.Step.Ingest ? "Nothing ingested yet"
+            state.Step == FinModule.Step.NoTrialBalance ? "Nothing ingested yet"
                 : $"{state.Ledgers} ledgers"));
 
-        if (state.Step == FinModule.Step.Ingest)
+        if (state.Step == FinModule.Step.NoTrialBalance)
             body.Children.Add(Wrapped("Bring in the client's trial balance as an .xlsx. The headings are worked out for you — a plain Ledger / Debit / Credit sheet, a signed closing balance, paired Dr and Cr columns, or a Tally export with its two-row heading. Total debits must equal total credits."));
         else
         {
@@ -150,9 +150,9 @@ public sealed class StatementsTab(DocumentSession session, Engagement eng, Windo
                 body.Children.Add(Wrapped("Noted on the way in: " + warnings.Replace("\n", "  "), "muted"));
         }
 
-        var go = Ui.Button(state.Step == FinModule.Step.Ingest
+        var go = Ui.Button(state.Step == FinModule.Step.NoTrialBalance
             ? "INGEST TRIAL BALANCE…" : "RE-INGEST A CORRECTED TRIAL BALANCE…",
-            Ingest, state.Step == FinModule.Step.Ingest ? "PrimaryButton" : "GhostButton");
+            Ingest, state.Step == FinModule.Step.NoTrialBalance ? "PrimaryButton" : "GhostButton");
         go.IsEnabled = !Locked;
         go.ToolTip = "Grouping already done is carried over by ledger name, so a corrected trial balance does not throw away an afternoon's work";
 
@@ -518,21 +518,21 @@ public sealed class StatementsTab(DocumentSession session, Engagement eng, Windo
     private FrameworkElement StepThree(FinModule.State state)
     {
         var body = new StackPanel();
-        var ready = state.Step == FinModule.Step.Generate;
+        var ready = state.Step == FinModule.Step.Ready;
 
         body.Children.Add(StepHead(3, "Financial statements",
             ready ? "Ready to draw up" : $"{state.ToDo} ledgers still to group"));
 
         body.Children.Add(Wrapped("A workbook in which every figure is a formula: the balance sheet, the statement of profit and loss, the cash flow statement, the notes, the Schedule III ratios" + (Pack.CapitalSchedule ? ", the partners' capital accounts" : "") + " and a Checks sheet that must read PASS throughout. Audit adjustments go in the Out of Book Entries sheet and flow through the whole workbook."));
 
-        var rounding = Ui.Combo(FinancialsWorkbook.Rounding.Select(r => r.label),
-            Eng.FinMeta.GetValueOrDefault("rounding", FinancialsWorkbook.Rounding[0].label));
+        var rounding = Ui.Combo(FinancialsWorkbook.Rounding.Select(r => r.Label),
+            Eng.FinMeta.GetValueOrDefault("rounding", FinancialsWorkbook.Rounding[0].Label));
         rounding.Width = 190;
         rounding.IsEnabled = !Locked;
         rounding.SelectionChanged += (_, _) =>
         {
             Eng.FinMeta["rounding"] = rounding.SelectedItem as string
-                ?? FinancialsWorkbook.Rounding[0].label;
+                ?? FinancialsWorkbook.Rounding[0].Label;
             session.MarkDirty();
         };
 

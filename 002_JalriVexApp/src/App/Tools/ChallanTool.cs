@@ -341,7 +341,7 @@ public sealed class ChallanTool
 
         if (rows.Count > 0)
         {
-            int late = rows.Count(r => { var d = DueDates.DaysLate(r); return d is > 0 and not null; });
+            int late = rows.Count(r => { var d = DueDates.DaysLate(r); return d is > 0; });
             string tail = $"Paid in the year   {rows.Sum(r => r.Amount):N0}"
                           + (late > 0 ? $"   ·   {late} late" : "");
             var foot = Ui.Text(tail, 12.5, true, "text");
@@ -389,7 +389,7 @@ public sealed class ChallanTool
     private FrameworkElement Notes(DuesModule.Ingest ing)
     {
         string ay = Year();
-        bool gst = ady.Eng?.Profile.Has(Mod.Gst) ?? false;
+        bool gst = ady.Eng?.Profile.Has(Mod.Caro) ?? false;
         bool kept = ady.InEngagement && ady.Eng.Challans.Count > 0;
 
         var notes = new List<UIElement>();
@@ -648,7 +648,7 @@ public sealed class ChallanTool
         {
             string ay = Year();
             string who = ClientName();
-            DuesWorkbook.Save(ing.Rows, path, who, ay, ady.Eng?.Profile.Has(Mod.Gst) ?? false);
+            DuesWorkbook.Save(ing.Rows, path, who, ay, ady.Eng?.Profile.Has(Mod.Caro) ?? false);
             string nl = Environment.NewLine;
             if (MessageBox.Show(Window.GetWindow(_page), $"Saved to:{nl}{nl}{path}{nl}{nl}Open it now?", "Statutory Challan Extractor",
                     MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)

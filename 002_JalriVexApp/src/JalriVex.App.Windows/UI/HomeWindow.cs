@@ -145,7 +145,7 @@ public sealed class HomeWindow : Window
     /// </summary>
     private FrameworkElement ToolShelf()
     {
-        var host = new ToolHost(null!, null!, owner: this);
+        var host = new ToolHost(null!, null!, Owner: this);
         var rights = Entitlements.Current;
         var wrap = Ui.Wrap(240);
         wrap.ItemHeight = Ui.Fs(74);
@@ -538,7 +538,7 @@ public sealed class HomeWindow : Window
         hint.Visibility = _search.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
         _search.Padding = new Thickness(26, 0, 0, 0);
         var magnifier = Icons.Glyph("M6.5,10.5 A4,4 0 1 0 14.5,10.5 A4,4 0 1 0 6.5,10.5  M13.4,13.4 L17.4,17.4",
-            ink: "muted", size: 15);
+            inkKey: "muted", size: 15);
         magnifier.HorizontalAlignment = HorizontalAlignment.Left;
         magnifier.Margin = new Thickness(9, 0, 0, 0);
         magnifier.IsHitTestVisible = false;

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using Microsoft.Win32;
 using JalriVex.Core.Licensing;
 

@@ -121,7 +121,7 @@ public sealed class DocumentSession
         try
         {
             var sw = System.Diagnostics.Stopwatch.StartNew();
-            TelvonorStore.Save(Path, Doc, _passphrase, doBackup: true);
+            TelvonorStore.Save(Path, Doc, _passphrase);
             _saveTimer.Interval = TimeSpan.FromMilliseconds(Math.Clamp(sw.ElapsedMilliseconds * 10, 800, 10_000));
             _dirty = false;
             SaveStateChanged?.Invoke("Saved ✓");

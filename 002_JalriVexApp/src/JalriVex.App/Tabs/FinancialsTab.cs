@@ -77,7 +77,7 @@ public sealed class FinancialsTab
                 docPanel.Children.Add(Ui.HStack(8, name, count));
                 UIElement doccard = Ui.VStack(6,
                     docPanel,
-                    new AttachmentPanel(_session, Eng.Id, "fin", doc.Key, Locked, showCount: true));
+                    new AttachmentPanel(_session, Eng.Id, "fin", doc.Key, Locked));
                 // With status colours on, a rail beside the row shows whether anything is attached.
                 if (Brand.StatusColour)
                 {
@@ -125,7 +125,7 @@ public sealed class FinancialsTab
     private FrameworkElement? StatementsCard()
     {
         var s = FinModule.Status(_session.Doc, Eng);
-        if (s.Step == FinModule.Step.NoProfile) return null;
+        if (s.Step == FinModule.Step.NotAvailable) return null;
 
         string line = s.Step switch
         {
@@ -133,7 +133,7 @@ public sealed class FinancialsTab
             FinModule.Step.Grouping => $"{s.Mapped} of {s.Mapped + s.ToDo} ledgers grouped — {s.ToDo} still to do",
             _ => $"{s.Ledgers} ledgers grouped — ready to draw up",
         };
-        string key = s.Step == FinModule.Step.Drawn ? "status_done" : "status_ns";
+        string key = s.Step == FinModule.Step.Ready ? "status_done" : "status_ns";
 
         var open = _win.AuxButton("statements", "OPEN", "Financial Statements",
             () => new StatementsTab(_session, Eng, _win, () => Locked).Build(),

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using JalriVex.Core;
 using JalriVex.Core.Fjt;
 using JalriVex.Core.Scrutiny;
-using JalriVex.App.Controls;
 using JalriVex.App.Services;
 using JalriVex.App.Tools;
 using JalriVex.App.Windows;

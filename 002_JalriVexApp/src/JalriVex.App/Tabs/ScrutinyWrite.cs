@@ -55,9 +55,9 @@ public static class ScrutinyWrite
     {
         if (f.Clean) return null;
         var p = eng!.Profile;
-        if (eng.IsTax && p.Has(Mod.TaxReturn) && Clauses.TryGetValue(f.Key, out var clause))
+        if (eng.IsTax && p.Has(Mod.Workpapers) && Clauses.TryGetValue(f.Key, out var clause))
             return ("write into " + clause.Label, () => EngagementWrite.IntoClause(session!, eng!, clause.Ledger, clause.Label, Draft(f), owner, locked));
-        if (p.Has(Mod.CaroReport) && !eng!.CaroNa && Caro.TryGetValue(f.Key, out var entry))
+        if (p.Has(Mod.Caro) && !eng!.CaroNa && Caro.TryGetValue(f.Key, out var entry))
             return ("write into " + entry.Label, () => EngagementWrite.IntoChecklist(session!, eng.Caro, entry.Key, entry.Label, "CARO", Draft(f), owner, locked));
         return ("raise as an open point", () => RaiseOpenPoint(f, session!, eng!, owner, locked, onChanged));
     }

@@ -31,10 +31,10 @@ namespace JalriVex.App.Tools
         /// <summary>The settings a file can be squeezed at, gentlest first.</summary>
         private static readonly (Squeeze Stop, string Name, string Why, string Cost)[] Stops =
         {
-            (Squeeze.Plain, "Light", "Restructure only. Every picture is left exactly as it is, every pixel and every letter unchanged.", "a few %"),
-            (Squeeze.Normal, "Balanced", "Pictures down to 150 DPI. Crisp on screen and on paper. The text stays searchable.", "60–90% on a scan"),
+            (Squeeze.Light, "Light", "Restructure only. Every picture is left exactly as it is, every pixel and every letter unchanged.", "a few %"),
+            (Squeeze.Balanced, "Balanced", "Pictures down to 150 DPI. Crisp on screen and on paper. The text stays searchable.", "60–90% on a scan"),
             (Squeeze.Strong, "Strong", "Pictures down to 110 DPI. Perfectly readable; a photograph looks softer. The text stays searchable.", "75–95% on a scan"),
-            (Squeeze.Maximum, "Maximum", "Pictures down to 72 DPI, and a page that is only a scan is rebuilt as one picture.", "up to 95% on a scan"),
+            (Squeeze.Extreme, "Maximum", "Pictures down to 72 DPI, and a page that is only a scan is rebuilt as one picture.", "up to 95% on a scan"),
         };
 
         /// <summary>Whether compression aims at a size or at a chosen setting.</summary>
@@ -56,7 +56,7 @@ namespace JalriVex.App.Tools
         private TextBlock? _progressLine;
         private ProgressBar? _progressBar;
         private List<(string Name, long Before, long After, string Why)> _sizes = new List<(string, long, long, string)>();
-        private Squeeze _squeeze = Squeeze.Normal;
+        private Squeeze _squeeze = Squeeze.Balanced;
         private bool _flattenText;
         private Aim _aim = Aim.Size;
         private double _targetMb = 10;
@@ -68,12 +68,12 @@ namespace JalriVex.App.Tools
         private readonly HashSet<string> _asked = new HashSet<string>();
         private CancellationTokenSource? _shaping;
         private readonly Dictionary<string, PdfShape?> _shaped = new Dictionary<string, PdfShape?>();
-        private PdfOps.SplitMode _splitMode = PdfOps.SplitMode.OnePerPage;
+        private PdfOps.SplitMode _splitMode = PdfOps.SplitMode.EveryPage;
         private int _splitEvery = 2;
         private string _splitSpec = "";
         private double _imageDpi = 150;
         private PdfRaster.As _imageFormat = PdfRaster.As.Jpeg;
-        private PdfOps.PageFit _fit = PdfOps.PageFit.Fit;
+        private PdfOps.PageFit _fit = PdfOps.PageFit.A4;
         private string _tickSpec = "";
 
         public PdfTool(ToolHost host) { _host = host; }
@@ -177,7 +177,7 @@ namespace JalriVex.App.Tools
         private FrameworkElement Rail()
         {
             var col = Ui.VStack(4);
-            for (int i = 0; i < PdfOps.All.Count; i++)
+            for (int i = 0; i < PdfOps.All.Length; i++)
             {
                 var op = PdfOps.All[i];
                 bool on = op.Key == _op.Key;
@@ -1057,7 +1057,7 @@ namespace JalriVex.App.Tools
                 {
                     if (_busy || picked == _squeeze) return;
                     _squeeze = picked;
-                    if (picked != Squeeze.Maximum) _flattenText = false;
+                    if (picked != Squeeze.Extreme) _flattenText = false;
                     Clear(keepFiles: true);
                     Render();
                 };
@@ -1065,7 +1065,7 @@ namespace JalriVex.App.Tools
             }
             stack.Children.Add(wrap);
 
-            if (_squeeze != Squeeze.Maximum) return;
+            if (_squeeze != Squeeze.Extreme) return;
 
             var flatten = new CheckBox { Content = "Also flatten pages that carry text (destroys the text layer)", IsChecked = _flattenText, FontSize = Ui.Fs(11), IsEnabled = !_busy };
             flatten.Checked += (_, _) => { _flattenText = true; Clear(keepFiles: true); Render(); };
@@ -1204,10 +1204,10 @@ namespace JalriVex.App.Tools
 
             var modes = new[]
             {
-                (PdfOps.SplitMode.OnePerPage, "One file per page", (FrameworkElement?)null),
+                (PdfOps.SplitMode.EveryPage, "One file per page", (FrameworkElement?)null),
                 (PdfOps.SplitMode.EveryN, "One file every", (FrameworkElement?)Ui.HStack(6, every, Ui.Text("pages", 11))),
-                (PdfOps.SplitMode.At, "Start a new file at page", (FrameworkElement?)spec),
-                (PdfOps.SplitMode.Select, "Take out only these pages", (FrameworkElement?)null),
+                (PdfOps.SplitMode.AtPages, "Start a new file at page", (FrameworkElement?)spec),
+                (PdfOps.SplitMode.Extract, "Take out only these pages", (FrameworkElement?)null),
             };
 
             var preview = Ui.Text("", 11, false, "muted");
@@ -1277,10 +1277,10 @@ namespace JalriVex.App.Tools
 
         private FrameworkElement FitOptions()
         {
-            var fit = new RadioButton { Content = "Fit each image onto an A4 page", GroupName = "fit", IsChecked = _fit == PdfOps.PageFit.Fit, FontSize = Ui.Fs(11.5) };
-            var own = new RadioButton { Content = "Make each page the size of its image", GroupName = "fit", IsChecked = _fit == PdfOps.PageFit.Own, FontSize = Ui.Fs(11.5) };
-            fit.Checked += (_, _) => _fit = PdfOps.PageFit.Fit;
-            own.Checked += (_, _) => _fit = PdfOps.PageFit.Own;
+            var fit = new RadioButton { Content = "Fit each image onto an A4 page", GroupName = "fit", IsChecked = _fit == PdfOps.PageFit.A4, FontSize = Ui.Fs(11.5) };
+            var own = new RadioButton { Content = "Make each page the size of its image", GroupName = "fit", IsChecked = _fit == PdfOps.PageFit.Image, FontSize = Ui.Fs(11.5) };
+            fit.Checked += (_, _) => _fit = PdfOps.PageFit.A4;
+            own.Checked += (_, _) => _fit = PdfOps.PageFit.Image;
             var col = Ui.VStack(6, fit, own, Ui.Text("A page is turned landscape where the image is wider than it is tall.", 10.5, false, "muted"));
             return Ui.Card(col);
         }
@@ -1721,7 +1721,7 @@ namespace JalriVex.App.Tools
                     foreach (var f in inputs.Skip(1))
                     {
                         if (!IsImage(f.Name)) { joining.Add(f); continue; }
-                        var made = PdfOps.ImagesToPdf(new[] { f }, PdfOps.PageFit.Fit, f.Name + ".pdf");
+                        var made = PdfOps.ImagesToPdf(new[] { f }, PdfOps.PageFit.A4, f.Name + ".pdf");
                         if (made.Files.Count == 0) _skipped.AddRange(made.Skipped);
                         else joining.Add(new PdfOps.Input(f.Name, made.Files[0].Bytes, null, null));
                     }

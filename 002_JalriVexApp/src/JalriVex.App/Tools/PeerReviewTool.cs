@@ -231,7 +231,7 @@ public sealed class PeerReviewTool
             if (name.Contains(".bak-", StringComparison.OrdinalIgnoreCase) || name.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase)) continue;
             try
             {
-                var doc = TelvonorStore.Open(p, TelvonorStore.Detect(p) == TelvonorStore.FileKind.Protected ? pass : null);
+                var doc = TelvonorStore.Open(p, TelvonorStore.Detect(p) is TelvonorStore.FileKind.TelvonorBox1 or TelvonorStore.FileKind.TelvonorDb2 ? pass : null);
                 files.Add((p, doc));
             }
             catch (Exception ex)
@@ -331,7 +331,7 @@ public sealed class PeerReviewTool
     private static FrameworkElement Foot(PrFlightRun run)
     {
         var print = Ui.Button("PRINT", () => HtmlPrinter.Print(
-            "Peer review readiness", run.Client + "   ·   " + run.Engagement, FlightHtml(run), open: false), "PrimaryButton");
+            "Peer review readiness", run.Client + "   ·   " + run.Engagement, FlightHtml(run), false), "PrimaryButton");
         print.FontSize = 11;
         var word = Ui.Button("SAVE AS WORD…", () => DocxWriter.SaveAs(
             "Peer review readiness - " + run.Client + " - " + run.FinancialYear, FlightHtml(run)), "FlatButton");
@@ -611,7 +611,7 @@ public sealed class PeerReviewTool
                 Money(row.Turnover), Money(row.Borrowings), Money(row.NetWorth));
         outer.Children.Add(grid);
 
-        var print = Ui.Button("PRINT", () => HtmlPrinter.Print("Form 1 — Annexure A", _practice.FirmName, Form1Html(draft), open: false), "PrimaryButton");
+        var print = Ui.Button("PRINT", () => HtmlPrinter.Print("Form 1 — Annexure A", _practice.FirmName, Form1Html(draft), false), "PrimaryButton");
         print.FontSize = 11;
         var word = Ui.Button("SAVE AS WORD…", () => DocxWriter.SaveAs("Form 1 - Annexure A", Form1Html(draft)), "FlatButton");
         word.FontSize = 11;

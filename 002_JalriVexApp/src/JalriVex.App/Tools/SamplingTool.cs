@@ -738,7 +738,7 @@ public sealed class SamplingTool
     /// </summary>
     double Materiality()
     {
-        if (!agc.InEngagement || !agc.Eng.Profile.Has(Mod.Pm)) return 0;
+        if (!agc.InEngagement || !agc.Eng.Profile.Has(Mod.Materiality)) return 0;
         return (double)MaterialityCalc.Performance(agc.Eng);
     }
 
@@ -828,7 +828,7 @@ public sealed class SamplingTool
             return TrialBalanceImport.Num(t) is > 0 and double v ? v : null;
 
         // Performance materiality is the usual basis for tolerable misstatement.
-        double pm = agc.InEngagement && agc.Eng.Profile.Has(Mod.Pm) ? (double)MaterialityCalc.Performance(agc.Eng) : 0;
+        double pm = agc.InEngagement && agc.Eng.Profile.Has(Mod.Materiality) ? (double)MaterialityCalc.Performance(agc.Eng) : 0;
         return pm > 0 ? pm : null;
     }
 

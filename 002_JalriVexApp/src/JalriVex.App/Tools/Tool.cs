@@ -61,7 +61,7 @@ public static class ToolShelf
             "nothing on file. Saves as Excel; inside an engagement it also files as a " +
             "working paper.",
             "PDF challans — a folder of them, or a selection",
-            Mod.Payroll, h => new ChallanTool(h).Build(), ChallanTool.Waiting,
+            Mod.Dues, h => new ChallanTool(h).Build(), ChallanTool.Waiting,
             Tagline: "What was paid, and when", Ink: "ink2",
             // A printed form, with a punch at the bounds and two ruled fields to say that what it
             // draws is a challan and nothing else.
@@ -106,7 +106,7 @@ public static class ToolShelf
             "The client's daybook — Tally, SAP, Zoho, QuickBooks or Marg, or this app's own " +
             "template — and, optionally, the vendor / customer / employee masters and the " +
             "related-party workbook",
-            Mod.Ledgers, h => new ScrutinyTool(h).Build(), ScrutinyTool.Waiting, "Every entry, put to the rules",
+            Mod.Scrutiny, h => new ScrutinyTool(h).Build(), ScrutinyTool.Waiting, "Every entry, put to the rules",
             Ink: "ink4",
             // A ledger and a magnifier over it — every entry put to the rules, each found on its page.
             Icon: "M4,6.5 H14  M4,10 H10  M19.6,14 A5,5 0 1,1 9.6,14 A5,5 0 1,1 19.6,14  M18.3,17.6 L21,20.4"),

@@ -191,7 +191,7 @@ public sealed class DashboardWindow : Window
             {
                 doc = TelvonorStore.Open(
                     path,
-                    TelvonorStore.Detect(path) == TelvonorStore.FileKind.Encrypted ? passphrase : null);
+                    TelvonorStore.Detect(path) is TelvonorStore.FileKind.TelvonorBox1 or TelvonorStore.FileKind.TelvonorDb2 ? passphrase : null);
             }
             catch (System.Security.Cryptography.CryptographicException)
             {

@@ -276,7 +276,7 @@ public sealed class WelcomeWindow : Window
         {
             var made = Services.PracticeEngagement.Create();
             if (made == null) return null;
-            _practice = new JalriVex.App.Services.DocumentSession(made.Value.Document, "",
+            _practice = new JalriVex.App.Services.DocumentSession(made.Value.Client, "",
                 App.Passphrase);
             _host = new EngagementWindow(_practice, made.Value.Engagement)
             {

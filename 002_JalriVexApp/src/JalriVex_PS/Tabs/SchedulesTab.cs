@@ -43,7 +43,7 @@ public sealed class SchedulesTab
         _body.Children.Clear();
         var all = Sheets(Eng);
         int total = all.Sum(s => Schedules.Progress(Eng, s.Key, s.Sched).Total);
-        int done = all.Sum(s => Schedules.Progress(Eng, s.Key, s.Sched).Done);
+        int done = all.Sum(s => Schedules.Progress(Eng, s.Key, s.Sched).Answered);
         _badge.Text = $"{all.Count} clauses · {total} tables · {done} started";
 
         _body.Children.Add(Ui.Text(

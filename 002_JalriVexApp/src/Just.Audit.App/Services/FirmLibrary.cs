@@ -175,7 +175,7 @@ public static class FirmLibrary
             Entry row;
             try
             {
-                if (TelvonorStore.Detect(file) is not TelvonorStore.FileKind.Whole)
+                if (TelvonorStore.Detect(file) is not TelvonorStore.FileKind.TelvonorBox1)
                 {
                     row = new Entry(file, Path.GetFileNameWithoutExtension(file), 0,
                         File.GetLastWriteTime(file).ToString("s"), PeersOf(file), Health.Unconverted);

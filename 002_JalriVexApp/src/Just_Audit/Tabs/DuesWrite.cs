@@ -20,7 +20,7 @@ namespace JalriVex.App.Tabs;
 ///   <item>open gaps      → raised in Open Points as a prefilled query.</item>
 /// </list>
 ///
-/// Every write carries a Profile gate: clause 20/26 on {Mod.AuditReport} for tax engagements,
+/// Every write carries a Profile gate: clause 20/26 on {Mod.Workpapers} for tax engagements,
 /// the 3(vii)(a) line on {Mod.Caro}. The gate is on the <b>action</b>, not the view.
 /// </summary>
 public static class DuesWrite
@@ -41,10 +41,10 @@ public static class DuesWrite
             case "caro_vii_a" when p.Has(Mod.Caro) && !eng.CaroNa:
                 return ("write into CARO 3(vii)(a)", () => Into(eng.Caro, "caro_7a",
                     "CARO clause 3(vii)(a)", "CARO", f, session, owner, locked));
-            case "contributions" when p.Has(Mod.AuditReport) && eng.IsTax:
+            case "contributions" when p.Has(Mod.Workpapers) && eng.IsTax:
                 return ("write into clause 20", () =>
                     IntoClause("cl_20", "clause 20", f, session, eng, owner, locked));
-            case "late" when !f.Clean && p.Has(Mod.AuditReport) && eng.IsTax:
+            case "late" when !f.Clean && p.Has(Mod.Workpapers) && eng.IsTax:
                 return ("write into clause 26", () =>
                     IntoClause("cl_26", "clause 26", f, session, eng, owner, locked));
             case "gaps" when !f.Clean:

@@ -40,7 +40,7 @@ public sealed class MisstatementsTab
 
     private Engagement Eng => _win.Eng;
     private bool Locked => _win.IsLocked;
-    private bool Standalone => !Eng.Profile.Has(Mod.Misstatements);
+    private bool Standalone => !Eng.Profile.Has(Mod.Materiality);
 
     public System.Windows.FrameworkElement BuildStandalone()
     {
@@ -372,7 +372,7 @@ public sealed class MisstatementsTab
 
         // Without the Misstatements module the sheet carries the rows only, not
         // the materiality figures or the auditor's conclusion.
-        if (!eng.Profile.Has(Mod.Misstatements)) return sb.ToString();
+        if (!eng.Profile.Has(Mod.Materiality)) return sb.ToString();
 
         sb.Append("<table style=\"width:auto\">");
         foreach (var (label, value) in new (string, decimal)[]

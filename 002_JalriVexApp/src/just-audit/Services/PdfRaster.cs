@@ -1,3 +1,4 @@
+using System.IO;
 using JalriVex.Core;
 
 namespace JalriVex.App.Services;
@@ -41,8 +42,8 @@ public static class PdfRaster
         await File.WriteAllBytesAsync(tmp, pdf);
         try
         {
-            var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(tmp);
-            var doc = await Windows.Data.Pdf.PdfDocument.LoadFromFileAsync(file);
+            var file = await global::Windows.Storage.StorageFile.GetFileFromPathAsync(tmp);
+            var doc = await global::Windows.Data.Pdf.PdfDocument.LoadFromFileAsync(file);
             if (page < 1 || page > (int)doc.PageCount) return null;
 
             using var pg = doc.GetPage((uint)(page - 1));
@@ -52,18 +53,18 @@ public static class PdfRaster
             // from the PDF, so one file could otherwise name a canvas of terabytes.
             if ((long)w * h > MaxPixels) return null;
 
-            using var ms = new Windows.Storage.Streams.InMemoryRandomAccessStream();
-            var opts = new Windows.Data.Pdf.PdfPageRenderOptions
+            using var ms = new global::Windows.Storage.Streams.InMemoryRandomAccessStream();
+            var opts = new global::Windows.Data.Pdf.PdfPageRenderOptions
             {
                 DestinationWidth = w,
                 DestinationHeight = h,
                 BitmapEncoderId = format == As.Png
-                    ? Windows.Graphics.Imaging.BitmapEncoder.PngEncoderId
-                    : Windows.Graphics.Imaging.BitmapEncoder.JpegEncoderId,
+                    ? global::Windows.Graphics.Imaging.BitmapEncoder.PngEncoderId
+                    : global::Windows.Graphics.Imaging.BitmapEncoder.JpegEncoderId,
             };
             await pg.RenderToStreamAsync(ms, opts);
 
-            var reader = new Windows.Storage.Streams.DataReader(ms.GetInputStreamAt(0));
+            var reader = new global::Windows.Storage.Streams.DataReader(ms.GetInputStreamAt(0));
             await reader.LoadAsync((uint)ms.Size);
             var bytes = new byte[ms.Size];
             reader.ReadBytes(bytes);
@@ -76,16 +77,16 @@ public static class PdfRaster
     /// Rasterise one page and return the decoded bitmap and its render density,
     /// once per rotation — all on one PDF document opened once and one render.
     /// </summary>
-    internal static async Task<IReadOnlyList<(Windows.Graphics.Imaging.SoftwareBitmap Image, double Scale)>>
+    internal static async Task<IReadOnlyList<(global::Windows.Graphics.Imaging.SoftwareBitmap Image, double Scale)>>
         PageBitmapsAsync(byte[] pdf, int page, Func<double, double, double> dpiFor)
     {
         var tmp = Path.Combine(Path.GetTempPath(), $"telvonor_ocr_{Guid.NewGuid():N}.pdf");
         await File.WriteAllBytesAsync(tmp, pdf);
         try
         {
-            var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(tmp);
-            var doc = await Windows.Data.Pdf.PdfDocument.LoadFromFileAsync(file);
-            if (page < 1 || page > (int)doc.PageCount) return Array.Empty<(Windows.Graphics.Imaging.SoftwareBitmap, double)>();
+            var file = await global::Windows.Storage.StorageFile.GetFileFromPathAsync(tmp);
+            var doc = await global::Windows.Data.Pdf.PdfDocument.LoadFromFileAsync(file);
+            if (page < 1 || page > (int)doc.PageCount) return Array.Empty<(global::Windows.Graphics.Imaging.SoftwareBitmap, double)>();
 
             using var pg = doc.GetPage((uint)(page - 1));
             var dpi = dpiFor(pg.Size.Width, pg.Size.Height);
@@ -93,22 +94,22 @@ public static class PdfRaster
             var height = pg.Size.Height * dpi / 72;
             // The MediaBox is read from the PDF; refuse a canvas past the pixel cap before
             // anything is allocated for it.
-            if (!(width * height <= MaxPixels)) return Array.Empty<(Windows.Graphics.Imaging.SoftwareBitmap, double)>();
-            using var ms = new Windows.Storage.Streams.InMemoryRandomAccessStream();
-            await pg.RenderToStreamAsync(ms, new Windows.Data.Pdf.PdfPageRenderOptions
+            if (!(width * height <= MaxPixels)) return Array.Empty<(global::Windows.Graphics.Imaging.SoftwareBitmap, double)>();
+            using var ms = new global::Windows.Storage.Streams.InMemoryRandomAccessStream();
+            await pg.RenderToStreamAsync(ms, new global::Windows.Data.Pdf.PdfPageRenderOptions
             {
                 DestinationWidth = (uint)width,
                 DestinationHeight = (uint)height,
             });
-            var list = new List<(Windows.Graphics.Imaging.SoftwareBitmap Image, double Scale)>();
+            var list = new List<(global::Windows.Graphics.Imaging.SoftwareBitmap Image, double Scale)>();
             foreach (var rotate in Rotations)
             {
                 ms.Seek(0);
-                var decoder = await Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(ms);
+                var decoder = await global::Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(ms);
                 var img = await decoder.GetSoftwareBitmapAsync(decoder.BitmapPixelFormat,
-                    decoder.BitmapAlphaMode, new Windows.Graphics.Imaging.BitmapTransform { Rotation = rotate },
-                    Windows.Graphics.Imaging.ExifOrientationMode.IgnoreExifOrientation,
-                    Windows.Graphics.Imaging.ColorManagementMode.DoNotColorManage);
+                    decoder.BitmapAlphaMode, new global::Windows.Graphics.Imaging.BitmapTransform { Rotation = rotate },
+                    global::Windows.Graphics.Imaging.ExifOrientationMode.IgnoreExifOrientation,
+                    global::Windows.Graphics.Imaging.ColorManagementMode.DoNotColorManage);
                 list.Add((img, dpi));
             }
             return list;
@@ -116,11 +117,11 @@ public static class PdfRaster
         finally { try { File.Delete(tmp); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
     }
 
-    internal static readonly Windows.Graphics.Imaging.BitmapRotation[] Rotations =
-    [ Windows.Graphics.Imaging.BitmapRotation.None,
-      Windows.Graphics.Imaging.BitmapRotation.Clockwise90Degrees,
-      Windows.Graphics.Imaging.BitmapRotation.Clockwise180Degrees,
-      Windows.Graphics.Imaging.BitmapRotation.Clockwise270Degrees ];
+    internal static readonly global::Windows.Graphics.Imaging.BitmapRotation[] Rotations =
+    [ global::Windows.Graphics.Imaging.BitmapRotation.None,
+      global::Windows.Graphics.Imaging.BitmapRotation.Clockwise90Degrees,
+      global::Windows.Graphics.Imaging.BitmapRotation.Clockwise180Degrees,
+      global::Windows.Graphics.Imaging.BitmapRotation.Clockwise270Degrees ];
 
     /// <summary>
     /// Recode an image's own bytes: cap a long edge at <paramref name="maxPixels"/>, then

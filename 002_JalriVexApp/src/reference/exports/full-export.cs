@@ -34,14 +34,14 @@ public static class FullExport
         if (p.Has(Mod.PreAudit)) PreAudit(b, eng, doc);
         Section(b, "Permanent File — the client's standing documents", PermanentFilePanel.Html(doc), true);
         if (p.Has(Mod.Financials)) Financials(b, eng, doc);
-        if (p.Has(Mod.Consolidation)) Checklist(b, "Consolidation Documents", Catalog.ConsolItems, eng.Consol);
+        if (p.Has(Mod.ConsolDocs)) Checklist(b, "Consolidation Documents", Catalog.ConsolItems, eng.Consol);
         if (p.Has(Mod.Variance)) Variance(b, eng);
         Section(b, "Materiality — SA 320", MaterialityTab.Html(eng), p.Has(Mod.Materiality));
         Section(b, "Risk Assessment — SA 315 / SA 330", RiskTab.Html(eng),
             eng.Risks.Count > 0);
         if (p.Has(Mod.Workpapers)) Workpapers(b, eng, doc);
         if (p.Has(Mod.Deed)) Checklist(b, "Deed & Constitution", Catalog.DeedItemsFor(eng), eng.Deed);
-        if (p.Has(Mod.Schedule3)) Checklist(b, "Schedule III — Additional Disclosures", Catalog.Sch3ItemsFor(eng), eng.Sch3);
+        if (p.Has(Mod.Sch3)) Checklist(b, "Schedule III — Additional Disclosures", Catalog.Sch3ItemsFor(eng), eng.Sch3);
         if (p.Has(Mod.Ifc)) Ifc(b, eng);
         if (p.Has(Mod.Caro)) Caro(b, eng);
         if (p.Has(Mod.LegalSec)) Checklist(b, "Legal & Secretarial Compliance", Catalog.LegalSecItemsFor(eng), eng.LegalSec);
@@ -51,7 +51,7 @@ public static class FullExport
         if (p.Has(Mod.GhoshJilani)) Checklist(b, "Ghosh & Jilani Committee Compliance", Catalog.GhoshJilaniItems, eng.GhoshJilani);
         if (p.Has(Mod.TrustCompliance)) Checklist(b, "Registration & Compliance", Catalog.TrustComplianceItems, eng.TrustCompliance);
         Section(b, "Statutory Dues", DuesTab.Html(eng), p.Has(Mod.Dues) && eng.Challans.Count > 0);
-        Section(b, "Ledger Scrutiny", ScrutinyTab.Html(eng), p.Has(Mod.LedgerScrutiny) && eng.Scrutiny.Any);
+        Section(b, "Ledger Scrutiny", ScrutinyTab.Html(eng), p.Has(Mod.Scrutiny) && eng.Scrutiny.Any);
         Section(b, "Ledger Scrutiny — counterparties", ScrutinyTab.FjtHtml(eng), p.Has(Mod.Fjt) && eng.Fjt.Any);
         Section(b, "External Confirmations — SA 505", ConfirmationsTab.Html(eng), p.Has(Mod.Confirmations) && eng.Confirmations.Count > 0);
         Section(b, "Related Parties — SA 550", RelatedPartyTab.Html(eng), p.Has(Mod.RelatedParties) && (eng.RelatedParties.Count > 0 || eng.RelatedPartyTxns.Count > 0));
@@ -65,7 +65,7 @@ public static class FullExport
         Section(b, AuditReport.Title(eng), ReportTab.Html(eng), true);
         Section(b, "Report on Internal Financial Controls — Annexure B (s.143(3)(i))", ReportTab.IfcReportHtml(doc, eng), IfcReport.Applies(eng));
         Section(b, "CARO 2020 — Annexure A", ReportTab.CaroAnnexureHtml(eng), Core.Reports.CaroAnnexure.Applies(eng));
-        Section(b, "Deficiencies in Internal Control — SA 265", ReportTab.DeficienciesHtml(eng), p.Has(Mod.PolicyChecklist));
+        Section(b, "Deficiencies in Internal Control — SA 265", ReportTab.DeficienciesHtml(eng), p.Has(Mod.Sa265));
         ReviewSummary(b, eng);
         Annexures(b, eng, doc);
 

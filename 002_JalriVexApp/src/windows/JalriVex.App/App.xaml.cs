@@ -101,7 +101,7 @@ public partial class App : Application
         // Temp databases left by a crashed build are removed in the background, before the updater can touch the folder.
         Task.Run(PurgeStaleTempDatabases);
         Updater.CheckAtStartup();
-        _ = CatalogFeed.CheckAtStartup();
+        CatalogFeed.CheckAtStartup();
         // Opening a file from Explorer (double-click a .telvonor)
         if (e.Args.Length > 0 && File.Exists(e.Args[0]))
         {
@@ -134,14 +134,14 @@ public partial class App : Application
     /// <summary>Makes sure the app may run under its licence. Returns false if the user cannot proceed.</summary>
     private static bool EnsureLicensed(LicenseStatus status)
     {
-        if (status.State == LicenseState.DueForRenewal)
+        if (status.State == LicenseState.Grace)
         {
             // Remind but let them through.
             MessageBox.Show(status.Message, Brand.Title("licence expiring"), MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         else if (!status.Allows)
         {
-            var dlg = new ActivationWindow(status.State == LicenseState.Unlicensed ? "" : status.Message);
+            var dlg = new ActivationWindow(status.State == LicenseState.Missing ? "" : status.Message);
             dlg.ShowDialog();
             if (!dlg.IsActivated)
             {
@@ -219,14 +219,14 @@ public partial class App : Application
             ClientDocument doc; var pass = Passphrase!;
             // A file in the firm library has to be in the shared format. An older one is converted, with the person's
             // agreement, before it opens.
-            if (FirmLibrary.Contains(path) && kind != TelvonorStore.FileKind.Shared && !ReadOnly)
+            if (FirmLibrary.Contains(path) && kind != TelvonorStore.FileKind.TelvonorBox1 && !ReadOnly)
             {
                 if (!ConvertForLibrary(path, owner)) return;
-                kind = TelvonorStore.FileKind.Shared;
+                kind = TelvonorStore.FileKind.TelvonorBox1;
             }
             DocumentSession session;
             ClientWindow win;
-            if (kind == TelvonorStore.FileKind.Shared && FirmLibrary.Contains(path) && !ReadOnly)
+            if (kind == TelvonorStore.FileKind.TelvonorBox1 && FirmLibrary.Contains(path) && !ReadOnly)
             {
                 // One of the firm's own files: it is joined as a shared file, so the session carries its sync services
                 // from the moment it opens.
@@ -243,7 +243,7 @@ public partial class App : Application
                 WarnIfDamaged(sharedDoc, win);
                 return;
             }
-            if (kind is TelvonorStore.FileKind.Protected or TelvonorStore.FileKind.Shared)
+            if (kind is TelvonorStore.FileKind.TelvonorDb2 or TelvonorStore.FileKind.TelvonorBox1)
             {
                 // A sealed file is opened through Unlock; the session then works with the built-in passphrase.
                 doc = Unlock(p => TelvonorStore.Open(path, p), out pass);
@@ -254,7 +254,7 @@ public partial class App : Application
                 doc = TelvonorStore.Open(path, null);
             }
             session = new DocumentSession(doc, path, pass);
-            if (kind != TelvonorStore.FileKind.Shared && !ReadOnly)
+            if (kind != TelvonorStore.FileKind.TelvonorBox1 && !ReadOnly)
             {
                 // Saving in the new format replaces the whole file; annexures stored beside it are migrated on save.
                 bool saved = session.SaveNow();
@@ -395,7 +395,7 @@ public partial class App : Application
             CompanyAddr = setup.CompanyAddr, CompanyNotes = setup.CompanyNotes,
             EntityType = setup.EntityType
         };
-        try { TelvonorStore.Save(dlg.FileName, doc, Passphrase!, overwriteDoubleCheck: true); }
+        try { TelvonorStore.Save(dlg.FileName, doc, Passphrase!); }
         catch (Exception ex)
         {
             LogError(ex);

@@ -191,7 +191,7 @@ public sealed class MrlTab
     {
         var doc = _session.Doc;
         HtmlPrinter.Print("Management Representation Letter — " + doc.CompanyName, Eng.Label,
-            LetterHtml(doc, Eng), reportMeta: true);
+            LetterHtml(doc, Eng), letter: true);
     }
 
     private void SaveDocx()

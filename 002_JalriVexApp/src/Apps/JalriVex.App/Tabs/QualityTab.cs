@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using App.Resources;
 using JalriVex.App.Services;
 using JalriVex.App.Windows;
 using JalriVex.Core;
@@ -50,7 +49,7 @@ public sealed class QualityTab
 
     private void Add()
     {
-        Eng.QualityMatters.Add(new QualityMatter { RaisedBy = Prefs.Initials });
+        Eng.QualityMatters.Add(new QualityMatter { RaisedBy = App.Prefs.Initials });
         Touch();
     }
 

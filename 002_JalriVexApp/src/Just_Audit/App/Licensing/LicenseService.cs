@@ -126,7 +126,7 @@ public static class LicenseService
         {
             WithdrawnReason = ex.Message;
             LicenseStore.Delete();
-            Status = new LicenseStatus(LicenseState.Withdrawn, null, ex.Message);
+            Status = new LicenseStatus(LicenseState.Invalid, null, ex.Message);
             return OnlineVerdict.Withdrawn;
         }
         catch (Exception ex)

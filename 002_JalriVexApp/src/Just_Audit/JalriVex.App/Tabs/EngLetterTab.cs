@@ -75,7 +75,7 @@ public sealed class EngLetterTab
         }
         _body.Children.Add(AttachmentPanel.SignedCopy(S, Eng.Id, "fin_rep_engletter",
             title: "SIGNED ENGAGEMENT LETTER",
-            help: "The copy returned signed by the client. Also listed on the Financials tab under \"Engagement Letter\".",
+            hint: "The copy returned signed by the client. Also listed on the Financials tab under \"Engagement Letter\".",
             locked: Locked));
         UpdateBadge();
     }

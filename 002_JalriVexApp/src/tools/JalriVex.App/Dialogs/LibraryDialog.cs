@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
@@ -56,7 +57,7 @@ public static class LibraryDialog
     /// <summary>First run on a PC that has never been part of a library.</summary>
     static IEnumerable<UIElement> ChoosePanel(Window dlg, Action<string, string> say, Action rebuild)
     {
-        var firmBox = Ui.Input(Prefs.LibraryFirm.Length > 0 ? Prefs.LibraryFirm : "Just Consultants");
+        var firmBox = Ui.Input(App.Prefs.LibraryFirm.Length > 0 ? App.Prefs.LibraryFirm : "Just Consultants");
         var pathBox = Ui.Input("");
 
         var hostBtn = Ui.Button("KEEP THE FILES ON THIS PC…", () =>
@@ -175,15 +176,15 @@ public static class LibraryDialog
                     "yourself. Everybody else keeps using the same network path, which will point at the " +
                     "new folder from now on." + Environment.NewLine + Environment.NewLine +
                     "Change it?",
-                    Brand.AppName, MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+                    Brand.Name, MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 return;
 
-            if (SetUpHost(path, Prefs.LibraryFirm, dlg, say)) rebuild();
+            if (SetUpHost(path, App.Prefs.LibraryFirm, dlg, say)) rebuild();
         }, "FlatButton");
 
         var reshareBtn = Ui.Button("REPAIR THE SHARE", () =>
         {
-            if (SetUpHost(folder, Prefs.LibraryFirm, dlg, say)) rebuild();
+            if (SetUpHost(folder, App.Prefs.LibraryFirm, dlg, say)) rebuild();
         }, "GhostButton");
 
         var joinFileBtn = Ui.Button("SAVE A JOIN FILE…", () =>
@@ -191,7 +192,7 @@ public static class LibraryDialog
             var dlgFile = new SaveFileDialog { FileName = "Firm Library.pnashare", Filter = "Firm library (.pnashare)|*.pnashare" };
             if (dlgFile.ShowDialog() is not true) return;
 
-            FirmLibrary.WriteJoinFile(dlgFile.FileName, NetworkPath(), Prefs.LibraryFirm);
+            FirmLibrary.WriteJoinFile(dlgFile.FileName, NetworkPath(), App.Prefs.LibraryFirm);
             say("Send " + Path.GetFileName(dlgFile.FileName) +
                 " to the team — they open it from this window.", "ok");
         }, "GhostButton");
@@ -202,7 +203,7 @@ public static class LibraryDialog
                     "This PC will stop being the firm library." + Environment.NewLine + Environment.NewLine +
                     "The files stay exactly where they are and nothing is deleted, but the other PCs will " +
                     "not be able to reach them until sharing is set up again.",
-                    Brand.AppName, MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
+                    Brand.Name, MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
                 return;
 
             var error = Unshare();                   // while the knowledge of where it is still exists
@@ -312,7 +313,7 @@ public static class LibraryDialog
         {
             var path = ChooseFolder(FirmLibrary.Folder);
             if (path is null) return;
-            if (Connect(path, Prefs.LibraryFirm, dlg, say)) rebuild();
+            if (Connect(path, App.Prefs.LibraryFirm, dlg, say)) rebuild();
         }, "FlatButton");
 
         Button? findBtn = null;
@@ -629,9 +630,9 @@ public static class LibraryDialog
             $"Set-NetFirewallRule -DisplayGroup 'File and Printer Sharing' -Enabled True " +
             $"  -Profile Private,Domain -ErrorAction SilentlyContinue;" +
             // And the beacon PORT, so the office's "find it on the network" works with no setup anywhere.
-            $"if (-not (Get-NetFirewallRule -DisplayName '{Brand.AppName} library discovery' " +
+            $"if (-not (Get-NetFirewallRule -DisplayName '{Brand.Name} library discovery' " +
             $"    -ErrorAction SilentlyContinue)) {{" +
-            $"  New-NetFirewallRule -DisplayName '{Brand.AppName} library discovery' -Direction Inbound " +
+            $"  New-NetFirewallRule -DisplayName '{Brand.Name} library discovery' -Direction Inbound " +
             $"    -Protocol UDP -LocalPort {LibraryBeacon.Port} -Action Allow " +
             $"    -Profile Private,Domain -ErrorAction SilentlyContinue | Out-Null }};" +
             $"exit 0";

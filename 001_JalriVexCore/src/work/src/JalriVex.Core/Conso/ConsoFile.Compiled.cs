@@ -17,6 +17,7 @@ public static partial class ConsoFile
             string form = "", tan = "", name = "";
             try
             {
+                if (!File.ReadLines(path).Any(l => l.Contains('^'))) { unreadable?.Add(file + " — not a conso file: no caret-delimited record in it"); continue; }
                 foreach (var raw in File.ReadLines(path)) if (raw.Trim().Length > 0)
                 {
                     string[] line = raw.TrimEnd('\r').Split('^');
