@@ -30,19 +30,21 @@ public sealed class ClientFileTests : IDisposable
         Assert.Equal("Done", eng.FinChecklist["fin_bank"].Status);
         var att = Assert.Single(opened.Attachments);
         Assert.False(att.IsLoaded);
-        Assert.Equal(pdf, att.Data);
 
-        // The session saves the opened file in place; an attachment never loaded is carried across sealed.
-        var again = TelvonorStore.Open(path, Secrets.DefaultPassphrase);
-        again.Engagements[0].EngagementNotes = "Stock verified again";
-        TelvonorStore.Save(path, again, Secrets.DefaultPassphrase);
-        again.CloseSource();
+        // An edit is saved in the background as the session does it; the attachment, never loaded, is carried across sealed.
+        eng.EngagementNotes = "Stock verified again";
+        using (var pending = TelvonorStore.BeginBoxSave(path, opened, Secrets.DefaultPassphrase))
+        {
+            pending.WriteContainer();
+            pending.Commit(opened);
+        }
+        Assert.Equal(pdf, att.Data);
         opened.CloseSource();
 
-        var third = TelvonorStore.Open(path, Secrets.DefaultPassphrase);
-        Assert.Equal("Stock verified again", third.Engagements[0].EngagementNotes);
-        Assert.Equal(pdf, Assert.Single(third.Attachments).Data);
-        third.CloseSource();
+        var again = TelvonorStore.Open(path, Secrets.DefaultPassphrase);
+        Assert.Equal("Stock verified again", again.Engagements[0].EngagementNotes);
+        Assert.Equal(pdf, Assert.Single(again.Attachments).Data);
+        again.CloseSource();
         Assert.Empty(Directory.GetFiles(_dir, "*.bak-*"));
     }
 

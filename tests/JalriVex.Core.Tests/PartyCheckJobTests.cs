@@ -41,10 +41,28 @@ public sealed class PartyCheckJobTests : IDisposable
         Assert.Equal(("Ravi Traders", "Ravi Traders Pune Depot"), (gstin.Party, gstin.Other));
         var m = run.Manifest;
         Assert.Equal((3, 3, 2, 1), (m.Vendors, m.Parties, m.Postings, m.Unidentified));
-        Assert.Equal(3, run.Parties.Count);
     }
 
-    // ------------------------------------------------------------------ the identifiers the checks rest on
+    // ------------------------------------------------------------------ the reading and the identifiers the checks rest on
+
+    [Theory]
+    [InlineData(MasterKind.Vendor, "Ravi Traders")]
+    [InlineData(MasterKind.Customer, "Kiran Mills")]
+    [InlineData(MasterKind.Employee, "Anil Joshi")]
+    public void Each_master_is_read_from_its_own_sheet_of_the_published_workbook(string kind, string name)
+    {
+        var masters = Path.Combine(_dir, "masters.xlsx");
+        MasterReader.SaveTemplate(masters);
+        using (var wb = new XLWorkbook(masters))
+        {
+            wb.Worksheet(MasterKind.Title(MasterKind.Vendor)).Cell(2, 2).Value = "Ravi Traders";
+            wb.Worksheet(MasterKind.Title(MasterKind.Customer)).Cell(2, 2).Value = "Kiran Mills";
+            wb.Worksheet(MasterKind.Title(MasterKind.Employee)).Cell(2, 2).Value = "Anil Joshi";
+            wb.Save();
+        }
+
+        Assert.Equal([name], MasterReader.ReadWorkbook(masters, kind).Rows.Select(r => r.Name));
+    }
 
     [Theory]
     [InlineData("AAPFU0939F", true, "Firm or LLP")]

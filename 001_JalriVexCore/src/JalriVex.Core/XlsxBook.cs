@@ -100,7 +100,7 @@ public sealed class XlsxBook
         {
             switch (value)
             {
-                case null: break;
+                case null or "": break;
                 case Literal l: c.Value = l.Text; break;
                 case string s when s.StartsWith('='): c.FormulaA1 = s[1..]; break;
                 case string s: c.Value = s; break;

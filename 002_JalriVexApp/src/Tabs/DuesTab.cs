@@ -92,7 +92,7 @@ public sealed class DuesTab
             Reg.Flex<ChallanRow>("Remarks", r => Reg.Text(() => r.Note, v => { r.Note = v; _session.MarkDirty(); }, Locked), 1.2),
         }, Locked,
             Locked ? null : row => { Eng.Challans.Remove(row); _session.MarkDirty(); Rebuild(); },
-            empty: "None.", band: fields.Band);
+            empty: "None.", detail: fields.Band);
 
         var panel = new StackPanel();
         panel.Children.Add(grid);

@@ -79,30 +79,30 @@ public sealed class AdvancesTab(DocumentSession session, EngagementWindow win)
         List<string> labels = Classes.Select(c => c.Label).ToList();
         List<Reg.Col<AdvanceRow>> cols =
         [
-            Reg.Flex("Borrower",
+            Reg.Flex<AdvanceRow>("Borrower",
                 (a) => Reg.Text(() => a.Borrower, v => { a.Borrower = v; session.MarkDirty(); }, Locked), 1.3),
-            Reg.C("Facility", 150, (a) => Reg.Combo(Facilities, () => a.Facility, v => { a.Facility = v; session.MarkDirty(); }, Locked)),
+            Reg.C<AdvanceRow>("Facility", 150, (a) => Reg.Combo(Facilities, () => a.Facility, v => { a.Facility = v; session.MarkDirty(); }, Locked)),
             // The amounts the suggestion below is worked from.
-            Reg.C("Limit",    105, (a) => Reg.Amount(() => a.Limit,    v => { a.Limit = v;    session.MarkDirty(); }, Locked)),
-            Reg.C("Balance",  105, (a) => Reg.Amount(() => a.Balance,  v => { a.Balance = v;  Figure(); }, Locked)),
-            Reg.C("Security", 105, (a) => Reg.Amount(() => a.Security, v => { a.Security = v; Figure(); }, Locked)),
+            Reg.C<AdvanceRow>("Limit",    105, (a) => Reg.Amount(() => a.Limit,    v => { a.Limit = v;    session.MarkDirty(); }, Locked)),
+            Reg.C<AdvanceRow>("Balance",  105, (a) => Reg.Amount(() => a.Balance,  v => { a.Balance = v;  Figure(); }, Locked)),
+            Reg.C<AdvanceRow>("Security", 105, (a) => Reg.Amount(() => a.Security, v => { a.Security = v; Figure(); }, Locked)),
             // The classification the branch has applied and the one the audit concludes on.
-            Reg.C("Class per branch", 175, (a) => Reg.Combo(labels, () => LabelOf(a.ClassBranch), v => { a.ClassBranch = KeyOf(v); Touch(); }, Locked)),
-            Reg.C("Class per audit",  175, (a) => Reg.Combo(labels, () => LabelOf(a.ClassAudit),  v => { a.ClassAudit = KeyOf(v);  Touch(); }, Locked)),
-            Reg.C("Provision — branch", 115, (a) => Reg.Amount(() => a.ProvisionBranch, v => { a.ProvisionBranch = v; Figure(); }, Locked)),
-            Reg.C("Provision — audit",  115, (a) => Reg.Amount(() => a.ProvisionAudit,  v => { a.ProvisionAudit = v;  Figure(); }, Locked)),
+            Reg.C<AdvanceRow>("Class per branch", 175, (a) => Reg.Combo(labels, () => LabelOf(a.ClassBranch), v => { a.ClassBranch = KeyOf(v); Touch(); }, Locked)),
+            Reg.C<AdvanceRow>("Class per audit",  175, (a) => Reg.Combo(labels, () => LabelOf(a.ClassAudit),  v => { a.ClassAudit = KeyOf(v);  Touch(); }, Locked)),
+            Reg.C<AdvanceRow>("Provision — branch", 115, (a) => Reg.Amount(() => a.ProvisionBranch, v => { a.ProvisionBranch = v; Figure(); }, Locked)),
+            Reg.C<AdvanceRow>("Provision — audit",  115, (a) => Reg.Amount(() => a.ProvisionAudit,  v => { a.ProvisionAudit = v;  Figure(); }, Locked)),
             // The infrastructure-and-escrow concession, which changes the sub-standard rate.
-            Reg.C("Infra + escrow", 90, (a) => Reg.Check(() => a.InfraEscrow, v => { a.InfraEscrow = v; Touch(); }, Locked,
+            Reg.C<AdvanceRow>("Infra + escrow", 90, (a) => Reg.Check(() => a.InfraEscrow, v => { a.InfraEscrow = v; Touch(); }, Locked,
                 "Infrastructure account with a pre-determined cash stream escrowed to the lenders. Where such an account is sub-standard AND unsecured ab-initio, the provision is 20% of the whole outstanding rather than 25%. No effect on any other classification.")),
-            Reg.C("IRAC suggests", 110, (a) =>
+            Reg.C<AdvanceRow>("IRAC suggests", 110, (a) =>
             {
                 FrameworkElement cell = (FrameworkElement)Reg.Computed(() => Suggested(a) is { } s ? s.ToString("N0") : "—", "muted", _derived);
                 cell.ToolTip = "Computed from the IRAC percentages in the catalog. Sub-standard is all-or-nothing on the whole outstanding (15%, or 25% where the realisable security was 10% or less of it ab initio); doubtful and loss are 100% of the unsecured portion plus the class rate on the secured portion. An arithmetic aid — never the number that gets reported without checking.";
                 return cell;
             }),
             // The Memorandum of Changes raised on the account, if any
-            Reg.C("MOC", 96, (a) => MocCell(a)),
-            Reg.Flex("Remarks", (a) => Reg.Text(() => a.Remarks, v => { a.Remarks = v; session.MarkDirty(); }, Locked, true), 1),
+            Reg.C<AdvanceRow>("MOC", 96, (a) => MocCell(a)),
+            Reg.Flex<AdvanceRow>("Remarks", (a) => Reg.Text(() => a.Remarks, v => { a.Remarks = v; session.MarkDirty(); }, Locked, true), 1),
         ];
         _body.Children.Add(Ui.Text("One row per borrower account examined. Record the classification the branch has applied and the classification the audit concludes on; where they differ, or the provision differs, raise a Memorandum of Changes — it is filed as an uncorrected misstatement of the branch returns and prints on the MOC tab.", 12, color: "muted"));
         FrameworkElement grid = Reg.Build(Eng.Advances, cols, Locked, Delete, "No advances recorded. Add the accounts selected for examination against the branch's cut-off.");

@@ -573,7 +573,8 @@ public static class FinancialsWorkbook
         Row("C.  CASH FLOW FROM FINANCING ACTIVITIES", null, "hdr");
         int finFirst = r;
         Row("   Proceeds from / (repayment of) capital and borrowings (net)",
-            $"=-({sumifs("F", new[] { ("J", "financing") })}-{sumifs("G", new[] { ("J", "financing") })})/{Div}");
+            $"=-({sumifs("F", new[] { ("J", "financing") })}-{sumifs("G", new[] { ("J", "financing") })})/{Div}"
+            + (pack.ById[pack.ProfitHead].Cfs == "financing" ? $"-ProfitAndLoss!E{refs.Pat}" : ""));   // last year's profit was closed into it, not paid in
         Row("   Finance costs paid", "=-" + sumifs("F", new[] { ("J", "finance_cost") }) + $"/{Div}");
         Row("   Adjustments (from the CFS-Adjustments sheet)", "=" + AdjSum("Financing"));
         Row("Net cash from financing activities  (C)", $"=SUM(D{finFirst}:D{r - 1})", "total");

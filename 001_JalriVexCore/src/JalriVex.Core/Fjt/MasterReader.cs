@@ -95,7 +95,7 @@ public static class MasterReader
     public static Read ReadWorkbook(string path, string kind, int? sheetIndex = null, bool dayFirst = true)
     {
         var sheets = Xlsx.ReadAll(path);
-        int sheet = sheetIndex ?? Best(sheets);
+        int sheet = sheetIndex ?? Best(sheets, kind);
         if (sheet < 0 || sheet >= sheets.Count)
             throw new InvalidDataException($"Nothing in that workbook looks like a {MasterKind.Noun(kind)} master — " +
                 "no sheet has a column naming the party. Use PUBLISH A BLANK MASTER and paste the export into it.");
@@ -155,14 +155,16 @@ public static class MasterReader
         return r;
     }
 
-    static int Best(IReadOnlyList<List<List<string>>> sheets)
+    static int Best(IReadOnlyList<List<List<string>>> sheets, string kind)
     {
         int best = -1, bestHits = 0;
         for (int s = 0; s < sheets.Count; s++)
             for (int at = 0; at < Math.Min(40, sheets[s].Count); at++)
             {
                 var m = MapHeader(sheets[s][at]);
-                if (m != null && m.Count > bestHits) { bestHits = m.Count; best = s; break; }
+                // A header naming the kind ("Customer name") is the sheet for it where one workbook holds every master.
+                var hits = (m?.Count ?? 0) + (sheets[s][at].Any(h => h.StartsWith(MasterKind.Noun(kind), StringComparison.OrdinalIgnoreCase)) ? 1 : 0);
+                if (m != null && hits > bestHits) { bestHits = hits; best = s; break; }
             }
         return best;
     }

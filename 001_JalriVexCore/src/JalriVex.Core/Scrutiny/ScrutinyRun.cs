@@ -88,7 +88,7 @@ public static class ScrutinyRun
         var sink = new Sink(exceptions, man.Cap);
 
         bool dtBroken = false;
-        foreach (var family in ScrutinyRules.Families.Select(f => f.Code))
+        foreach (var family in ScrutinyRules.Families.Select(f => f.key))
         {
             // Family A decides whether the rest run at all. Those held back are on the
             // paper with the reason, so nobody reads silence as a clean book.

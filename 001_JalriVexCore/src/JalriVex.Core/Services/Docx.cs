@@ -108,6 +108,7 @@ public static class Docx
                 case "code" or "tt" or "kbd": Nodes(n, f with { Mono = true }); break;
                 case "h1" or "h2" or "h3" or "h4" or "h5" or "h6": Block(n, f, "Heading" + Math.Min(3, n.Name[1] - '0')); break;
                 case "pre": Block(n, f with { Mono = true, Pre = true }); break;
+                case "div" when n.HasClass("sig"): Block(n, f with { Pre = true }); break;   // the signature block, printed pre-wrap
                 case "ul" or "ol": List(n, f); break;
                 case "li": Item(n, f, "• "); break;
                 case "table": Table(n, f); break;

@@ -105,9 +105,14 @@ public static class JsonMerge
                 ? Node(bm.TryGetValue(id, out var baseItem) ? baseItem : null, item!, tItem, path + "[" + id + "]", conflicts)
                 : item!.DeepClone());
         }
-        // Theirs-only: peer additions join; mine-deleted peer items stay dead.
+        // Theirs-only: peer additions join; mine-deleted peer items stay dead
+        // unless theirs edited them, in which case the edit is kept and logged.
         foreach (var (id, item) in tm)
-            if (!mm.ContainsKey(id) && !bm.ContainsKey(id)) result.Add(item.DeepClone());
+            if (!mm.ContainsKey(id) && (!bm.TryGetValue(id, out var was) || !Same(was, item)))
+            {
+                if (was != null) conflicts.Add(path + "[" + id + "]");
+                result.Add(item.DeepClone());
+            }
         return result;
     }
 

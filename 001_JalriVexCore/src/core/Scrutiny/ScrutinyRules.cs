@@ -21,7 +21,7 @@ public static partial class ScrutinyRules
     /// <summary>Rule identifiers that have been retired from the index.</summary>
     public static readonly string[] Retired;
 
-    public static readonly (string Code, string Name, string Scope)[] Families;
+    public static readonly (string key, string caption, string who)[] Families;
 
     static ScrutinyRules()
     {

@@ -59,14 +59,14 @@ public sealed class MaterialityTab(Services.DocumentSession session, Windows.Eng
     {
         var cols = new List<Reg.Col<int>>
         {
-            Reg.Flex("Class of transactions, account balance or disclosure", i => Reg.Text(
+            Reg.Flex<int>("Class of transactions, account balance or disclosure", i => Reg.Text(
                 () => _spec[i].Area, v => { _spec[i] = _spec[i] with { Area = v }; SaveSpecific(); }, Locked), 1.4),
-            Reg.C("Materiality", 130, i => Reg.Amount(
+            Reg.C<int>("Materiality", 130, i => Reg.Amount(
                 () => _spec[i].Amount, v => { _spec[i] = _spec[i] with { Amount = v }; SaveSpecific(); RebuildSpecific(); }, Locked)),
-            Reg.C("Performance materiality", 150, i => Reg.Computed(
+            Reg.C<int>("Performance materiality", 150, i => Reg.Computed(
                 () => MaterialityCalc.SpecificAmount(_spec[i]) == 0
                     ? "—" : MaterialityCalc.SpecificPerformance(Eng, _spec[i]).ToString("N0"))),
-            Reg.Flex("Why a lesser amount is appropriate (SA 320 A10)", i => Reg.Text(
+            Reg.Flex<int>("Why a lesser amount is appropriate (SA 320 A10)", i => Reg.Text(
                 () => _spec[i].Basis, v => { _spec[i] = _spec[i] with { Basis = v }; SaveSpecific(); }, Locked, multi: true), 1.6),
         };
 
@@ -80,7 +80,7 @@ public sealed class MaterialityTab(Services.DocumentSession session, Windows.Eng
 
         _specific.Child = Ui.VStack(spacing: 0,
             Reg.Build(Enumerable.Range(0, _spec.Count).ToList(), cols, Locked,
-                remove: i => { _spec.RemoveAt(i); SaveSpecific(); RebuildSpecific(); },
+                onDelete: i => { _spec.RemoveAt(i); SaveSpecific(); RebuildSpecific(); },
                 empty: "None recorded. Where the circumstances of this entity raise none, that is the answer — SA 320.10 applies only where a lesser amount could influence users' decisions."),
             add);
     }

@@ -15,8 +15,8 @@ public static partial class Reg
         new(header, width, cell);
 
     /// <summary>A column with a star width, sharing the remaining space by its weight.</summary>
-    public static Col<T> Flex<T>(string header, System.Func<T, FrameworkElement> cell, double star = 1) =>
-        new(header, 0, cell, star);
+    public static Col<T> Flex<T>(string header, System.Func<T, FrameworkElement> cell, double weight = 1) =>
+        new(header, 0, cell, weight);
 
     /// <summary>
     /// A register grid: a # column, the given labeled columns, and (unless locked) a delete column; rows
@@ -25,16 +25,17 @@ public static partial class Reg
     /// </summary>
     public static FrameworkElement Build<T>(
         IReadOnlyList<T> rows, IReadOnlyList<Col<T>> cols,
-        bool locked, Action<T>? onDelete, string emptyText, Func<T, FrameworkElement?>? detail = null)
+        bool locked = false, Action<T>? onDelete = null, string empty = "", Func<T, FrameworkElement?>? detail = null, bool fill = true)
     {
         if (rows.Count == 0)
         {
-            var empty = Ui.Text(emptyText, "MutedText");
-            empty.Margin = new Thickness(0, 6, 0, 0);
-            return empty;
+            var none = Ui.Text(empty, "MutedText");
+            none.Margin = new Thickness(0, 6, 0, 0);
+            return none;
         }
 
         var grid = new Grid();
+        if (!fill) grid.HorizontalAlignment = HorizontalAlignment.Left;
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(34) });
         foreach (var c in cols) grid.ColumnDefinitions.Add(new ColumnDefinition { Width = c.Width > 0 ? new GridLength(c.Width) : new GridLength(c.Star, GridUnitType.Star), MinWidth = c.Width > 0 ? c.Width : 90 });
         void dmi(UIElement el, int row, int col)
@@ -94,19 +95,19 @@ public static partial class Reg
     }
 
     /// <summary>A labeled field — mono caption above the control, stretching by its star weight.</summary>
-    public static FrameworkElement Field(string caption, Func<string> get, Action<string> set, bool locked, double star = 1, bool multiline = true)
+    public static FrameworkElement Field(string caption, Func<string> get, Action<string> set, bool locked, double grow = 1, bool multiline = true)
     {
         var input = Text(get, set, locked, multiline);
         input.Margin = new Thickness(0, 2, 0, 0);
         input.MinWidth = 120;
         var cap = Ui.Text(caption.ToUpperInvariant(), 9.5, bold: true, "muted");
         var panel = Ui.VStack(0, cap, input);
-        panel.Tag = star;
+        panel.Tag = grow;
         return panel;
     }
 
     /// <summary>A checkbox with its label under a caption, stretching by its star weight — mirrors a field.</summary>
-    public static FrameworkElement Flag(string caption, Func<bool> get, Action<bool> set, bool locked, string label, double star = 1)
+    public static FrameworkElement Flag(string caption, Func<bool> get, Action<bool> set, bool locked, string label, double grow = 1)
     {
         var box = Check(get, set, locked);
         box.Content = label;
@@ -114,7 +115,7 @@ public static partial class Reg
         box.HorizontalAlignment = HorizontalAlignment.Left;
         var cap = Ui.Text(caption.ToUpperInvariant(), 9.5, bold: true, "muted");
         var panel = Ui.VStack(0, cap, box);
-        panel.Tag = star;
+        panel.Tag = grow;
         return panel;
     }
 
@@ -145,22 +146,23 @@ public static partial class Reg
     }
 
     /// <summary>A free-text cell bound to the model, committing on every change.</summary>
-    public static TextBox Text(Func<string> get, Action<string> set, bool locked, bool multiline = false)
+    public static TextBox Text(Func<string> get, Action<string> set, bool locked = false, bool multi = false, bool autosaves = true)
     {
-        var t = Ui.Input(get(), multiline);
+        var t = Ui.Input(get(), multi);
         t.IsEnabled = !locked;
         t.VerticalAlignment = VerticalAlignment.Center;
-        if (multiline)
+        if (multi)
         {
             t.MinHeight = 34;
             t.TextWrapping = TextWrapping.Wrap;
         }
-        t.TextChanged += (_, _) => set(t.Text);
+        if (autosaves) t.TextChanged += (_, _) => set(t.Text);
+        else t.LostFocus += (_, _) => set(t.Text);
         return t;
     }
 
     /// <summary>A dropdown cell over fixed options, keeping any off-list saved value selectable.</summary>
-    public static ComboBox Combo(IEnumerable<string> options, Func<string> get, Action<string> set, bool locked)
+    public static ComboBox Combo(IEnumerable<string> options, Func<string> get, Action<string> set, bool locked = false)
     {
         var opts = options.ToList();
         var v = get();
@@ -218,7 +220,7 @@ public static partial class Reg
     }
 
     /// <summary>The money cell: monospaced and right-aligned so amounts stack and count like a ledger.</summary>
-    public static TextBox Amount(Func<string> get, Action<string> set, bool locked)
+    public static TextBox Amount(Func<string> get, Action<string> set, bool locked = false)
     {
         var t = Text(get, set, locked);
         t.FontFamily = Ui.Mono;
@@ -237,8 +239,8 @@ public static partial class Reg
     }
 
     /// <summary>A read-only derived cell that repaints itself whenever a re-read is triggered.</summary>
-    public static TextBlock Computed(Func<string> value, string colorKey = "text", Derived? on = null) =>
-        Computed(value, () => colorKey, on);
+    public static TextBlock Computed(Func<string> value, string color = "text", Derived? on = null) =>
+        Computed(value, () => color, on);
 
     /// <summary>A derived cell whose color key is read per repaint, so its tint can follow the value.</summary>
     public static TextBlock Computed(Func<string> value, Func<string> colorKey, Derived? on = null)

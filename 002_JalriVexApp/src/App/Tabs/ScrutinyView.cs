@@ -57,7 +57,7 @@ public sealed class ScrutinyView
     // SCHEDULES only when there is a schedule. A trial balance that was not grouped draws
     // nothing, and a sheet that opens onto an empty page has told the auditor the run was
     // worthless before they have read the manifest.
-    if (ScrutinySheets.Build(_s, _eng, workdays: 14) is not null)
+    if (ScrutinySheets.Build(_s, _eng, recurRows: 14) is not null)
       pages.Add(("schedules", "SCHEDULES"));
     pages.Add(("exceptions", $"EXCEPTIONS ({_s.Exceptions.Count:N0})"));
     // The counterparty pass is kept only when it ran with something to look at, so these tabs
@@ -77,7 +77,7 @@ public sealed class ScrutinyView
   private FrameworkElement Page(string key) => key switch
   {
     "findings" => Findings(),
-    "schedules" => ScrutinySheets.Build(_s, _eng, workdays: 14) ?? Blank("The trial balance is not grouped, so no schedule can be drawn from this run."),
+    "schedules" => ScrutinySheets.Build(_s, _eng, recurRows: 14) ?? Blank("The trial balance is not grouped, so no schedule can be drawn from this run."),
     "exceptions" => Exceptions(),
     "parties" => Parties(),
     "matters" => Matters(),
@@ -377,7 +377,7 @@ public sealed class ScrutinyView
       // The disposition of the exceptions behind this finding — taken here, not chased down the
       // exceptions table, and the state they are in is the thing being answered.
       if (_session is not null && _eng is not null &&
-          ScrutinyWrite.For(f, _session, _eng, _owner, readOnly: !_editable, onChange: _onChange) is (var disLabel, var disApply))
+          ScrutinyWrite.For(f, _session, _eng, _owner, locked: !_editable, onChanged: _onChange) is (var disLabel, var disApply))
       {
         var write = Ui.Button(disLabel.ToUpperInvariant(), disApply, "GhostButton");
         write.FontSize = 10; write.IsEnabled = _editable;
@@ -600,7 +600,7 @@ public sealed class ScrutinyView
       panel.Children.Add(Wrap(Ui.Text(fam.caption + " — " + fam.who, 11.5, color: "muted")));
     }
 
-    panel.Children.Add(Reg.Build(list,
+    panel.Children.Add(Reg.Build(list, [
       Reg.C<ScrutinyException>("Rule", 52, e => Reg.Computed(() => e.Rule)),
       Reg.C<ScrutinyException>("", 58, e => e.Severity == "high"
         ? Reg.StampCell("HIGH", "danger")
@@ -617,7 +617,7 @@ public sealed class ScrutinyView
         : Reg.Computed(() => Dispositions.FirstOrDefault(d => d.key == e.Disposition).label ?? Dispositions[0].label, "muted")),
       Reg.Flex<ScrutinyException>("Why — the working paper", e => _editable
         ? Reg.Text(() => e.Reason, v => { e.Reason = v; _session?.MarkDirty(); }, autosaves: true)
-        : Reg.Computed(() => e.Reason.Length > 0 ? e.Reason : "—", "muted"), weight: 2),
+        : Reg.Computed(() => e.Reason.Length > 0 ? e.Reason : "—", "muted"), weight: 2)],
       locked: !_editable,
       empty: "Nothing matches the narrowing above."));
 
@@ -781,7 +781,7 @@ public sealed class ScrutinyView
     panel.Children.Add(Wrap(Ui.Text(
       "Grouped by PAN where there is one, so one supplier trading from three states under three codes is one row. " +
       "A “Records” figure above one is itself the duplicate-master finding.", 11.5, color: "muted")));
-    panel.Children.Add(Reg.Build(_fjt.Parties,
+    panel.Children.Add(Reg.Build(_fjt.Parties, [
       Reg.Flex<PartySummary>("Counterparty", p => Reg.Computed(() => p.Name), weight: 2),
       Reg.C<PartySummary>("Kind", 78, p => Reg.Computed(() => p.Kind, "muted")),
       Reg.C<PartySummary>("Code", 92, p => Reg.Computed(() => p.Code.Length > 0 ? p.Code : "—", "muted")),
@@ -794,7 +794,7 @@ public sealed class ScrutinyView
       Reg.C<PartySummary>("Settled", 104, p => Reg.Computed(() => p.Settled != 0 ? p.Settled.ToString("N0") : "—")),
       Reg.C<PartySummary>("Matters", 76, p => p.Exceptions > 0
         ? Reg.StampCell(p.Exceptions.ToString("N0"), "status_ip")
-        : Reg.Computed(() => "—", "muted")),
+        : Reg.Computed(() => "—", "muted"))],
       locked: true,
       empty: "No counterparty was resolved."));
 
@@ -905,7 +905,7 @@ public sealed class ScrutinyView
       panel.Children.Add(Wrap(Ui.Text(fam.caption + " — " + fam.who, 11.5, color: "muted")));
     }
 
-    panel.Children.Add(Reg.Build(list,
+    panel.Children.Add(Reg.Build(list, [
       Reg.C<PartyException>("Rule", 52, e => Reg.Computed(() => e.Rule)),
       Reg.C<PartyException>("", 58, e => e.Severity == "high"
         ? Reg.StampCell("HIGH", "danger")
@@ -921,7 +921,7 @@ public sealed class ScrutinyView
         : Reg.Computed(() => PDispositions.FirstOrDefault(d => d.key == e.Disposition).label ?? PDispositions[0].label, "muted")),
       Reg.Flex<PartyException>("Why — the working paper", e => _editable
         ? Reg.Text(() => e.Reason, v => { e.Reason = v; _session?.MarkDirty(); }, autosaves: true)
-        : Reg.Computed(() => e.Reason.Length > 0 ? e.Reason : "—", "muted"), weight: 2),
+        : Reg.Computed(() => e.Reason.Length > 0 ? e.Reason : "—", "muted"), weight: 2)],
       locked: !_editable,
       empty: "Nothing matches the narrowing above."));
 

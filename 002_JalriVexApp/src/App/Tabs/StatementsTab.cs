@@ -338,18 +338,18 @@ public sealed class StatementsTab(DocumentSession session, Engagement eng, Windo
 
         var cols = new List<Reg.Col<FinLedger>>
         {
-            Reg.Flex("Ledger", r =>
+            Reg.Flex<FinLedger>("Ledger", r =>
             {
                 var text = Ui.Text(r.Name, 12);
                 text.TextWrapping = TextWrapping.Wrap;
                 text.ToolTip = r.Parent.Length > 0 ? "Client's group: " + r.Parent : null;
                 return text;
             }, weight: 2),
-            Reg.C("Debit", 92, r => Reg.Computed(() => r.Debit != 0 ? r.Debit.ToString("N2") : "—")),
-            Reg.C("Credit", 92, r => Reg.Computed(() => r.Credit != 0 ? r.Credit.ToString("N2") : "—")),
-            Reg.C("Prior year", 92, r => Reg.Computed(() => r.Py is { } p ? p.ToString("N2") : "—", "muted")),
-            Reg.Flex("Major head", r => HeadCell(r), weight: 2),
-            Reg.Flex("Note line", r => LineCell(r), weight: 2)
+            Reg.C<FinLedger>("Debit", 92, r => Reg.Computed(() => r.Debit != 0 ? r.Debit.ToString("N2") : "—")),
+            Reg.C<FinLedger>("Credit", 92, r => Reg.Computed(() => r.Credit != 0 ? r.Credit.ToString("N2") : "—")),
+            Reg.C<FinLedger>("Prior year", 92, r => Reg.Computed(() => r.Py is { } p ? p.ToString("N2") : "—", "muted")),
+            Reg.Flex<FinLedger>("Major head", r => HeadCell(r), weight: 2),
+            Reg.Flex<FinLedger>("Note line", r => LineCell(r), weight: 2)
         };
 
         return Reg.Build(rows, cols, Locked, null, "");

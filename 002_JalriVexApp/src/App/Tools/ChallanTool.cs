@@ -334,7 +334,7 @@ public sealed class ChallanTool
             Reg.C<ChallanRow>("Ref", 42, r => Reg.Computed(() => refs.GetValueOrDefault(r.Filename, "—"), "muted")),
             Reg.Flex<ChallanRow>("Reference", r => Left(r.Reference.Length > 0 ? r.Reference : "—", "muted", mono: true), 1.2),
             Reg.C<ChallanRow>("Fields", 58, disc.Toggle),
-        ], empty: "Nothing was read.", expand: disc.Band);
+        ], empty: "Nothing was read.", detail: disc.Band);
 
         var holder = new StackPanel { Margin = new Thickness(0, 14, 0, 0) };
         holder.Children.Add(body);

@@ -51,7 +51,7 @@ public sealed class ComponentsTab
             Reg.C<AuditComponent>("Instructions", 118, c => Reg.Date(() => c.InstructionsSentOn, v => { c.InstructionsSentOn = v; _session.MarkDirty(); }, Locked)),
             Reg.C<AuditComponent>("Response", 118, c => Reg.Date(() => c.ResponseReceivedOn, v => { c.ResponseReceivedOn = v; _session.MarkDirty(); }, Locked)),
             Reg.C<AuditComponent>("Status", 165, c => Reg.Combo(Statuses, () => c.Status, v => { c.Status = v; Touch(); }, Locked)),
-            Reg.Flex<AuditComponent>("Work performed / conclusions", c => Reg.Text(() => c.Remarks, v => { c.Remarks = v; _session.MarkDirty(); }, Locked, multiline: true), 1.2),
+            Reg.Flex<AuditComponent>("Work performed / conclusions", c => Reg.Text(() => c.Remarks, v => { c.Remarks = v; _session.MarkDirty(); }, Locked, multi: true), 1.2),
             Reg.C<AuditComponent>("Sign-off", 120, c => Ui.SignOffChips(c.Sign, _session.MarkDirty, Locked, _session, Eng.Id, "Component — " + c.Name)),
         };
         _body.Children.Add(Ui.Text("List every component and branch included in these financial statements. For each one audited by another auditor, record the instructions issued, the materiality communicated and the review of their work (SA 600.14–.18).", 12, false, "muted"));

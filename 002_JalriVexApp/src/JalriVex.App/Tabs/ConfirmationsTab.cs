@@ -93,7 +93,7 @@ public sealed class ConfirmationsTab
         {
             Reg.Flex<Confirmation>("Party",
                 c => Reg.Text(() => c.Party, v => { c.Party = v; _session.MarkDirty(); }, Locked),
-                grow: 1.0),
+                weight: 1.0),
 
             Reg.C<Confirmation>("Category", 150,
                 c => Reg.Combo(Categories, () => c.Category, v => { c.Category = v; _session.MarkDirty(); }, Locked)),
@@ -123,8 +123,8 @@ public sealed class ConfirmationsTab
                 c => Reg.Date(() => c.ReceivedOn, v => { c.ReceivedOn = v; _session.MarkDirty(); }, Locked)),
 
             Reg.Flex<Confirmation>("Reconciliation / alternative procedures",
-                c => Reg.Text(() => c.Remarks, v => { c.Remarks = v; _session.MarkDirty(); }, Locked, multiline: true),
-                grow: 1.2),
+                c => Reg.Text(() => c.Remarks, v => { c.Remarks = v; _session.MarkDirty(); }, Locked, multi: true),
+                weight: 1.2),
 
             Reg.C<Confirmation>("Sign-off", 120, c => Ui.SignOffChips(c.Sign, _session.MarkDirty, Locked, _session, Eng.Id, "Confirmation — " + c.Party))
         };

@@ -59,7 +59,7 @@ public sealed class RiskTab
         {
             Reg.C<RiskRow>("Area", 150, r => Reg.Text(() => r.Area, v => { r.Area = v; session.MarkDirty(); }, Locked)),
             Reg.Flex<RiskRow>("Risk of material misstatement (what could go wrong)",
-                r => Reg.Text(() => r.Description, v => { r.Description = v; session.MarkDirty(); }, Locked, wrap: true), 1.3),
+                r => Reg.Text(() => r.Description, v => { r.Description = v; session.MarkDirty(); }, Locked, multi: true), 1.3),
             Reg.C<RiskRow>("Assertions", 120, r => Reg.Text(() => r.Assertions, v => { r.Assertions = v; session.MarkDirty(); }, Locked)),
             Reg.C<RiskRow>("Inherent", 100, r => Reg.Combo(Levels, () => r.Inherent, v => { r.Inherent = v; Touch(); }, Locked)),
             Reg.C<RiskRow>("Control", 100, r => Reg.Combo(Levels, () => r.Control, v => { r.Control = v; Touch(); }, Locked)),
@@ -70,7 +70,7 @@ public sealed class RiskTab
             Reg.C<RiskRow>("Fraud", 48, r => Reg.Check(() => r.Fraud, v => { r.Fraud = v; Touch(); }, Locked,
                 "Fraud risk (SA 240)")),
             Reg.Flex<RiskRow>("Planned response (SA 330)",
-                r => Reg.Text(() => r.Response, v => { r.Response = v; session.MarkDirty(); }, Locked, wrap: true), 1.3),
+                r => Reg.Text(() => r.Response, v => { r.Response = v; session.MarkDirty(); }, Locked, multi: true), 1.3),
             Reg.C<RiskRow>("Ref.", 80, r => Reg.Text(() => r.Reference, v => { r.Reference = v; session.MarkDirty(); }, Locked)),
             Reg.C<RiskRow>("Sign-off", 120, r => Ui.SignOffChips(r.Sign, () => session.MarkDirty(), Locked,
                 session, Eng.Id, "Risk — " + r.Description)),
@@ -97,19 +97,19 @@ public sealed class RiskTab
         var items = new List<FrameworkElement>
         {
             Reg.Field("SA 315.32(b) — key elements of the understanding, and its sources",
-                () => r.Understanding, v => { r.Understanding = v; session.MarkDirty(); }, Locked, 1.2, wrap: true),
+                () => r.Understanding, v => { r.Understanding = v; session.MarkDirty(); }, Locked, 1.2, multiline: true),
             Reg.Field("SA 315.32(b) — risk-assessment procedures performed",
-                () => r.Procedures, v => { r.Procedures = v; session.MarkDirty(); }, Locked, 1, wrap: true),
+                () => r.Procedures, v => { r.Procedures = v; session.MarkDirty(); }, Locked, 1, multiline: true),
             Reg.Flag("SA 315.30", () => r.SubstantiveInsufficient,
                 v => { r.SubstantiveInsufficient = v; Touch(); }, Locked,
                 "Substantive alone insufficient", 0.7),
         };
         if (r.Significant || r.SubstantiveInsufficient)
             items.Add(Reg.Field("SA 315.29 / .32(d) — controls understood over this risk",
-                () => r.Controls, v => { r.Controls = v; session.MarkDirty(); }, Locked, 1.2, wrap: true));
+                () => r.Controls, v => { r.Controls = v; session.MarkDirty(); }, Locked, 1.2, multiline: true));
         if (r.Significant)
             items.Add(Reg.Field("SA 315.28 — why significant (fraud / recent developments / complexity / related-party / subjectivity / outside normal course)",
-                () => r.SignificantBecause, v => { r.SignificantBecause = v; session.MarkDirty(); }, Locked, 1.2, wrap: true));
+                () => r.SignificantBecause, v => { r.SignificantBecause = v; session.MarkDirty(); }, Locked, 1.2, multiline: true));
         return Reg.Band("Documentation — SA 315.32", items.ToArray());
     }
 

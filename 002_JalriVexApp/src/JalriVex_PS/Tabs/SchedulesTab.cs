@@ -83,7 +83,7 @@ public sealed class SchedulesTab
                 return open;
             })
         };
-        var grid = Reg.Build(all, cols, Locked, emptyText: "This form has no schedules.");
+        var grid = Reg.Build(all, cols, Locked, empty: "This form has no schedules.");
         grid.Margin = new Thickness(0, 10, 0, 0);
         _body.Children.Add(grid);
     }
@@ -203,8 +203,8 @@ public sealed class SchedulesTab
             rows.RemoveAt(i); session.MarkDirty(); rebuild();
         }
 
-        var grid = Reg.Build(rows, cols, locked, onRemove: RemoveLine,
-            emptyText: "No lines yet — add one, or paste a block copied out of Excel into the first cell.");
+        var grid = Reg.Build(rows, cols, locked, onDelete: RemoveLine,
+            empty: "No lines yet — add one, or paste a block copied out of Excel into the first cell.");
         if (grid is Grid g && rows.Count > 0 && !Schedules.HasOwnTotal(t))
             Totals(g, rows, t, labelled);
 

@@ -117,7 +117,7 @@ public sealed class QualityTab
                 Reg.Field("SA 220.17 — the basis on which the partner was satisfied",
                     () => Q.PartnerConclusion,
                     v => { Q.PartnerConclusion = v; _session.MarkDirty(); SetBadge(); },
-                    Locked, 3, expand: true),
+                    Locked, 3, multiline: true),
                 Reg.Flag("SA 220.17",
                     () => Q.DocumentationReviewed,
                     v => { Q.DocumentationReviewed = v; _session.MarkDirty(); },
@@ -159,7 +159,7 @@ public sealed class QualityTab
             rows.Add(Reg.Band("Where no review is required, why not — that is itself the record",
                 Reg.Field("The basis on which the engagement falls outside the firm's EQC review criteria",
                     () => Q.NotRequiredBasis, v => { Q.NotRequiredBasis = v; _session.MarkDirty(); },
-                    Locked, 3, expand: true)));
+                    Locked, 3, multiline: true)));
             return Panel(rows);
         }
 
@@ -179,10 +179,10 @@ public sealed class QualityTab
         rows.Add(Reg.Band("The review — SA 220.20-.21",
             Reg.Field("SA 220.20 — significant matters and significant judgements discussed with the "
                       + "engagement partner", () => Q.MattersDiscussed,
-                v => { Q.MattersDiscussed = v; _session.MarkDirty(); }, Locked, 1.5, expand: true),
+                v => { Q.MattersDiscussed = v; _session.MarkDirty(); }, Locked, 1.5, multiline: true),
             Reg.Field("SA 220.21 — the reviewer's objective evaluation of the significant judgements made "
                       + "and the conclusions reached", () => Q.ObjectiveEvaluation,
-                v => { Q.ObjectiveEvaluation = v; _session.MarkDirty(); }, Locked, 1.5, expand: true)));
+                v => { Q.ObjectiveEvaluation = v; _session.MarkDirty(); }, Locked, 1.5, multiline: true)));
 
         rows.Add(Reg.Band("The reviewer's own documentation — SA 220.25",
             Reg.Flag("SA 220.25(a)", () => Q.ProceduresPerformed,
@@ -193,7 +193,7 @@ public sealed class QualityTab
                 "The reviewer is not aware of any unresolved matter that would cause them to believe "
                 + "the significant judgements and conclusions were not appropriate", 1.6),
             Reg.Field("The reviewer's notes", () => Q.ReviewerNotes,
-                v => { Q.ReviewerNotes = v; _session.MarkDirty(); }, Locked, 1.2, expand: true)));
+                v => { Q.ReviewerNotes = v; _session.MarkDirty(); }, Locked, 1.2, multiline: true)));
 
         if (Q.ReportDatedEarly(ReportDate))
             rows.Add(Warn($"The auditor's report is dated {Fmt(ReportDate)}, before the EQC review was "
@@ -216,13 +216,13 @@ public sealed class QualityTab
                 Reg.Combo(QualityMatter.Kinds,
                     () => m.Kind, v => { m.Kind = v; Touch(); }, Locked)),
             Reg.Flex<QualityMatter>("The matter", m =>
-                Reg.Text(() => m.Matter, v => { m.Matter = v; _session.MarkDirty(); }, Locked, expand: true), 1.6),
+                Reg.Text(() => m.Matter, v => { m.Matter = v; _session.MarkDirty(); }, Locked, multi: true), 1.6),
             Reg.Flex<QualityMatter>("Who was involved", m =>
-                Reg.Text(() => m.Parties, v => { m.Parties = v; _session.MarkDirty(); }, Locked, expand: true), 1),
+                Reg.Text(() => m.Parties, v => { m.Parties = v; _session.MarkDirty(); }, Locked, multi: true), 1),
             Reg.Flex<QualityMatter>("Conclusion reached", m =>
-                Reg.Text(() => m.Conclusion, v => { m.Conclusion = v; _session.MarkDirty(); }, Locked, expand: true), 1.4),
+                Reg.Text(() => m.Conclusion, v => { m.Conclusion = v; _session.MarkDirty(); }, Locked, multi: true), 1.4),
             Reg.Flex<QualityMatter>("How it was resolved, and that the conclusion was implemented", m =>
-                Reg.Text(() => m.Resolution, v => { m.Resolution = v; Touch(); }, Locked, expand: true), 1.4),
+                Reg.Text(() => m.Resolution, v => { m.Resolution = v; Touch(); }, Locked, multi: true), 1.4),
             Reg.C<QualityMatter>("Before the report", 118, m =>
                 Reg.Check(() => m.ResolvedBeforeReport,
                     v => { m.ResolvedBeforeReport = v; _session.MarkDirty(); }, Locked, null)),
