@@ -336,7 +336,7 @@ public static class Challans
 
     // A value ends where the next "Label :" on the same line begins.
     private static string Txt(string s) =>
-        Regex.Replace(s, @"(?:^|\s+)[A-Za-z][A-Za-z .()/'&-]{0,40}?\s*:(?=\s|$).*$", "").Trim(' ', ':', '-', '|');
+        Regex.Replace(s, @"(?:^[A-Za-z][A-Za-z.()/'&-]{0,40}?|\s+[A-Za-z][A-Za-z .()/'&-]{0,40}?)\s*:(?=\s|$).*$", "").Trim(' ', ':', '-', '|');
 
     private static string Date(string s) => Money.ParseDate(s);
 
