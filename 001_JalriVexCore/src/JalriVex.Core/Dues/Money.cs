@@ -39,15 +39,24 @@ public static class Money
     public static double? FromWords(string? text)
     {
         if (string.IsNullOrWhiteSpace(text)) return null;
-        long total = 0, hold = 0;
-        bool any = false;
+        long total = 0, hold = 0, run = 0, paise = 0;
+        bool any = false, paiseNext = false;
         foreach (var tok in Regex.Split(text, @"[^A-Za-z]+"))
         {
-            if (tok.Length == 0 || tok.Equals("rupees", StringComparison.OrdinalIgnoreCase)
-                || tok.Equals("rupee", StringComparison.OrdinalIgnoreCase)
+            if (tok.Equals("rupees", StringComparison.OrdinalIgnoreCase)
+                || tok.Equals("rupee", StringComparison.OrdinalIgnoreCase)) { total += hold; hold = run = 0; continue; }
+            if (tok.Equals("paise", StringComparison.OrdinalIgnoreCase)
+                || tok.Equals("paisa", StringComparison.OrdinalIgnoreCase))
+            {
+                if (run > 0) { paise = run; hold -= run; } else { total += hold; hold = 0; paiseNext = true; }
+                run = 0;
+                continue;
+            }
+            if (tok.Length == 0
                 || tok.Equals("only", StringComparison.OrdinalIgnoreCase)
-                || tok.Equals("and", StringComparison.OrdinalIgnoreCase)) continue;
-            if (Units.TryGetValue(tok, out var u)) { hold += u; any = true; continue; }
+                || tok.Equals("and", StringComparison.OrdinalIgnoreCase)) { run = 0; continue; }
+            if (Units.TryGetValue(tok, out var u)) { hold += u; run += u; any = true; continue; }
+            run = 0;
             if (Scales.TryGetValue(tok, out var sc))
             {
                 any = true;
@@ -55,7 +64,8 @@ public static class Money
                 else { total += Math.Max(hold, 1) * sc; hold = 0; }
             }
         }
-        return any ? total + hold : null;
+        if (paiseNext) { paise = hold; hold = 0; }
+        return any ? total + hold + paise / 100.0 : null;
     }
 
     public static string ParseDate(string? raw)
