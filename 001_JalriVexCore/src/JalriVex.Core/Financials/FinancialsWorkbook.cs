@@ -90,7 +90,7 @@ public static class FinancialsWorkbook
         var problems = new List<string>();
         foreach (var l in eng.FinLedgers)
         {
-            if (l.Signed != 0 && l.Head.Length == 0)
+            if ((l.Signed != 0 || (l.Py ?? 0) != 0) && l.Head.Length == 0)
                 problems.Add($"'{l.Name}' has a balance but no major head.");
             else if (l.Head.Length > 0 && !pack.ByName.ContainsKey(l.Head))
                 problems.Add($"'{l.Name}': '{l.Head}' is not a head of {pack.Pack}.");

@@ -270,7 +270,7 @@ public static class FinGrouping
             double? py = TrialBalanceImport.Num(Cell(rows, i, 4));
             if (head.Length == 0 || line.Length == 0)
             {
-                if (r.Signed != 0) errors.Add($"Row {sheetRow}: '{name}' has a balance but is not fully grouped.");
+                if (r.Signed != 0 || (py ?? 0) != 0) errors.Add($"Row {sheetRow}: '{name}' has a balance but is not fully grouped.");
                 mapping.Add(new FinLedger { Name = r.Name, Parent = r.Parent, Debit = r.Debit, Credit = r.Credit, Py = py });
                 continue;
             }
@@ -286,7 +286,7 @@ public static class FinGrouping
                                         Py = py, Head = head, Line = line, Cfs = cfs.Length > 0 ? cfs : "" });
         }
         foreach (var name in byName.Keys.Where(k => !seen.Contains(k)).OrderBy(k => k))
-            if (byName[name].Signed != 0) errors.Add($"'{name}' has a balance and was deleted from the grouping sheet.");
+            if (byName[name].Signed != 0 || (byName[name].Py ?? 0) != 0) errors.Add($"'{name}' has a balance and was deleted from the grouping sheet.");
         return new ImportResult(mapping, errors, warnings);
     }
 
