@@ -267,7 +267,7 @@ namespace JalriVex.Core.IncomeTax
                 if (amount is null && detail is { } dg)
                 {
                     var c = dg.Columns.FindIndex(c => c.Summed);
-                    if (c >= 0) amount = dg.Rows.Sum(r => r[c] as double? ?? 0);
+                    if (c >= 0) amount = dg.Rows.Where(r => !IsInactive(dg, r)).Sum(r => r[c] as double? ?? 0);
                 }
                 return new AisElement
                 {
