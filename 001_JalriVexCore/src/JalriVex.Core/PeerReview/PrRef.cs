@@ -131,7 +131,7 @@ namespace JalriVex.Core.PeerReview
                         _v2 = v2; return true;
                     case "peer_review_ref":
                         var r = JsonSerializer.Deserialize<PrRef>(json, Opts);
-                        if (r is null || r.Mandate.Phases.Count == 0) return false;
+                        if (r is null || r.Mandate?.Phases is null || r.Mandate.Phases.Count == 0) return false;
                         _ref = r; return true;
                     default:
                         return false;
