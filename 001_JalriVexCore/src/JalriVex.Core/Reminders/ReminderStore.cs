@@ -32,6 +32,7 @@ public static class ReminderStore
     // let the next save write an empty book over a damaged one — the old copy is tried first.
     static ReminderBook Recover(byte[] bytes, string path, string passphrase)
     {
+        if (bytes.Length == 0 && File.Exists(path + BackupSuffix)) return Parse(File.ReadAllBytes(path + BackupSuffix), passphrase);
         try { return Parse(bytes, passphrase); }
         catch (Exception) when (File.Exists(path + BackupSuffix))
         {
