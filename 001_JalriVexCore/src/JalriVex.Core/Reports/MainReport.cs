@@ -75,12 +75,13 @@ public static class MainReport
         var r = eng.Report;
         var blocks = new List<Block>();
 
+        string audited = f.Disclaimer ? "We were engaged to audit" : "We have audited";
         string want = f.Cfs
-            ? "We have audited the accompanying consolidated financial statements of {COMPANY} (\"the Holding Company\") and its subsidiaries (the Holding "
+            ? audited + " the accompanying consolidated financial statements of {COMPANY} (\"the Holding Company\") and its subsidiaries (the Holding "
                 + "Company and its subsidiaries together referred to as \"the Group\"), which comprise " + Statements(f) + ", and notes to the consolidated "
                 + "financial statements, including a summary of material accounting policies and other explanatory information (hereinafter referred to as "
                 + "\"the consolidated financial statements\")."
-            : "We have audited the accompanying financial statements of {COMPANY} (\"the Company\"), which comprise " + Statements(f) + ", and notes to the "
+            : audited + " the accompanying financial statements of {COMPANY} (\"the Company\"), which comprise " + Statements(f) + ", and notes to the "
                 + "financial statements, including a summary of material accounting policies and other explanatory information.";
         string opinion = f.Opinion switch
         {
@@ -104,8 +105,7 @@ public static class MainReport
         var basis = new List<Para>();
         if (f.Modified)
             basis.Add(new Para(ReportText.Or(r.Basis, "[Describe the matter giving rise to the modification, and quantify its effect on the financial statements.]")));
-        if (f.Disclaimer) basis.Add(new Para(Independence(f)));
-        else
+        if (!f.Disclaimer)
         {
             basis.Add(new Para("We conducted our audit of the " + f.Fs + " in accordance with the Standards on Auditing (SAs) specified under section 143(10) of the Act. "
                 + "Our responsibilities under those Standards are further described in the Auditor's Responsibilities for the Audit of the " + (f.Cfs ? "Consolidated " : "")
@@ -489,7 +489,7 @@ public static class MainReport
                 item3.Add(new Para(ReportText.Or(impact[i].Text, "____________"), 1));
             }
         }
-        blocks.Add(new Block("", item3));
+        blocks.Insert(partA ? blocks.Count : blocks.Count - 1, new Block("", item3));
         blocks.Add(Block.Of("",
             "4. The statement of particulars required to be furnished under section 63 is annexed herewith in Part D of Form No. 26.",
             "5. In my / our opinion and to the best of my / our information and according to the examination of the books of account including other relevant documents and the explanations given to me / us, the particulars given in Part D of Form No. 26 are true and correct, subject to the following observations / qualifications, if any:"));
