@@ -49,7 +49,8 @@ public static class NonCorpReport
         var blocks = new List<Block>();
 
         // The comprise-list is built from the engagement's facts, so an engagement with no cash-flow statement reports only the statements it has (see Statements above).
-        var scope = $"We have audited the accompanying financial statements of {{COMPANY}} (\"{f.E.The}\"), which comprise {Statements(f)}, and notes to the financial statements, including a summary of material accounting policies " +
+        var audited = f.Disclaimer ? "We were engaged to audit" : "We have audited";
+        var scope = $"{audited} the accompanying financial statements of {{COMPANY}} (\"{f.E.The}\"), which comprise {Statements(f)}, and notes to the financial statements, including a summary of material accounting policies " +
                     $"and other explanatory information.";
 
         var opinionText = f.Opinion switch
@@ -74,12 +75,12 @@ public static class NonCorpReport
         var basis = new List<Para>();
         if (f.Modified)
             basis.Add(new Para(ReportText.Or(r.Basis, "[Describe the matter giving rise to the modification, and quantify its effect on the financial statements.]")));
-        // The independence paragraph is written once and used on every opinion, including the Disclaimer. A Disclaimer of Opinion does not state that the audit was conducted in accordance with SAs, nor that the evidence obtained is sufficient and appropriate.
+        // The independence paragraph is written once and used on every opinion except the Disclaimer, whose responsibilities section carries it. A Disclaimer of Opinion does not state that the audit was conducted in accordance with SAs, nor that the evidence obtained is sufficient and appropriate.
         var indep = new Para($"We are independent of {f.E.The} in accordance with the Code of Ethics issued by the Institute of Chartered Accountants of India together with the ethical requirements that are relevant to our audit of the financial statements, and we have fulfilled our other ethical responsibilities in accordance with these requirements and the Code of Ethics.");
 
         if (f.Disclaimer)
         {
-            basis.Add(indep);
+            // The independence paragraph appears in the Auditor's Responsibilities section instead.
         }
         else
         {
