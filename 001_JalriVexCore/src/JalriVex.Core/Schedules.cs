@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using JalriVex.Core.Catalogs;
 
 namespace JalriVex.Core;
@@ -100,8 +101,8 @@ public static class Schedules
         if (h.Contains("nature of") || h.Contains("whether") || h.Contains("name of")
             || h.Contains("type of") || h.Contains("date of") || h.Contains("description")
             || h.Contains("code of") || h.Contains("section") || h.Contains("sl.")
-            || h.Contains("pan") || h.Contains("aadhaar") || h.Contains("per share")
-            || h.Contains("rate") || h.Contains("percentage") || h.Contains("%")
+            || StartsWord(h, "pan") || h.Contains("aadhaar") || h.Contains("per share")
+            || StartsWord(h, "rate") || h.Contains("percentage") || h.Contains("%")
             || h.Contains("ratio") || h.Contains("unit name") || h.Contains("tax year"))
             return false;
         return h.Contains("amount") || h.Contains("value") || h.Contains("profit")
@@ -111,6 +112,9 @@ public static class Schedules
             || h.Contains("repayment") || h.Contains("balance") || h.Contains("written down")
             || h.Contains("depreciation") || h.Contains("ebitda") || h.Contains("stock");
     }
+
+    private static bool StartsWord(string h, string word)
+        => Regex.IsMatch(h, @"\b" + Regex.Escape(word));
 
     /// <summary>
     /// The arithmetic total of everything entered in one column, over the rows
