@@ -280,7 +280,7 @@ public static partial class ScrutinyRules
     /// </summary>
     static void E7(ScrutinyContext c, Sink s)
     {
-        foreach (var m in c.Eng.FinLedgers.Where(x => x.Mapped && x.Signed > 0 && c.LineIs(x.Name, "Trade Payables", "Trade Payable")))
+        foreach (var m in c.Eng.FinLedgers.Where(x => x.Mapped && x.Signed < 0 && c.LineIs(x.Name, "Trade Payables", "Trade Payable")))
         {
             var latestCredit = c.Rows.Where(r => r.Ledger.Equals(m.Name, StringComparison.OrdinalIgnoreCase) && r.Amount < 0).OrderByDescending(r => r.Date).FirstOrDefault();
             var lag = latestCredit is null ? (int?)null : (int)(c.FyEnd - latestCredit.Date).TotalDays;
