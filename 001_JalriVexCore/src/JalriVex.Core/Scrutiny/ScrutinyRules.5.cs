@@ -256,7 +256,7 @@ namespace JalriVex.Core.Scrutiny
         public static void TdsChallanCheck(ScrutinyContext c, Sink s)
         {
             double fromJournals = c.Rows.Where(r => r.Amount < 0 && c.Tagged(r.Ledger, "Tax Deducted at Source", "TDS Payable", "TDS")).Sum(r => r.Abs);
-            double challan      = c.Eng.Challans.Where(ch => ch.Head is "TDS" or "TCS").Sum(ch => ch.Amount);
+            double challan      = c.Eng.Challans.Where(ch => ch.Head is "TDS").Sum(ch => ch.Amount);
             if (fromJournals <= 1) return;
             if (Math.Abs(fromJournals - challan) <= Math.Max(1, fromJournals * 0.01)) return;
             s.Raise($"The daybook shows {Rs(fromJournals)} deducted at source in the year; the challan register " +
