@@ -84,6 +84,7 @@ public static partial class ScrutinyRules
                            "non-resident", "nri", "abroad", "inward remittance", "outward remittance" };
         foreach (var v in c.Paired.Where(v => words.Any(w => v.Narration.Contains(w, StringComparison.OrdinalIgnoreCase))))
         {
+            if (v.Legs.Any(l => (c.IsBank(l.Ledger) || c.IsCash(l.Ledger)) && l.Amount > 0)) continue;
             bool tdsRaised = v.Legs.Any(l => c.Tagged(l.Ledger, "Tax Deducted at Source", "TDS Payable", "TDS"));
             if (!tdsRaised && c.Worth(v.Value))
             {
@@ -302,7 +303,7 @@ public static partial class ScrutinyRules
         foreach (var r in c.Rows.Where(r => DeemedRules.TermHead(c, r.Ledger) && r.Credit > 0).ToList())
         {
             var spent = c.Rows.Where(p => Math.Abs((p.Date - r.Date).TotalDays) is var g && g <= 7
-                && p.Debit > 0 && p.Ledger != r.Ledger
+                && p.Debit > 0 && p.Ledger != r.Ledger && !c.IsBank(p.Ledger) && !c.IsCash(p.Ledger)
                 && !(c.Tagged(p.Ledger, DeemedRules.FixedAssetMarkers) || c.HeadIs(p.Ledger, DeemedRules.CapitalWorkInProgress)))
                 .Take(10).ToList();
             if (spent.Count == 0) continue;
