@@ -204,7 +204,7 @@ public static class ScrutinyWorkbook
         head.Add("Scrutiny remark");
         for (var i = 0; i < head.Count; i++) ws.At(4, i + 1, XlsxBook.Lit(head[i])).Bold().Fill(HeadFill).Wrap();
 
-        var byLedger = s.Monthly.GroupBy(m => m.Ledger)
+        var byLedger = s.Monthly.GroupBy(m => m.Ledger, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
 
         var r = 5;
