@@ -68,7 +68,7 @@ public static class JsonMerge
             }
             if (inM && !inT)
             {
-                result[key] = mv?.DeepClone();
+                if (bv == null || !Same(bv, mv)) result[key] = mv?.DeepClone();
                 continue;
             }
             result[key] = Node(bv, mv!, tv!, path.Length == 0 ? key : path + "." + key, conflicts);
