@@ -248,7 +248,8 @@ public static class Aqmm
             || sections.All(s => s.Pct >= model.EligibilityPct);
 
         int? level = model.LevelBasis == "section"
-            ? (sections.Count == 0 ? null : sections.Min(s => LevelOf(model, s.Pct)))
+            ? (sections.Count == 0 || sections.Any(s => LevelOf(model, s.Pct) is null)
+                ? null : sections.Min(s => LevelOf(model, s.Pct)))
             : (eligible ? LevelOf(model, pct) : null);
 
         return new AqmmScore(model.Version, model.Name, score, max, pct, level, eligible,
