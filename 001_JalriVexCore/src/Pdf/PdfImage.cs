@@ -365,10 +365,10 @@ public sealed class PdfImage
         return null;
     }
 
-    /// <summary>The number of colour components the image's colour space has, or 0 when it cannot be read.</summary>
-    public int Components()
+    /// <summary>The number of colour components the image's colour space (or the given one) has, or 0 when it cannot be read.</summary>
+    public int Components(PdfItem? space = null)
     {
-        var space = Dict.Elements["/ColorSpace"];
+        space ??= Dict.Elements["/ColorSpace"];
 
         var cs = space as PdfArray ?? (space as PdfReference)?.Value as PdfArray;
 
@@ -531,6 +531,8 @@ public sealed class PdfImage
         var rgb = new byte[Width * Height * 3];
         int rowBytes = (Width * bpc + 7) / 8;
         int mask = (1 << bpc) - 1;
+        var space = Dict.Elements["/ColorSpace"] as PdfArray ?? (Dict.Elements["/ColorSpace"] as PdfReference)?.Value as PdfArray;
+        int baseComps = space is { Elements.Count: > 1 } && Components(space.Elements[1]) is > 0 and var n ? n : 3;
 
         for (int y = 0; y < Height; y++)
         for (int x = 0; x < Width; x++)
@@ -544,9 +546,17 @@ public sealed class PdfImage
             int index = (samples[idx] >> Math.Max(0, shift)) & mask;
 
             int o = (y * Width + x) * 3;
-            int p = index * 3;
-            if (p + 2 >= palette.Length) continue;
-            rgb[o] = palette[p]; rgb[o+1] = palette[p+1]; rgb[o+2] = palette[p+2];
+            int p = index * baseComps;
+            if (p + baseComps - 1 >= palette.Length) continue;
+            if (baseComps == 1) rgb[o] = rgb[o+1] = rgb[o+2] = palette[p];
+            else if (baseComps == 4)
+            {
+                int white = 255 - palette[p+3];
+                rgb[o]   = (byte)((255 - palette[p])   * white / 255);
+                rgb[o+1] = (byte)((255 - palette[p+1]) * white / 255);
+                rgb[o+2] = (byte)((255 - palette[p+2]) * white / 255);
+            }
+            else { rgb[o] = palette[p]; rgb[o+1] = palette[p+1]; rgb[o+2] = palette[p+2]; }
         }
         return rgb;
     }
@@ -554,7 +564,7 @@ public sealed class PdfImage
     private byte[]? Tiff(byte[] data)
     {
         // /CCITTFaxDecode's /DecodeParms carries /K (negative: pure two-dimensional
-        // coding, G4), /Columns, and /BlackIs1. Those become the TIFF's Compression and
+        // coding, G4), /Columns, and /BlackIs1. Those become the TIFF's Compression, T4/T6 options and
         // PhotometricInterpretation tags, around the data as it stands.
         var parms = Dict.Elements.GetDictionary("/DecodeParms")
                  ?? (Dict.Elements["/DecodeParms"] as PdfArray)?.Elements.OfType<PdfDictionary>().FirstOrDefault();
@@ -578,6 +588,7 @@ public sealed class PdfImage
             (277, 3, 1, 1),                       // SamplesPerPixel
             (278, 3, 1, (uint)Height),            // RowsPerStrip: the whole scan is one strip
             (279, 4, 1, (uint)data.Length),
+            ((ushort)(compression == 3 ? 292 : 293), 4, 1, k > 0 ? 1u : 0u), // T4Options / T6Options
         };
 
         var head    = 8 + data.Length;
