@@ -242,11 +242,15 @@ CREATE TABLE audit_event (
         {
             var a = doc.Attachments[i];
             if (a.Bucket != "pad" || !OldEngLetterKeys.Contains(a.ItemKey)) continue;
+            var name = a.Filename;
+            while (doc.Attachments.Any(o => o.EngId == a.EngId && o.Bucket == "fin"
+                       && o.ItemKey == "fin_rep_engletter" && o.Filename == name))
+                name = Path.GetFileNameWithoutExtension(name) + "_2" + Path.GetExtension(name);
             doc.Attachments[i] = a.IsLoaded || a.BlobId.Length == 0
                 ? new Attachment {
-                    EngId = a.EngId, Bucket = "fin", ItemKey = "fin_rep_engletter", Filename = a.Filename,
+                    EngId = a.EngId, Bucket = "fin", ItemKey = "fin_rep_engletter", Filename = name,
                     Data = a.Data, AddedAt = a.AddedAt, Annexure = a.Annexure }
-                : Attachment.Deferred(a.EngId, "fin", "fin_rep_engletter", a.Filename,
+                : Attachment.Deferred(a.EngId, "fin", "fin_rep_engletter", name,
                     a.BlobId, a.Size, a.AddedAt, a.Annexure, () => doc.FetchBlob(a.BlobId));
         }
     }
