@@ -250,6 +250,7 @@ public static class Duplicates
                 // counted earlier — never offered as a duplicate of themselves.
                 confidence -= 20;
                 notes.Add("both are legs of the same voucher, so they are one entry and not two");
+                continue;
             }
 
             if (x.Paise == y.Paise && counts.TryGetValue($"{x.PartyKey}|{x.Paise}", out var sc))
