@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Threading;
 using Microsoft.Win32;
 using JalriVex.App.Services;
 using JalriVex.Core;
@@ -50,6 +51,7 @@ public sealed class StatementsTab(DocumentSession session, Engagement eng, Windo
     private Filter _filter;
     private string _search = "";
     private int _shown = PageSize;
+    private bool _refocusSearch;
 
     private Engagement Eng => eng;
     private ClientDocument Doc => session.Doc;
@@ -277,7 +279,16 @@ public sealed class StatementsTab(DocumentSession session, Engagement eng, Windo
         var search = Ui.Input(_search, false);
         search.Width = 190;
         search.ToolTip = "Find a ledger by name";
-        search.TextChanged += (_, _) => { _search = search.Text; _shown = PageSize; Rebuild(); };
+        search.TextChanged += (_, _) => { _search = search.Text; _shown = PageSize; _refocusSearch = true; Rebuild(); };
+        if (_refocusSearch)
+        {
+            _refocusSearch = false;
+            search.Dispatcher.InvokeAsync(() =>
+            {
+                search.Focus();
+                search.CaretIndex = search.Text.Length;
+            }, DispatcherPriority.Loaded);
+        }
 
         var fill = Ui.Button("FILL FROM LAST YEAR", FillFromLastYear, "GhostButton");
         fill.FontSize = 10;
