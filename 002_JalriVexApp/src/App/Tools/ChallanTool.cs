@@ -106,7 +106,7 @@ public sealed class ChallanTool
             _fy.Width = 96;
             var ph = Ui.Text("e.g. 2025-26", 10.5, false, "muted");
             ph.VerticalAlignment = VerticalAlignment.Center;
-            who = Ui.HStack(8, Label("For"), _who, Label("· FY"), _fy, ph);
+            who = Ui.HStack(8, Label("For"), Ui.Detach(_who), Label("· FY"), Ui.Detach(_fy), ph);
         }
 
         var stamp = Ui.Text(StampLines(), 11.5, false, "muted");
