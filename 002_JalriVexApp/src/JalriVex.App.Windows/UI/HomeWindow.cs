@@ -350,10 +350,11 @@ public sealed class HomeWindow : Window
         _libraryBlock.Children.Add(Head(Spaced(firm.Length > 0 ? firm.ToUpperInvariant() : "FIRM LIBRARY"), add, first: true));
         _libraryBlock.Children.Add(Ui.Detach(_libraryStrip));
         // The first listing of a network folder can be slow, so it is read off the UI thread.
-        if (!FirmLibrary.IsListingWarm && !_listing)
+        if (!FirmLibrary.IsListingWarm)
         {
-            _listing = true;
             _library.Children.Add(Note("Reading the firm library…"));
+            if (_listing) return;
+            _listing = true;
             Task.Run(() =>
             {
                 try { FirmLibrary.List(); }
