@@ -94,7 +94,7 @@ public static class CatalogFeed
         Directory.CreateDirectory(Dir);
         foreach (var e in index.Catalogs)
         {
-            if (e.Catalog.Length == 0 || e.Version.Length == 0) continue;
+            if (e.Catalog.Length == 0 || e.Version.Length == 0 || !PrCatalog.Names.Contains(e.Catalog)) continue;
             var path = PathFor(e);
             if (File.Exists(path)) continue;                                     // already have this version
 
