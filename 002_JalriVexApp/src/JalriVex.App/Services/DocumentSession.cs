@@ -213,6 +213,7 @@ public sealed class DocumentSession
     public void AttachFile(string engId, string bucket, string itemKey, string srcPath)
     {
         var name = System.IO.Path.GetFileName(srcPath);
+        var data = System.IO.File.ReadAllBytes(srcPath);
         AuditTrail.Append(Doc, engId, "attachment.added", $"{name} to {bucket}/{itemKey}", App.Prefs.Initials);
         // Replacing a file with the same name keeps its annexure number — the workpaper reference
         // does not move just because someone re-scanned it.
@@ -221,7 +222,7 @@ public sealed class DocumentSession
         Doc.Attachments.Add(new Attachment
         {
             EngId = engId, Bucket = bucket, ItemKey = itemKey, Filename = name,
-            Data = System.IO.File.ReadAllBytes(srcPath), AddedAt = DateTime.Now.ToString("s"),
+            Data = data, AddedAt = DateTime.Now.ToString("s"),
             Annexure = prior?.Annexure > 0 ? prior.Annexure : Annexures.NextFor(Doc, engId),
         });
         MarkDirty();
