@@ -981,7 +981,14 @@ public sealed class PeerReviewTool
     {
         if (App.ReadOnly || _loadError.StartsWith("The firm's peer review answers could not be read")) return;
         try { PrStore.Save(_practicePath, _practice, App.Passphrase, LicenseService.Status.Payload?.Customer ?? ""); }
-        catch (Exception ex) { App.LogError(ex); }
+        catch (Exception ex)
+        {
+            App.LogError(ex);
+            MessageBox.Show(afm.Owner,
+                "The firm's peer review answers could not be saved to " + _practicePath + ".\n\n" + ex.Message +
+                "\n\nThe latest change is not on file yet.",
+                Brand.Title("peer review"), MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     // ---- small helpers ------------------------------------------------------
