@@ -228,7 +228,7 @@ public sealed class SamplingTool
             _fy ??= Ui.Input("");
             _fy.Width = 84;
             _fy.ToolTip = "e.g. 2025-26";   // on the field, not the heading
-            var row = Ui.HStack(6, Label("for"), _who, Label("· FY"), _fy);
+            var row = Ui.HStack(6, Label("for"), Ui.Detach(_who), Label("· FY"), Ui.Detach(_fy));
             row.VerticalAlignment = VerticalAlignment.Bottom;
             row.Margin = new Thickness(18, 0, 0, 0);
             who = row;
@@ -672,7 +672,7 @@ public sealed class SamplingTool
                 "median" => t with { MedianPct = isAmount ? t.MedianPct : v, MedianAbs = isAmount ? v : null },
                 _        => t with { SdPct = isAmount ? t.SdPct : v,         SdAbs = isAmount ? v : null },
             };
-            if (!ReferenceEquals(t, _opt.Tolerance)) Draw();
+            if (!Equals(t, _opt.Tolerance)) Draw();
         });
         return box;
     }
