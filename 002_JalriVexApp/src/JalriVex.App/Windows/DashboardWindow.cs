@@ -170,7 +170,11 @@ public sealed class DashboardWindow : Window
         IEnumerable<string> files;
         try
         {
-            files = Directory.EnumerateFiles(folder, "*.telvonor", SearchOption.AllDirectories);
+            files = Directory.EnumerateFiles(folder, "*.telvonor", new EnumerationOptions
+            {
+                RecurseSubdirectories = true, IgnoreInaccessible = true,
+                AttributesToSkip = 0, MatchType = MatchType.Win32,
+            });
         }
         catch (Exception ex)
         {
