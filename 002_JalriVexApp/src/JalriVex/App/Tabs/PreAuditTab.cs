@@ -96,7 +96,7 @@ public sealed class PreAuditTab
 
     private void UpdateBadge()
     {
-        var attached = Docs.Count(d =>
+        var attached = Docs.Count(d => !Eng.PadNa.GetValueOrDefault(d.Key) &&
             Session.Doc.AttachmentsFor(Eng.Id, "pad", "pad_" + d.Key).Any());
         var na = Docs.Count(d => Eng.PadNa.GetValueOrDefault(d.Key));
         _badge.Text = $"{attached} attached · {na} N/A · of {Docs.Count}";
