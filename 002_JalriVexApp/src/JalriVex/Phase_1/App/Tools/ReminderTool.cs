@@ -248,7 +248,7 @@ public sealed class ReminderTool
             var holder = new DockPanel();
             DockPanel.SetDock(rail, Dock.Left);
             holder.Children.Add(rail);
-            holder.Children.Add(card);
+            holder.Children.Add(Ui.Detach(card));
             border.Child = holder;
         }
         border.Margin = new Thickness(0, 0, 0, 8);
@@ -887,6 +887,11 @@ public sealed class ReminderTool
             Ui.Button("SAVE", () =>
             {
                 if (name.Text.Trim().Length == 0) { err.Text = "A client needs a name."; return; }
+                if (yearEnd.Text.Trim().Length > 0 && !ReminderDates.TryParseYearEnd(yearEnd.Text.Trim(), out _, out _))
+                {
+                    err.Text = "That year end cannot be read. Write the day and the month: 31-03, 31/12, 30.06, or 31 December. Leave it blank for 31 March.";
+                    return;
+                }
                 dlg.DialogResult = true;
             }, "PrimaryButton"),
             Ui.Button("CANCEL", () => dlg.DialogResult = false, "FlatButton"));
@@ -1194,7 +1199,7 @@ public sealed class ReminderTool
             var rule = Ui.Rail(rail switch { "bad" => "danger", "hold" => "status_ip", "na" => "status_na", _ => "status_done" }, 12);
             DockPanel.SetDock(rule, Dock.Left);
             row.Children.Add(rule);
-            row.Children.Add(border.Child);
+            row.Children.Add(Ui.Detach(border.Child));
             border.Child = row;
         }
         return border;
