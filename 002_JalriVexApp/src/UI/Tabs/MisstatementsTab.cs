@@ -196,7 +196,11 @@ public sealed class MisstatementsTab
         return VStack(10, stack, _body);
     }
 
-    public void Refresh() => Rebuild();
+    public void Refresh()
+    {
+        if (_moc) RebuildMoc();
+        else Rebuild();
+    }
 
     private void Touch()
     {
