@@ -158,6 +158,7 @@ public static class ReminderService
 
         foreach (var item in due)
         {
+            if (!Load().Outbox.Any(x => x.Id == item.Id)) continue;   // cancelled or sent meanwhile
             if (!TakeFromCap()) return;                       // the daily cap; try again tomorrow
             string? error = null;
             var badAddress = false;
