@@ -28,7 +28,7 @@ public static class BankBranchReport
 
         string titleLine = "Report on the Audit of the Financial Statements / Returns of " + f.Full;
 
-        string intro = "We have audited the accompanying financial statements / returns of " + f.Full + " as at {YEAR_END}, which "
+        string intro = (f.Disclaimer ? "We were engaged to audit" : "We have audited") + " the accompanying financial statements / returns of " + f.Full + " as at {YEAR_END}, which "
                        + "comprise the Balance Sheet as at {YEAR_END} and the Profit and Loss Account for the year then "
                        + "ended, and a summary of significant accounting policies and other explanatory information. These "
                        + "returns are prepared for the purpose of incorporation in the financial statements of the Bank.";
