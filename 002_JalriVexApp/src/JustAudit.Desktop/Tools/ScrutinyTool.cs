@@ -191,7 +191,7 @@ public sealed class ScrutinyTool
             _fy.Width = 96;
             var fyHint = Ui.Text("e.g. 2025-26", 10.5, color: "muted");
             fyHint.VerticalAlignment = VerticalAlignment.Center;
-            who = Ui.HStack(8, Label("For"), _who, Label("· FY"), _fy, fyHint);
+            who = Ui.HStack(8, Label("For"), Ui.Detach(_who), Label("· FY"), Ui.Detach(_fy), fyHint);
         }
 
         var stamp = Ui.Text(StampLines(), 11.5, color: "muted");
