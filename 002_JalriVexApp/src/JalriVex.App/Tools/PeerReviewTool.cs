@@ -218,7 +218,11 @@ public sealed class PeerReviewTool
         IEnumerable<string> paths;
         try
         {
-            paths = Directory.EnumerateFiles(folder, "*.telvonor", SearchOption.AllDirectories);
+            paths = Directory.EnumerateFiles(folder, "*.telvonor", new EnumerationOptions
+            {
+                RecurseSubdirectories = true, IgnoreInaccessible = true,
+                AttributesToSkip = 0, MatchType = MatchType.Win32,
+            });
         }
         catch (Exception ex)
         {
