@@ -543,7 +543,7 @@ public sealed class ChallanTool
         var found = new List<string>();
         foreach (var p in paths)
         {
-            if (Directory.Exists(p)) found.AddRange(Directory.EnumerateFiles(p, "*.pdf", SearchOption.AllDirectories));
+            if (Directory.Exists(p)) found.AddRange(Directory.EnumerateFiles(p, "*.pdf", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0, MatchType = MatchType.Win32 }));
             else if (p.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)) found.Add(p);
         }
         return [.. found.OrderBy(p => p)];
