@@ -35,7 +35,7 @@ public static partial class ConsoFile
         var list = new List<string>();
         foreach (var path in paths)
             if (Directory.Exists(path))
-                list.AddRange(Directory.EnumerateFiles(path, "*.*", SearchOption.AllDirectories).Where(IsConso));
+                list.AddRange(Directory.EnumerateFiles(path, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0, MatchType = MatchType.Win32 }).Where(IsConso));
             else if (IsConso(path)) list.Add(path);
         return list.Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(p => p).ToList();
     }
