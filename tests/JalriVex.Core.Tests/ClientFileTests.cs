@@ -79,6 +79,24 @@ public sealed class ClientFileTests : IDisposable
         Assert.Equal(kind == TelvonorStore.FileKind.TelvonorBox1 ? 0 : 1, Directory.GetFiles(_dir, "*.bak-*").Length);
     }
 
+    [Fact]
+    public void Engagement_letters_of_the_same_name_under_the_old_tabs_all_move_into_the_one_tab()
+    {
+        var path = Path.Combine(_dir, "Acme.telvonor");
+        var doc = Client();
+        foreach (var key in new[] { "pad_engagement_letter_general", "pad_engagement_letter_tax" })
+            doc.Attachments.Add(new Attachment { EngId = "eng_1", Bucket = "pad", ItemKey = key, Filename = "letter.pdf", Data = "%PDF-1.4"u8.ToArray() });
+        TelvonorStore.Save(path, doc, Secrets.DefaultPassphrase);
+
+        var opened = TelvonorStore.Open(path, Secrets.DefaultPassphrase);
+        TelvonorStore.Save(path, opened, Secrets.DefaultPassphrase);
+        opened.CloseSource();
+        var again = TelvonorStore.Open(path, Secrets.DefaultPassphrase);
+
+        Assert.Equal(["letter.pdf", "letter_2.pdf"], again.Attachments.Where(a => a.ItemKey == "fin_rep_engletter").Select(a => a.Filename).Order(StringComparer.Ordinal));
+        again.CloseSource();
+    }
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]

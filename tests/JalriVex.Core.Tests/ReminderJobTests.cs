@@ -54,6 +54,11 @@ public sealed class ReminderJobTests : IDisposable
         Assert.DoesNotContain(again.Now.Concat(again.Skipped), i => i.Client.Name == "Acme Traders Pvt Ltd");
         Assert.Equal(0, Scan(folder, now.AddDays(1)).Now.Count(i => i.Client.Name == "Acme Traders Pvt Ltd"));
         Assert.Single(ReminderStore.Read(folder, Pass).Outbox);
+
+        // A write cut off after the file was emptied: the last good copy is read, and the next update keeps the register.
+        File.WriteAllBytes(ReminderStore.PathIn(folder), []);
+        ReminderStore.Update(folder, Pass, b => b.Firm.Name = "K. Rao & Co");
+        Assert.Equal(2, ReminderStore.Read(folder, Pass).Clients.Count);
     }
 
     // One client registered for PF; where its August 2025 PF reminder (due 15 September, three days' notice) lands.

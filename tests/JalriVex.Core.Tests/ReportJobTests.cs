@@ -176,6 +176,25 @@ public sealed class ReportJobTests : IDisposable
         Assert.NotEmpty(PrCatalog.Form.Sections);
     }
 
+    // A disclaimer does not say the statements were audited, and states independence once, in the auditor's responsibilities.
+    [Theory]
+    [InlineData(Profiles.Statutory)]
+    [InlineData(Profiles.NonCorporate)]
+    [InlineData(Profiles.BankBranch)]
+    public void A_disclaimer_of_opinion_says_the_audit_was_engaged_and_states_independence_once(string type)
+    {
+        var doc = new ClientDocument { CompanyName = "Acme Traders Pvt Ltd" };
+        var eng = Catalog.MakeEngagement(type, "2024-25", "AS");
+        eng.Report.Opinion = "Disclaimer";
+        doc.Engagements.Add(eng);
+
+        var text = MainReport.Build(doc, eng).PlainText();
+
+        Assert.Contains("We were engaged to audit the accompanying financial statements", text);
+        Assert.DoesNotContain("We have audited", text);
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(text, "We are independent of"));
+    }
+
     private static (ClientDocument, Engagement) Statutory()
     {
         var doc = new ClientDocument { CompanyName = "Acme Traders Pvt Ltd" };

@@ -104,6 +104,26 @@ public sealed class ScrutinyJobTests : IDisposable
         Assert.Contains(Xlsx.ReadAll(saved).SelectMany(s => s), r => r.Count > 4 && r[0] == rule && r[4] == payee);
     }
 
+    [Fact]
+    public void A_trade_payable_in_credit_at_the_year_end_is_raised_and_a_ledger_written_in_two_cases_saves()
+    {
+        var path = Daybook(_dir,
+            (May2, "Journal", "JV/1", "Office Rent", 20000, 0),
+            (May2, "Journal", "JV/1", "Ravi Traders", 0, 20000),
+            (May2.AddMonths(1), "Journal", "JV/2", "OFFICE RENT", 20000, 0),
+            (May2.AddMonths(1), "Journal", "JV/2", "Ravi Traders", 0, 20000));
+        var eng = new Engagement { FinancialYear = "2025-26" };
+        eng.FinLedgers.Add(new FinLedger { Name = "Ravi Traders", Credit = 40000, Head = "Trade Payables", Line = "Trade Payables — others" });
+        eng.FinLedgers.Add(new FinLedger { Name = "Office Rent", Debit = 40000, Head = "Other Expenses", Line = "Rent" });
+
+        var run = ScrutinyRun.Rule(DaybookReader.ReadWorkbook(path, 0, null, null, true), new ClientDocument(), eng, null, "RK");
+
+        Assert.Contains(run.Exceptions, e => e.Rule == "D29" && e.Detail.StartsWith("Ravi Traders carries 40,000.00 outstanding"));
+        var saved = Path.Combine(_dir, "scrutiny.xlsx");
+        ScrutinyWorkbook.Save(run, saved, "Rao Textiles", "2025-26", eng);
+        Assert.Contains(Xlsx.ReadAll(saved).SelectMany(s => s), r => r.Count > 0 && r[0] == "EXPENSE SCRUTINY — MONTH BY MONTH");
+    }
+
     /// <summary>The app's blank daybook, filled in on its own sheet as the client would fill it.</summary>
     internal static string Daybook(string dir, params (DateTime Date, string Type, string No, string Ledger, double Dr, double Cr)[] lines)
     {

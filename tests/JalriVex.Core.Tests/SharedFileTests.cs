@@ -95,6 +95,7 @@ public sealed class SharedFileTests : IDisposable
     [InlineData("""[{"Id":"x","V":1},{"Id":"y","V":1}]""", """[{"Id":"x","V":1},{"Id":"y","V":1}]""", """[{"Id":"y","V":1}]""", """[{"Id":"y","V":1}]""", "")]
     [InlineData("""[{"Id":"x","V":1}]""", """[{"Id":"x","V":2}]""", "[]", """[{"Id":"x","V":2}]""", "[x]")]
     [InlineData("""[{"Id":"x","V":1}]""", "[]", """[{"Id":"x","V":2}]""", """[{"Id":"x","V":2}]""", "[x]")]
+    [InlineData("""{"a":1,"b":1}""", """{"a":1,"b":1}""", """{"a":1}""", """{"a":1}""", "")]
     // Different fields of one item merge; the same field changed both ways keeps mine and is named.
     [InlineData("""[{"Id":"x","V":1,"W":1}]""", """[{"Id":"x","V":2,"W":1}]""", """[{"Id":"x","V":1,"W":3}]""", """[{"Id":"x","V":2,"W":3}]""", "")]
     [InlineData("""{"a":{"b":1}}""", """{"a":{"b":2}}""", """{"a":{"b":3}}""", """{"a":{"b":2}}""", "a.b")]
