@@ -24,7 +24,7 @@ namespace JalriVex.App.Tools;
 /// </summary>
 public sealed class ChallanTool
 {
-    private readonly ToolHost ady;
+    private readonly ToolHost _host;
     private readonly StackPanel _page = new();
 
     private DuesModule.Ingest? _ingest;
@@ -42,7 +42,7 @@ public sealed class ChallanTool
 
     public ChallanTool(ToolHost host)
     {
-        ady = host;
+        _host = host;
     }
 
     /// <summary>What the host shows while the engagement holds PDFs this tool could read; null when there are none.</summary>
@@ -92,15 +92,15 @@ public sealed class ChallanTool
         var title = Ui.Display("Statutory dues", 24, true);
 
         FrameworkElement who;
-        if (ady.InEngagement)
+        if (_host.InEngagement)
         {
-            var client = Ui.Text(ady.ClientName, 13, false, "text");
-            var year = Ui.Text("   ·   " + ady.Eng.Profile.AuditType + "   ·   FY " + ady.Eng.FinancialYear, 13, false, "muted");
+            var client = Ui.Text(_host.ClientName, 13, false, "text");
+            var year = Ui.Text("   ·   " + _host.Eng.Profile.AuditType + "   ·   FY " + _host.Eng.FinancialYear, 13, false, "muted");
             who = Ui.HStack(0, client, year);
         }
         else
         {
-            _who ??= Ui.Input(ady.ClientName);
+            _who ??= Ui.Input(_host.ClientName);
             _who.Width = 240;
             _fy ??= Ui.Input(_fy?.Text ?? "");
             _fy.Width = 96;
@@ -132,7 +132,7 @@ public sealed class ChallanTool
     // it cannot say anything the register does not.
     private string StampLines()
     {
-        if (!ady.InEngagement) return "No client file open" + Environment.NewLine + "Nothing here is kept";
+        if (!_host.InEngagement) return "No client file open" + Environment.NewLine + "Nothing here is kept";
 
         var kept = Readings().ToList();
         if (kept.Count == 0) return "Not yet kept in this file";
@@ -144,8 +144,8 @@ public sealed class ChallanTool
         return "Kept " + when + who + before;
     }
 
-    private IEnumerable<AuditEvent> Readings() => ady.InEngagement
-        ? ady.Session.Doc.Trail.Where(e => e.EngId == ady.Eng.Id && e.What == "dues.filed").OrderBy(e => e.At)
+    private IEnumerable<AuditEvent> Readings() => _host.InEngagement
+        ? _host.Session.Doc.Trail.Where(e => e.EngId == _host.Eng.Id && e.What == "dues.filed").OrderBy(e => e.At)
         : [];
 
     // ----------------------------------------------------------------------
@@ -153,10 +153,10 @@ public sealed class ChallanTool
     // ----------------------------------------------------------------------
     private FrameworkElement SourceLine()
     {
-        var onFile = OnFile(ady);
+        var onFile = OnFile(_host);
         string where = _busy ? _status
             : _ingest is not null ? _from + (_status.Length > 0 ? "   ·   " + _status : "")
-            : !ady.InEngagement ? "Drop the challans on this window — a folder, a year of folders, or a handful of PDFs."
+            : !_host.InEngagement ? "Drop the challans on this window — a folder, a year of folders, or a handful of PDFs."
             : onFile.Count > 0 ? $"{onFile.Count} PDF{(onFile.Count == 1 ? " is" : "s are")} already filed against this engagement."
             : "Nothing on file yet for this engagement.";
         var genre = Ui.Text(where, 12.5, false, "text");
@@ -175,7 +175,7 @@ public sealed class ChallanTool
         _progressBar = meter;
 
         var end = new List<UIElement>();
-        if (ady.InEngagement && onFile.Count > 0)
+        if (_host.InEngagement && onFile.Count > 0)
         {
             // The file already holds challans; reading them again is a fresh pass over the same documents.
             string t = _ingest is null ? $"READ THE {onFile.Count} ON FILE" : "READ THEM AGAIN";
@@ -389,8 +389,8 @@ public sealed class ChallanTool
     private FrameworkElement Notes(DuesModule.Ingest ing)
     {
         string ay = Year();
-        bool gst = ady.Eng?.Profile.Has(Mod.Caro) ?? false;
-        bool kept = ady.InEngagement && ady.Eng.Challans.Count > 0;
+        bool gst = _host.Eng?.Profile.Has(Mod.Caro) ?? false;
+        bool kept = _host.InEngagement && _host.Eng.Challans.Count > 0;
 
         var notes = new List<UIElement>();
         int n = 0;
@@ -402,12 +402,12 @@ public sealed class ChallanTool
             if (detail.Length > 3) body.Add(Wrap(Ui.Text($"…and {detail.Length - 3} more, all of them in the workbook.", 11, false, "muted")));
 
             UIElement? action = null;
-            if (ady.InEngagement && DuesWrite.For(f, ady.Session, ady.Eng, Window.GetWindow(_page) ?? ady.Owner, App.ReadOnly || ady.Eng.Locked, Rebuild) is { } w)
+            if (_host.InEngagement && DuesWrite.For(f, _host.Session, _host.Eng, Window.GetWindow(_page) ?? _host.Owner, App.ReadOnly || _host.Eng.Locked, Rebuild) is { } w)
             {
                 // Greyed out, not hidden: the control stays and the tooltip says what it is waiting on.
                 var b = Ui.Button(w.Item1.ToUpperInvariant(), w.Item2, "GhostButton");
                 b.FontSize = 10;
-                b.IsEnabled = kept && !App.ReadOnly && !ady.Eng.Locked;
+                b.IsEnabled = kept && !App.ReadOnly && !_host.Eng.Locked;
                 if (!kept) b.ToolTip = "Keep the reading in the file first — a clause answered out of evidence the file does not carry is not a working paper";
                 action = b;
             }
@@ -473,21 +473,21 @@ public sealed class ChallanTool
     private FrameworkElement Foot(DuesModule.Ingest ing)
     {
         var buttons = new List<UIElement>();
-        var save = Ui.Button("SAVE AS EXCEL…", () => SaveWorkbook(ing), ady.InEngagement ? "FlatButton" : "PrimaryButton");
+        var save = Ui.Button("SAVE AS EXCEL…", () => SaveWorkbook(ing), _host.InEngagement ? "FlatButton" : "PrimaryButton");
         save.IsEnabled = !App.ReadOnly && ing.Rows.Count > 0;
         if (App.ReadOnly) save.ToolTip = "The licence has expired — nothing can be exported";
         buttons.Add(save);
 
         string hint;
-        if (ady.InEngagement)
+        if (_host.InEngagement)
         {
             var keep = Ui.Button("KEEP IN THE FILE", () => FileIt(ing), "PrimaryButton");
-            keep.IsEnabled = !App.ReadOnly && !ady.Eng.Locked && ing.Rows.Count > 0;
+            keep.IsEnabled = !App.ReadOnly && !_host.Eng.Locked && ing.Rows.Count > 0;
             if (App.ReadOnly) keep.ToolTip = "The licence has expired — the file is open to read only";
-            else if (ady.Eng.Locked) keep.ToolTip = "This engagement is locked";
+            else if (_host.Eng.Locked) keep.ToolTip = "This engagement is locked";
             buttons.Add(keep);
 
-            int already = ady.Eng.Challans.Count;
+            int already = _host.Eng.Challans.Count;
             hint = already > 0
                 ? $"The engagement carries {already} row{(already == 1 ? "" : "s")} already — keeping replaces them " +
                   $"(your ticks and remarks travel to the payments still there), and every challan read off a disk is attached as evidence."
@@ -632,8 +632,8 @@ public sealed class ChallanTool
         return root;
     }
 
-    private string ClientName() => ady.InEngagement ? ady.ClientName : _who?.Text?.Trim() ?? "";
-    private string Year() => ady.Eng?.FinancialYear ?? _fy?.Text?.Trim() ?? "";
+    private string ClientName() => _host.InEngagement ? _host.ClientName : _who?.Text?.Trim() ?? "";
+    private string Year() => _host.Eng?.FinancialYear ?? _fy?.Text?.Trim() ?? "";
 
     // ----------------------------------------------------------------------
     // Output
@@ -648,7 +648,7 @@ public sealed class ChallanTool
         {
             string ay = Year();
             string who = ClientName();
-            DuesWorkbook.Save(ing.Rows, path, who, ay, ady.Eng?.Profile.Has(Mod.Caro) ?? false);
+            DuesWorkbook.Save(ing.Rows, path, who, ay, _host.Eng?.Profile.Has(Mod.Caro) ?? false);
             string nl = Environment.NewLine;
             if (MessageBox.Show(Window.GetWindow(_page), $"Saved to:{nl}{nl}{path}{nl}{nl}Open it now?", "Statutory Challan Extractor",
                     MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
@@ -665,8 +665,8 @@ public sealed class ChallanTool
 
     private void FileIt(DuesModule.Ingest ing)
     {
-        var eng = ady.Eng;
-        var session = ady.Session;
+        var eng = _host.Eng;
+        var session = _host.Session;
         if (eng.Challans.Count > 0
             && MessageBox.Show(Window.GetWindow(_page),
                 $"{eng.Label} already carries {eng.Challans.Count} statutory dues rows.\n\nReplace them with the {ing.Rows.Count} just read?"

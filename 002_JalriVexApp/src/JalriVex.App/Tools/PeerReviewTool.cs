@@ -25,7 +25,7 @@ namespace JalriVex.App.Tools;
 /// </summary>
 public sealed class PeerReviewTool
 {
-    private readonly ToolHost afm;
+    private readonly ToolHost _host;
 
     // Form 1's questionnaire is kept in the firm library, because it is firm-wide — every
     // engagement is answered from one set. It is loaded when the tool is built.
@@ -43,7 +43,7 @@ public sealed class PeerReviewTool
     // The engagement the library picker has opened to, for reading.
     private (ClientDocument Doc, Engagement Eng)? _picked;
 
-    public PeerReviewTool(ToolHost host) => afm = host;
+    public PeerReviewTool(ToolHost host) => _host = host;
 
     // ---- host plumbing ----------------------------------------------------
 
@@ -96,8 +96,8 @@ public sealed class PeerReviewTool
     private FrameworkElement Heading()
     {
         var title = Ui.Display("Peer review", 24);
-        var sub = afm.InEngagement
-            ? Ui.HStack(0, Ui.Text(afm.ClientName, 13), Ui.Text("   ·   " + afm.Eng.Label, 13, color: "muted"))
+        var sub = _host.InEngagement
+            ? Ui.HStack(0, Ui.Text(_host.ClientName, 13), Ui.Text("   ·   " + _host.Eng.Label, 13, color: "muted"))
             : Ui.HStack(0, Ui.Text(FirmName(), 13), Ui.Text("   ·   the practice unit", 13, color: "muted"));
 
         var design = Ui.Text(PrCatalog.VersionLine.Replace(" · ", Environment.NewLine), 10.5, color: "muted");
@@ -125,8 +125,8 @@ public sealed class PeerReviewTool
 
     private FrameworkElement Flight()
     {
-        if (afm.InEngagement)
-            return Findings(PrFlight.For(afm.Session.Doc, afm.Eng), true);
+        if (_host.InEngagement)
+            return Findings(PrFlight.For(_host.Session.Doc, _host.Eng), true);
 
         if (_picked is { } p)
         {
@@ -287,7 +287,7 @@ public sealed class PeerReviewTool
             box.SetResourceReference(Border.BackgroundProperty, "C.panel");
             text.Children.Add(box);
         }
-        if (inEngagement && f.Tab.Length > 0 && afm.InEngagement)
+        if (inEngagement && f.Tab.Length > 0 && _host.InEngagement)
         {
             var go = Ui.Button("GO TO " + f.Tab, () => GoTo(f.Tab), "FlatButton");
             go.FontSize = 10.5;
@@ -308,7 +308,7 @@ public sealed class PeerReviewTool
         // The tool sits a window away from the engagement, so hand off through the engagement's
         // window rather than the tab.
         foreach (var w in System.Windows.Application.Current.Windows.OfType<EngagementWindow>())
-            if (w.Eng.Id == afm.Eng.Id)
+            if (w.Eng.Id == _host.Eng.Id)
             {
                 WindowActivation.Activate(w);
                 w.GoTo(tab);
@@ -451,7 +451,7 @@ public sealed class PeerReviewTool
 
     private void CarryForward()
     {
-        if (MessageBox.Show(afm.Owner,
+        if (MessageBox.Show(_host.Owner,
                 "Start a new review from these answers?\n\n" +
                 "Everything about the firm and every answer whose question still exists is carried over. The period, " +
                 "the submission date and the AQMM scores are not — a score is a conclusion about a period, and the period is what is changing.",
@@ -988,7 +988,7 @@ public sealed class PeerReviewTool
         catch (Exception ex)
         {
             App.LogError(ex);
-            MessageBox.Show(afm.Owner,
+            MessageBox.Show(_host.Owner,
                 "The firm's peer review answers could not be saved to " + _practicePath + ".\n\n" + ex.Message +
                 "\n\nThe latest change is not on file yet.",
                 Brand.Title("peer review"), MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -30,7 +30,7 @@ namespace JalriVex.App.Tools;
 /// </summary>
 public sealed class SamplingTool
 {
-    ToolHost agc;
+    ToolHost _host;
     DockPanel _root = new();
 
     List<SampleItem> _pop = new();
@@ -74,7 +74,7 @@ public sealed class SamplingTool
     int _drawing;
     bool _searching;
 
-    public SamplingTool(ToolHost host) { agc = host; }
+    public SamplingTool(ToolHost host) { _host = host; }
 
     public FrameworkElement Build()
     {
@@ -209,12 +209,12 @@ public sealed class SamplingTool
         title.VerticalAlignment = VerticalAlignment.Bottom;
 
         UIElement who;
-        if (agc.InEngagement)
+        if (_host.InEngagement)
         {
             // Read-only orientation: the client, the audit and the year.
             var ctx = Ui.Text(
-                $"{agc.ClientName}   ·   {agc.Eng.Profile.AuditType}   ·   " +
-                $"FY {agc.Eng.FinancialYear}",
+                $"{_host.ClientName}   ·   {_host.Eng.Profile.AuditType}   ·   " +
+                $"FY {_host.Eng.FinancialYear}",
                 12.5, false, "muted");
             ctx.VerticalAlignment = VerticalAlignment.Bottom;
             ctx.Margin = new Thickness(16, 0, 0, 3);
@@ -222,7 +222,7 @@ public sealed class SamplingTool
         }
         else
         {
-            _who ??= Ui.Input(agc.ClientName);
+            _who ??= Ui.Input(_host.ClientName);
             _who.Width = 210;
             _who.ToolTip = "The client this sample is for — it goes on the workbook";
             _fy ??= Ui.Input("");
@@ -254,10 +254,10 @@ public sealed class SamplingTool
     /// <summary>The last sample kept on this file, from the audit trail — or a note that nothing is kept without an engagement.</summary>
     string StampLines()
     {
-        if (!agc.InEngagement) return "No client file open" + Environment.NewLine + "Nothing here is kept";
+        if (!_host.InEngagement) return "No client file open" + Environment.NewLine + "Nothing here is kept";
 
-        var filed = agc.Session.Doc.Trail
-            .Where(e => e.EngId == agc.Eng.Id && e.What == "sampling.filed")
+        var filed = _host.Session.Doc.Trail
+            .Where(e => e.EngId == _host.Eng.Id && e.What == "sampling.filed")
             .OrderBy(e => e.At).ToList();
         if (filed.Count == 0) return "Not yet kept in this file";
 
@@ -738,8 +738,8 @@ public sealed class SamplingTool
     /// </summary>
     double Materiality()
     {
-        if (!agc.InEngagement || !agc.Eng.Profile.Has(Mod.Materiality)) return 0;
-        return (double)MaterialityCalc.Performance(agc.Eng);
+        if (!_host.InEngagement || !_host.Eng.Profile.Has(Mod.Materiality)) return 0;
+        return (double)MaterialityCalc.Performance(_host.Eng);
     }
 
     /// <summary>
@@ -828,7 +828,7 @@ public sealed class SamplingTool
             return TrialBalanceImport.Num(t) is > 0 and double v ? v : null;
 
         // Performance materiality is the usual basis for tolerable misstatement.
-        double pm = agc.InEngagement && agc.Eng.Profile.Has(Mod.Materiality) ? (double)MaterialityCalc.Performance(agc.Eng) : 0;
+        double pm = _host.InEngagement && _host.Eng.Profile.Has(Mod.Materiality) ? (double)MaterialityCalc.Performance(_host.Eng) : 0;
         return pm > 0 ? pm : null;
     }
 
@@ -1200,18 +1200,18 @@ public sealed class SamplingTool
         var actions = new List<UIElement>();
 
         var save = Ui.Button("SAVE AS EXCEL…", () => SaveWorkbook(run),
-                agc.InEngagement ? "FlatButton" : "PrimaryButton");
+                _host.InEngagement ? "FlatButton" : "PrimaryButton");
         save.IsEnabled = !App.ReadOnly && run.Sample.Count > 0;
         if (App.ReadOnly) save.ToolTip = "The licence has expired — nothing can be exported";
         actions.Add(save);
 
         string help;
-        if (agc.InEngagement)
+        if (_host.InEngagement)
         {
             var file = Ui.Button("KEEP IN THE FILE", () => FileIt(run), "PrimaryButton");
-            file.IsEnabled = !App.ReadOnly && !agc.Eng.Locked && run.Sample.Count > 0;
+            file.IsEnabled = !App.ReadOnly && !_host.Eng.Locked && run.Sample.Count > 0;
             if (App.ReadOnly) file.ToolTip = "The licence has expired — the file is open to read only";
-            else if (agc.Eng.Locked) file.ToolTip = "This engagement is locked";
+            else if (_host.Eng.Locked) file.ToolTip = "This engagement is locked";
             actions.Add(file);
             help = "Keeping attaches the workbook to the engagement and records the method, the size, the seed and " +
                    "the population it was drawn from on the audit trail.";
@@ -1243,14 +1243,14 @@ public sealed class SamplingTool
     // ------------------------------------------------------------------ actions
 
     /// <summary>The client's name, wherever it comes from — the engagement, or what was typed here.</summary>
-    string ClientName() => agc.InEngagement ? agc.ClientName : (_who?.Text ?? "").Trim();
+    string ClientName() => _host.InEngagement ? _host.ClientName : (_who?.Text ?? "").Trim();
 
     /// <summary>
     /// The period as it goes on the workbook — the engagement's own financial
     /// year, or what the operator typed when there is no engagement.
     /// </summary>
-    string Period() => agc.InEngagement
-        ? "FY " + agc.Eng.FinancialYear
+    string Period() => _host.InEngagement
+        ? "FY " + _host.Eng.FinancialYear
         : (_fy?.Text ?? "").Trim() is { Length: > 0 } fy ? "FY " + fy : "";
 
     /// <summary>What is sampled · period — the caption the sample is known by on the workbook.</summary>
@@ -1296,8 +1296,8 @@ public sealed class SamplingTool
     /// </summary>
     void FileIt(SampleRun run)
     {
-        var eng = agc.Eng;
-        var session = agc.Session;
+        var eng = _host.Eng;
+        var session = _host.Session;
         try
         {
             // The workbook is written to a temp file and then read back into

@@ -19,7 +19,7 @@ namespace JalriVex.App.Tools;
 /// </summary>
 public sealed class ScrutinyTool
 {
-    private readonly ToolHost ago;
+    private readonly ToolHost _host;
     private readonly StackPanel _page = new();
 
     // The run on screen. Prefilled from the engagement when it already carries one,
@@ -57,7 +57,7 @@ public sealed class ScrutinyTool
         public string Name => Attached?.Filename ?? (Path.Length > 0 ? System.IO.Path.GetFileName(Path) : "");
     }
 
-    public ScrutinyTool(ToolHost host) => ago = host;
+    public ScrutinyTool(ToolHost host) => _host = host;
 
     // The register counts first; what it is waiting to be disposed of follows.
     public static Waiting? Waiting(ToolHost host)
@@ -93,16 +93,16 @@ public sealed class ScrutinyTool
             // An engagement that has already been run opens on its own run — the
             // auditor's judgements and the disposition paper are what the file holds,
             // and a blank page would read as though there were none.
-            if (ago.InEngagement && ago.Eng.Scrutiny.Any)
+            if (_host.InEngagement && _host.Eng.Scrutiny.Any)
             {
-                _run = ago.Eng.Scrutiny;
-                _fjtRun = ago.Eng.Fjt.Any ? ago.Eng.Fjt : null;
+                _run = _host.Eng.Scrutiny;
+                _fjtRun = _host.Eng.Fjt.Any ? _host.Eng.Fjt : null;
                 int open = _run.Exceptions.Count(e => e.Open);
                 _status = $"The run this engagement carries — {_run.Exceptions.Count:N0} exception(s), {open:N0} still open.";
             }
-            else if (ago.InEngagement && ago.Eng.Fjt.Any)
+            else if (_host.InEngagement && _host.Eng.Fjt.Any)
             {
-                _fjtRun = ago.Eng.Fjt;
+                _fjtRun = _host.Eng.Fjt;
             }
             _picked = true;
         }
@@ -157,18 +157,18 @@ public sealed class ScrutinyTool
     private ScrutinyView NewView()
     {
         var run = _run ?? new LedgerScrutiny();
-        bool onFile = ago.InEngagement && ReferenceEquals(ago.Eng.Scrutiny, run);
-        bool onFjt = ago.InEngagement && _fjtRun != null && ReferenceEquals(ago.Eng.Fjt, _fjtRun);
-        bool live = (onFile || (_run == null && onFjt)) && !App.ReadOnly && !ago.Eng.Locked;
+        bool onFile = _host.InEngagement && ReferenceEquals(_host.Eng.Scrutiny, run);
+        bool onFjt = _host.InEngagement && _fjtRun != null && ReferenceEquals(_host.Eng.Fjt, _fjtRun);
+        bool live = (onFile || (_run == null && onFjt)) && !App.ReadOnly && !_host.Eng.Locked;
         return new ScrutinyView(
-            run, ago.Eng, ago.Session,
-            Window.GetWindow(_page) ?? ago.Owner,
+            run, _host.Eng, _host.Session,
+            Window.GetWindow(_page) ?? _host.Owner,
             live,
             Rebuild,
-            !ago.InEngagement
+            !_host.InEngagement
                 ? "Nothing on this page is kept: open the client's file and run the scrutiny from the engagement to dispose of an exception or to answer a clause out of it."
                 : (App.ReadOnly ? "The licence has expired — the file is open to read only."
-                    : ago.Eng.Locked ? "This engagement is locked."
+                    : _host.Eng.Locked ? "This engagement is locked."
                     : "Keep the run in the file first. A disposition is the audit judgement, and there is nowhere to record one until the engagement carries the run."),
             _fjtRun);
     }
@@ -177,15 +177,15 @@ public sealed class ScrutinyTool
     {
         var title = Ui.Display("Ledger scrutiny", 24, bold: true);
         FrameworkElement who;
-        if (ago.InEngagement)
+        if (_host.InEngagement)
         {
             who = Ui.HStack(0,
-                Ui.Text(ago.ClientName, 13),
-                Ui.Text("   ·   " + ago.Eng.Profile.AuditType + "   ·   FY " + ago.Eng.FinancialYear, 13, color: "muted"));
+                Ui.Text(_host.ClientName, 13),
+                Ui.Text("   ·   " + _host.Eng.Profile.AuditType + "   ·   FY " + _host.Eng.FinancialYear, 13, color: "muted"));
         }
         else
         {
-            _who ??= Ui.Input(ago.ClientName);
+            _who ??= Ui.Input(_host.ClientName);
             _who.Width = 240;
             _fy ??= Ui.Input("");
             _fy.Width = 96;
@@ -218,8 +218,8 @@ public sealed class ScrutinyTool
 
     private string StampLines()
     {
-        if (!ago.InEngagement) return "No client file open" + Environment.NewLine + "Nothing here is kept";
-        var kept = ago.Session.Doc.Trail.Where(e => e.EngId == ago.Eng.Id
+        if (!_host.InEngagement) return "No client file open" + Environment.NewLine + "Nothing here is kept";
+        var kept = _host.Session.Doc.Trail.Where(e => e.EngId == _host.Eng.Id
             && e.What is "scrutiny.filed" or "fjt.filed").OrderBy(e => e.At).ToList();
         if (kept.Count == 0) return "Not yet kept in this file";
         var last = kept[^1];
@@ -231,10 +231,10 @@ public sealed class ScrutinyTool
     /// <summary>Where the book came from, and the actions that change what they are.</summary>
     private FrameworkElement SourceLine()
     {
-        var onFile = OnFile(ago);
+        var onFile = OnFile(_host);
         string line = _busy ? _status
             : _run != null ? (_from + (_status.Length > 0 ? "   ·   " + _status : ""))
-            : !ago.InEngagement ? "Drop the client's daybook on this window, or publish the blank template and send it to them."
+            : !_host.InEngagement ? "Drop the client's daybook on this window, or publish the blank template and send it to them."
             : onFile.Count > 0 ? $"{onFile.Count} spreadsheet{(onFile.Count == 1 ? " is" : "s are")} filed against this engagement."
             : "No daybook on file for this engagement yet.";
 
@@ -307,8 +307,8 @@ public sealed class ScrutinyTool
 
     private void AutoPick()
     {
-        if (!ago.InEngagement) return;
-        foreach (var a in OnFile(ago))
+        if (!_host.InEngagement) return;
+        foreach (var a in OnFile(_host))
         {
             var kind = KindOf(a.Filename);
             if (kind == null) continue;
@@ -328,8 +328,8 @@ public sealed class ScrutinyTool
         foreach (var slot in _slots) rows.Add(SlotRow(slot));
 
         // Grouping decides whether three quarters of the catalogue runs at all.
-        rows.Add(Derived("The trial balance", ago.InEngagement && ago.Eng.FinLedgers.Any(l => l.Mapped)
-                ? $"{ago.Eng.FinLedgers.Count(l => l.Mapped):N0} ledger(s) grouped on the FINANCIALS tab"
+        rows.Add(Derived("The trial balance", _host.InEngagement && _host.Eng.FinLedgers.Any(l => l.Mapped)
+                ? $"{_host.Eng.FinLedgers.Count(l => l.Mapped):N0} ledger(s) grouped on the FINANCIALS tab"
                 : "",
             "The Schedule III mapping is the discriminator — it is what turns three quarters of the by-account catalogue from a guess about a ledger's name into the mapping's own answer.",
             "This engagement's trial balance has not been grouped, so only the integrity and audit-trail families run, and the paper says so."));
@@ -384,7 +384,7 @@ public sealed class ScrutinyTool
         var actions = new List<UIElement>();
         // Already on the engagement — pick the file the client sent in for this slot
         // rather than finding it on a disk again.
-        var onFile = OnFile(ago);
+        var onFile = OnFile(_host);
         if (onFile.Count > 0)
         {
             Button? pick = null;
@@ -479,8 +479,8 @@ public sealed class ScrutinyTool
         _status = "Reading the masters and the related-party workbook…";
         Rebuild();
 
-        var doc = ago.Session?.Doc;
-        var eng = ago.Eng;
+        var doc = _host.Session?.Doc;
+        var eng = _host.Eng;
         string by = App.Prefs.Initials;
         var book = _read;
         var was = _read != null ? _run?.Manifest : null;
@@ -580,7 +580,7 @@ public sealed class ScrutinyTool
     private FrameworkElement Blank()
     {
         var items = new List<UIElement>();
-        if (ago.InEngagement && ago.Eng.FinLedgers.All(m => !m.Mapped))
+        if (_host.InEngagement && _host.Eng.FinLedgers.All(m => !m.Mapped))
         {
             var warn = Ui.Text("This engagement's trial balance has not been grouped on the FINANCIALS tab. Three quarters of the by-account catalogue is a function of that mapping. Without it only the integrity and audit-trail families run, and the paper will say so.",
                 11.5, color: "danger");
@@ -608,27 +608,27 @@ public sealed class ScrutinyTool
         var actions = new List<UIElement>();
         if (_run != null)
         {
-            var xlsx = Ui.Button("EXPORT THE WORKBOOK…", () => SaveWorkbook(_run), ago.InEngagement ? "FlatButton" : "PrimaryButton");
+            var xlsx = Ui.Button("EXPORT THE WORKBOOK…", () => SaveWorkbook(_run), _host.InEngagement ? "FlatButton" : "PrimaryButton");
             xlsx.IsEnabled = !App.ReadOnly;
             actions.Add(xlsx);
         }
         if (_fjtRun != null)
         {
-            var parties = Ui.Button("EXPORT THE COUNTERPARTY WORKBOOK…", () => SaveWorkbook(_fjtRun), ago.InEngagement || _run != null ? "FlatButton" : "PrimaryButton");
+            var parties = Ui.Button("EXPORT THE COUNTERPARTY WORKBOOK…", () => SaveWorkbook(_fjtRun), _host.InEngagement || _run != null ? "FlatButton" : "PrimaryButton");
             parties.IsEnabled = !App.ReadOnly;
             actions.Add(parties);
         }
-        if (ago.InEngagement)
+        if (_host.InEngagement)
         {
             var keep = Ui.Button("KEEP IN THE FILE", FileIt, "PrimaryButton");
-            keep.IsEnabled = !App.ReadOnly && !ago.Eng.Locked && (_run != null || _fjtRun != null);
+            keep.IsEnabled = !App.ReadOnly && !_host.Eng.Locked && (_run != null || _fjtRun != null);
             if (App.ReadOnly) keep.ToolTip = "The licence has expired — the file is open to read only";
-            else if (ago.Eng.Locked) keep.ToolTip = "This engagement is locked";
+            else if (_host.Eng.Locked) keep.ToolTip = "This engagement is locked";
             actions.Add(keep);
         }
 
-        string hint = ago.InEngagement
-            ? (ago.Eng.Scrutiny.Any || ago.Eng.Fjt.Any
+        string hint = _host.InEngagement
+            ? (_host.Eng.Scrutiny.Any || _host.Eng.Fjt.Any
                 ? "This engagement already carries a run — keeping replaces it, and every exception you have already disposed of keeps its disposition where it recurs."
                 : "Keeping puts the manifest, the exceptions and the monthly summary into the engagement, reads the related-party workbook into the RELATED PARTIES tab, and files the daybook and masters as attachments where you chose them off a disk.")
             : "Open the client's file and run this from the engagement to keep it — and to have the grouping, the materiality and the related-party workbook the rest of the catalogue needs.";
@@ -714,8 +714,8 @@ public sealed class ScrutinyTool
         _status = "Reading and ruling…";
         Rebuild();
 
-        var doc = ago.Session?.Doc;
-        var eng = ago.Eng;
+        var doc = _host.Session?.Doc;
+        var eng = _host.Eng;
         string by = App.Prefs.Initials;
         var rpNames = RpNames()?.ToList();
 
@@ -769,8 +769,8 @@ public sealed class ScrutinyTool
         // The join reports its own misses; the ones left over from the first pass would say it twice.
         read.Warnings.RemoveAll(w => w.Contains("audit trail", StringComparison.OrdinalIgnoreCase));
         string path = dlg.FileName;
-        var doc = ago.Session?.Doc;
-        var eng = ago.Eng;
+        var doc = _host.Session?.Doc;
+        var eng = _host.Eng;
         string by = App.Prefs.Initials;
         var rpNames = RpNames()?.ToList();
         var was = _run!.Manifest;
@@ -799,14 +799,14 @@ public sealed class ScrutinyTool
     }
 
     private void SaveWorkbook(LedgerScrutiny run) =>
-        SaveWorkbook("Ledger Scrutiny", (path, client) => ScrutinyWorkbook.Save(run, path, client, Year(), ago.Eng));
+        SaveWorkbook("Ledger Scrutiny", (path, client) => ScrutinyWorkbook.Save(run, path, client, Year(), _host.Eng));
 
     private void SaveWorkbook(FjtRun run) =>
-        SaveWorkbook("Counterparty Checks", (path, client) => PartyWorkbook.Save(run, path, client, Year(), ago.Eng));
+        SaveWorkbook("Counterparty Checks", (path, client) => PartyWorkbook.Save(run, path, client, Year(), _host.Eng));
 
     private void SaveWorkbook(string what, Action<string, string> save)
     {
-        string client = ago.InEngagement ? ago.ClientName : (_who?.Text ?? "").Trim();
+        string client = _host.InEngagement ? _host.ClientName : (_who?.Text ?? "").Trim();
         if (client.Length == 0) client = what;
         var dlg = new SaveFileDialog { Filter = "Excel workbook (*.xlsx)|*.xlsx", FileName = Clean(client) + " - " + what + ".xlsx" };
         if (dlg.ShowDialog(Window.GetWindow(_page)) != true) return;
@@ -818,19 +818,19 @@ public sealed class ScrutinyTool
         catch (Exception ex) { Fail("workbook", ex); }
     }
 
-    private string Year() => ago.Eng?.FinancialYear ?? (_fy?.Text ?? "").Trim();
+    private string Year() => _host.Eng?.FinancialYear ?? (_fy?.Text ?? "").Trim();
 
     private static string Clean(string s) => new string(s.Where(c => !Path.GetInvalidFileNameChars().Contains(c)).ToArray());
 
-    private string Named(string what) => (ago.InEngagement && ago.ClientName.Trim().Length > 0
-        ? Clean(ago.ClientName.Trim()) + " - " + what
+    private string Named(string what) => (_host.InEngagement && _host.ClientName.Trim().Length > 0
+        ? Clean(_host.ClientName.Trim()) + " - " + what
         : what) + ".xlsx";
 
     /// <summary>The run and the dispositions, with the workbooks chosen off a disk filed as attachments.</summary>
     private void FileIt()
     {
-        var eng = ago.Eng;
-        var session = ago.Session;
+        var eng = _host.Eng;
+        var session = _host.Session;
         if (eng.Scrutiny.Any || eng.Fjt.Any)
         {
             if (MessageBox.Show(Window.GetWindow(_page),

@@ -14,7 +14,7 @@ namespace JalriVex.App.Tools;
 /// sent log. Built around <see cref="ReminderService"/>; this class owns staff's screens and shapes nothing on disk.</summary>
 public sealed class ReminderTool
 {
-    private readonly ToolHost afx;
+    private readonly ToolHost _host;
     private readonly StackPanel _content = new();
     private string _view = "despatch";
     private readonly Dictionary<string, Border> _tabs = new();
@@ -26,10 +26,10 @@ public sealed class ReminderTool
     private string _logClient = "";
     private string _logOutcome = "Every outcome";
 
-    public ReminderTool(ToolHost host) => afx = host;
+    public ReminderTool(ToolHost host) => _host = host;
 
     /// <summary>Dialogs anchor on the window that actually hosts this pane, falling back to the host's owner.</summary>
-    private Window Owner => Window.GetWindow(_content) ?? afx.Owner;
+    private Window Owner => Window.GetWindow(_content) ?? _host.Owner;
 
     public FrameworkElement Build()
     {
