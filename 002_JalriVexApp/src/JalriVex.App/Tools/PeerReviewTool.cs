@@ -656,7 +656,7 @@ public sealed class PeerReviewTool
     private FrameworkElement AqmmTab()
     {
         var model = _practice.Aqmm();
-        var run = Aqmm.Run(model, _practice.AqmmAnswers, 3);
+        var run = Aqmm.Run(model, _practice.AqmmAnswers, Aqmm.PeriodYears);
         var outer = new StackPanel();
         outer.Children.Add(Para(model.AppliesNote));
         outer.Children.Add(Para(model.WhoNote.Length > 0 ? model.WhoNote : ""));
@@ -727,7 +727,7 @@ public sealed class PeerReviewTool
 
     private FrameworkElement AqmmItemRow(AqmmItem item)
     {
-        var (points, _) = Aqmm.Score(item, _practice.AqmmAnswers, 3);
+        var (points, _) = Aqmm.Score(item, _practice.AqmmAnswers, Aqmm.PeriodYears);
 
         var label = Ui.Text(item.Label, 12);
         label.TextWrapping = TextWrapping.Wrap;

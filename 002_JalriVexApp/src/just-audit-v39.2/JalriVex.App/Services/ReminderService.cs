@@ -137,7 +137,7 @@ public static class ReminderService
             var client = book.Client(group.Key);
             if (client is null) continue;
             var due = group.ToList();
-            var item = ReminderRun.Compose(client, due, book, now, 15);
+            var item = ReminderRun.Compose(client, due, book, now, ReminderStore.HoldMinutes);
             book.Outbox.Add(item);
             foreach (var d in due) book.Claimed.Add(d.Key);
             composed++;
