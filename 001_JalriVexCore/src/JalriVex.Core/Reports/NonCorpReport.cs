@@ -78,11 +78,7 @@ public static class NonCorpReport
         // The independence paragraph is written once and used on every opinion except the Disclaimer, whose responsibilities section carries it. A Disclaimer of Opinion does not state that the audit was conducted in accordance with SAs, nor that the evidence obtained is sufficient and appropriate.
         var indep = new Para($"We are independent of {f.E.The} in accordance with the Code of Ethics issued by the Institute of Chartered Accountants of India together with the ethical requirements that are relevant to our audit of the financial statements, and we have fulfilled our other ethical responsibilities in accordance with these requirements and the Code of Ethics.");
 
-        if (f.Disclaimer)
-        {
-            // The independence paragraph appears in the Auditor's Responsibilities section instead.
-        }
-        else
+        if (!f.Disclaimer)
         {
             basis.Add(new Para("We conducted our audit of the financial statements in accordance with the Standards on Auditing (SAs) issued by the Institute of Chartered Accountants of India. Our responsibilities under those Standards are further described in the Auditor's Responsibilities for the Audit of the Financial Statements section of our report."));
             basis.Add(indep);
