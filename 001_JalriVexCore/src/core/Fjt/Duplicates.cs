@@ -248,8 +248,6 @@ public static class Duplicates
             {
                 // Two legs of one voucher are one entry, however they were
                 // counted earlier — never offered as a duplicate of themselves.
-                confidence -= 20;
-                notes.Add("both are legs of the same voucher, so they are one entry and not two");
                 continue;
             }
 
