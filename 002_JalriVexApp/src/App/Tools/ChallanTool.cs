@@ -102,7 +102,7 @@ public sealed class ChallanTool
         {
             _who ??= Ui.Input(_host.ClientName);
             _who.Width = 240;
-            _fy ??= Ui.Input(_fy?.Text ?? "");
+            _fy ??= Ui.Input("");
             _fy.Width = 96;
             var ph = Ui.Text("e.g. 2025-26", 10.5, false, "muted");
             ph.VerticalAlignment = VerticalAlignment.Center;
