@@ -1,30 +1,39 @@
-using System.Collections.Immutable;
-using System.Text.Json.Serialization;
-
 namespace JalriVex.Core.Fjt;
 
-/// <summary>What the uploaded books needed before this module would run — the
-/// same contract as <see cref="Scrutiny.Needs"/>, enumerated for this one's
-/// conditions. None means nothing was missing.</summary>
-[Flags]
-public enum PNeeds
+/// <summary>
+/// One party, once the masters and the book have been matched against each other.
+///
+/// A master row is not a party and a posting is not one either: the unit of work is the joined identity and
+/// everything hangs off its <see cref="Key"/>.
+/// </summary>
+public sealed class Party
 {
-    None = 0,
-    Vendors = 1 << 0,
-    Customers = 1 << 1,
-    Employees = 1 << 2,
-    Book = 1 << 3,
-    Accounts = 1 << 4,
-    Pans = 1 << 5,
-    Addresses = 1 << 6,
-    Created = 1 << 7,
-    // 1 << 8 is retired, not reused: a serialised value that meant one thing
-    // must not start meaning another.
-    Mapping = 1 << 9,
-    Invoices = 1 << 10,
-    Materiality = 1 << 11,
-    Limits = 1 << 12,
-}
+    /// <summary>The identity key: <c>vendor:ACME LTD</c>, <c>acct:000123</c>, <c>pan:AAACA1234L</c>.</summary>
+    public required string Key { get; init; }
+    public required string Kind { get; init; }            // vendor | customer | employee | ledger
+    public MasterRow? Master { get; init; }               // null where the party exists only as a ledger
+    public List<MasterRow> Records { get; } = new();      // every master row this party joins, more than one where merged
+    public HashSet<string> Ledgers { get; } = new(StringComparer.OrdinalIgnoreCase); // the ledgers the book posts against it
 
-/// <summary>Severity of a party exception.</summary>
-public static class PSev { public const string High = "high"; public const string Medium = "medium"; public const string Low = "low"; }
+    public List<PartyItem> Items { get; } = new();         // its postings, in book order
+    public string Name => Master?.Name ?? Records.FirstOrDefault()?.Name ?? Ledgers.FirstOrDefault() ?? Key;
+    public string Label => Master?.Label ?? Name;
+    public string Pan => Records.Select(r => r.Pan).FirstOrDefault(PartyIds.PanLooksReal) ?? "";
+    public DateTime? First => Items.Count > 0 ? Items.Min(i => i.Date) : null;
+    public DateTime? Last  => Items.Count > 0 ? Items.Max(i => i.Date) : null;
+
+    /// <summary>The postings on the booking side.</summary>
+    public IEnumerable<PartyItem> Bookings => Items.Where(i => i.Side == "booking");
+    /// <summary>The postings on the settlement side.</summary>
+    public IEnumerable<PartyItem> Settlements => Items.Where(i => i.Side == "settlement");
+
+    /// <summary>The total of the bookings.</summary>
+    public double Booked => Bookings.Sum(i => i.Amount);
+    /// <summary>The total of the settlements.</summary>
+    public double Settled => Settlements.Sum(i => i.Amount);
+    /// <summary>The larger of bookings and settlements.</summary>
+    public double Turnover => Math.Max(Booked, Settled);
+
+    /// <summary>Postings by date, with the book line breaking a tie.</summary>
+    public List<PartyItem> ByDate => Items.OrderBy(i => i.Date).ThenBy(i => i.Line).ToList();
+}
