@@ -373,8 +373,8 @@ public static class FinancialsWorkbook
                     break;
                 }
                 case "sum":
-                    ws.At(row.Row, 4, row.Rows!.Length == 0 ? 0d : (object)("=" + string.Join("+", row.Rows.Select(x => $"D{x}"))));
-                    ws.At(row.Row, 5, row.Rows.Length == 0 ? 0d : (object)("=" + string.Join("+", row.Rows.Select(x => $"E{x}"))));
+                    ws.At(row.Row, 4, row.Rows!.Length == 0 ? 0d : "=" + string.Join("+", row.Rows.Select(x => $"D{x}")));
+                    ws.At(row.Row, 5, row.Rows.Length == 0 ? 0d : "=" + string.Join("+", row.Rows.Select(x => $"E{x}")));
                     break;
                 case "calc" or "pat": ws.At(row.Row, 4, row.Formula); ws.At(row.Row, 5, row.Formula!.Replace("D", "E")); if (row.Kind == "pat") refs.Pat = row.Row; break;
                 case "input": EqEntry = row.Row; ws.At(row.Row, 4, "").Fill(InputFill).Input(); ws.At(row.Row, 5, "").Fill(InputFill).Input(); break;

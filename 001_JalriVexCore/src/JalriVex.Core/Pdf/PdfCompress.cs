@@ -252,7 +252,7 @@ public static class PdfCompress
 
         // DPI, not pixels: what counts is how large the picture is shown on the page.
         var shown = image.EffectiveDpi;
-        var scale = shown > 0 && shown > dpi ? ((double)dpi / shown) : 1.0;
+        var scale = shown > 0 && shown > dpi ? (dpi / shown) : 1.0;
         var longest = Math.Max(image.Width, image.Height);
 
         var bytes = image.AsDecodable();

@@ -94,7 +94,7 @@ public sealed record PdfShape(
                         if (d.Elements[key] is PdfReference r) fontIds.Add(r.ObjectID);
             for (int i = 0; i < doc.PageCount; i++)
             {
-                var contents = ((PdfDictionary)doc.Pages[i]).Elements["/Contents"];
+                var contents = doc.Pages[i].Elements["/Contents"];
                 if (contents is PdfReference r) paintIds.Add(r.ObjectID);
                 else if (contents is PdfArray arr)
                     foreach (var item in arr.Elements)

@@ -454,7 +454,7 @@ public static partial class ScrutinyRules
             "standard price list departs from Benford perfectly honestly.",
             null, null, "", "", 0,
             Enumerable.Range(1, 9).Select(d =>
-                (string)$"{d}: {counts[d - 1]:N0} actual against {expected[d - 1] * amounts.Count:N0} expected " +
+                $"{d}: {counts[d - 1]:N0} actual against {expected[d - 1] * amounts.Count:N0} expected " +
                 $"({(double)counts[d - 1] / amounts.Count:P1} vs {expected[d - 1]:P1})"));
     }
 

@@ -523,7 +523,7 @@ CREATE TABLE audit_event (
                 "INSERT OR REPLACE INTO variance_row VALUES ($e,$s,$p,$id,$ty,$l,$cy,$py,$re,$f)",
                 ("$e", engId), ("$s", stmt), ("$p", pos++), ("$id", r.Id), ("$ty", r.Type), ("$l", r.Label),
                 ("$cy", r.Cy), ("$py", r.Py), ("$re", r.Remarks),
-                ("$f", r.Formula is null ? (object)DBNull.Value :
+                ("$f", r.Formula is null ? DBNull.Value :
                     System.Text.Json.JsonSerializer.Serialize(r.Formula.Select(t =>
                         new Dictionary<string, object?> { ["sign"] = t.Sign, ["ref"] = t.Ref }))));
     }
@@ -592,7 +592,7 @@ CREATE TABLE audit_event (
                     if (engs.TryGetValue(r.GetString(0), out var e))
                     {
                         var bucket = r.GetString(1); var key = r.GetString(2);
-                        string? status = r.IsDBNull(3) ? (string?)null : r.GetString(3);
+                        string? status = r.IsDBNull(3) ? null : r.GetString(3);
                         string text1 = r.GetString(4), text2 = r.GetString(5);
                         bool na = r.GetInt64(6) != 0;
                         using var ex = System.Text.Json.JsonDocument.Parse(r.GetString(7));

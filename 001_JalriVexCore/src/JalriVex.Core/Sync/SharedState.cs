@@ -105,7 +105,7 @@ public static class SharedState
                     object? val = kp >= 0
                         ? (kp < keyParts.Length ? keyParts[kp] : "")
                         : values.GetValueOrDefault(useCols[i]);
-                    cmd.Parameters.AddWithValue("$p" + i, val ?? (object)DBNull.Value);
+                    cmd.Parameters.AddWithValue("$p" + i, val ?? DBNull.Value);
                 }
                 cmd.ExecuteNonQuery();
             }

@@ -56,7 +56,7 @@ public static class ReminderService
     {
         var d = Application.Current?.Dispatcher;
         if (d is null || d.CheckAccess()) Changed?.Invoke();
-        else d.BeginInvoke((Action)(() => Changed?.Invoke()));
+        else d.BeginInvoke(() => Changed?.Invoke());
     }
 
     // ----- Configuration -------------------------------------------------

@@ -96,7 +96,7 @@ public sealed class AdvancesTab(DocumentSession session, EngagementWindow win)
                 "Infrastructure account with a pre-determined cash stream escrowed to the lenders. Where such an account is sub-standard AND unsecured ab-initio, the provision is 20% of the whole outstanding rather than 25%. No effect on any other classification.")),
             Reg.C<AdvanceRow>("IRAC suggests", 110, (a) =>
             {
-                FrameworkElement cell = (FrameworkElement)Reg.Computed(() => Suggested(a) is { } s ? s.ToString("N0") : "—", "muted", _derived);
+                FrameworkElement cell = Reg.Computed(() => Suggested(a) is { } s ? s.ToString("N0") : "—", "muted", _derived);
                 cell.ToolTip = "Computed from the IRAC percentages in the catalog. Sub-standard is all-or-nothing on the whole outstanding (15%, or 25% where the realisable security was 10% or less of it ab initio); doubtful and loss are 100% of the unsecured portion plus the class rate on the secured portion. An arithmetic aid — never the number that gets reported without checking.";
                 return cell;
             }),

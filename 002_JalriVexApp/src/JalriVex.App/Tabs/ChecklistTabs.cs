@@ -267,7 +267,7 @@ public static class ChecklistTabs
         overlay = NaOverlay.Build(session, locked, spec.Title, () => spec.GetNaReason!(), v => spec.SetNaReason!(v),
             spec.AplItems!, spec.AplStore!, Toggle);
         na.Click += (_, _) => Toggle();
-        ((StackPanel)head).Children.Insert(0, na);   // before the badge, beside PRINT
+        head.Children.Insert(0, na);   // before the badge, beside PRINT
         RefreshNa();
         outer.Children.Add(overlay);
         return outer;

@@ -586,7 +586,7 @@ public sealed class ChallanTool
             return;
         }
         string client = ClientName();
-        Task.Run(() => DuesModule.Read(files, client, Services.PageOcr.Available ? Services.PageOcr.Read : (ChallanPdf.PageReader?)null, root,
+        Task.Run(() => DuesModule.Read(files, client, Services.PageOcr.Available ? Services.PageOcr.Read : null, root,
                                        (done, total) => Progress($"Reading {done} of {total} file{(total == 1 ? "" : "s")}…", done, total)))
             .ContinueWith(t =>
             {

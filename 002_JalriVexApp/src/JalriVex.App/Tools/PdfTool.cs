@@ -242,7 +242,7 @@ namespace JalriVex.App.Tools
             if (_host.InEngagement)
                 col.Children.Add(Ui.Text("For " + _host.ClientName + " — " + _host.Eng.Label, 11.5, true, "accent"));
 
-            col.Children.Add(_op.Key == "insert" ? (FrameworkElement)InsertFiles() : (FrameworkElement)Files());
+            col.Children.Add(_op.Key == "insert" ? InsertFiles() : Files());
 
             var options = Options();
             if (options is not null) col.Children.Add(options);
@@ -1204,10 +1204,10 @@ namespace JalriVex.App.Tools
 
             var modes = new[]
             {
-                (PdfOps.SplitMode.EveryPage, "One file per page", (FrameworkElement?)null),
+                (PdfOps.SplitMode.EveryPage, "One file per page", null),
                 (PdfOps.SplitMode.EveryN, "One file every", (FrameworkElement?)Ui.HStack(6, every, Ui.Text("pages", 11))),
                 (PdfOps.SplitMode.AtPages, "Start a new file at page", (FrameworkElement?)spec),
-                (PdfOps.SplitMode.Extract, "Take out only these pages", (FrameworkElement?)null),
+                (PdfOps.SplitMode.Extract, "Take out only these pages", null),
             };
 
             var preview = Ui.Text("", 11, false, "muted");
@@ -1825,7 +1825,7 @@ namespace JalriVex.App.Tools
                     Progress("Reading the text off the page…");
                     var pdf = inputs[0].Bytes;
                     var pages = PdfRead.Read(pdf, null,
-                        JalriVex.App.Services.PageOcr.Available ? JalriVex.App.Services.PageOcr.Read : (PdfRead.PageReader?)null);
+                        JalriVex.App.Services.PageOcr.Available ? JalriVex.App.Services.PageOcr.Read : null);
                     token.ThrowIfCancellationRequested();
                     var done = op switch
                     {

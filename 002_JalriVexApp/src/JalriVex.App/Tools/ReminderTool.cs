@@ -353,7 +353,7 @@ public sealed class ReminderTool
                 Reg.C<ReminderClient>("Registered for", 140, c => Mono(string.Join(" ", Registrations(c)))),
                 Reg.C<ReminderClient>("", 96, c => !c.On ? Stamp("Off")
                     : c.Sendable.Any()
-                        ? c.Contacts.Any(x => x.Refused.Length > 0) ? (FrameworkElement)Stamp("Bad address") : new TextBlock()
+                        ? c.Contacts.Any(x => x.Refused.Length > 0) ? Stamp("Bad address") : new TextBlock()
                         : Stamp("No address")),
             }, fill: true,
                 empty: "Nobody on the register yet. Add a client, or take BLANK TEMPLATE…, fill in the firm's list and import it."));
@@ -448,7 +448,7 @@ public sealed class ReminderTool
                 Reg.C<DueItem>("Goes", 74, i => Mono(i.RemindOn.ToString("dd MMM"))),
                 Reg.Flex<DueItem>("Reminder", i => Ui.Text(i.Title), 3),
                 Reg.C<DueItem>("Due", 96, i => Mono(i.When.Due.ToString("dd MMM yyyy"))),
-                Reg.C<DueItem>("", 70, i => claimed.Contains(i.Key) ? (FrameworkElement)Stamp("Done") : new TextBlock()),
+                Reg.C<DueItem>("", 70, i => claimed.Contains(i.Key) ? Stamp("Done") : new TextBlock()),
             }, fill: true, empty: "Nothing falls due for this client in the next year."));
         if (!c.On && c.OffReason.Length > 0)
             col.Children.Add(Ui.WarningRail("Switched off: " + c.OffReason, "status_na"));
@@ -1124,7 +1124,7 @@ public sealed class ReminderTool
     private FrameworkElement NeedFirm()
     {
         var fix = Ui.WarningRail("The firm's block is not set, so nothing can go out signed. Set it once and every reminder carries it.", "danger");
-        var border = (Border)Ui.Card(Ui.VStack(8, fix, Ui.Button("SET THE FIRM'S BLOCK…", FirmDialog, "PrimaryButton")), 12);
+        var border = Ui.Card(Ui.VStack(8, fix, Ui.Button("SET THE FIRM'S BLOCK…", FirmDialog, "PrimaryButton")), 12);
         border.Margin = new Thickness(0, 0, 0, 10);
         return border;
     }
@@ -1132,7 +1132,7 @@ public sealed class ReminderTool
     private FrameworkElement NeedAccount()
     {
         var fix = Ui.WarningRail("No mailbox is set up on this PC. Reminders will be worked out and held, and nothing will go out until one is.", "danger");
-        var border = (Border)Ui.Card(Ui.VStack(8, fix, Ui.Button("SET UP THE MAILBOX…", AccountDialog, "PrimaryButton")), 12);
+        var border = Ui.Card(Ui.VStack(8, fix, Ui.Button("SET UP THE MAILBOX…", AccountDialog, "PrimaryButton")), 12);
         border.Margin = new Thickness(0, 0, 0, 10);
         return border;
     }

@@ -349,7 +349,7 @@ public sealed class DashboardWindow : Window
         {
             Cell(g, Mono(r.Fy), 1);
             Cell(g, r.AuditType.Length > 0
-                ? (UIElement)Icons.Labelled(
+                ? Icons.Labelled(
                     Icons.ForType(r.AuditType),
                     Profiles.All.GetValueOrDefault(r.AuditType)?.AccentKey ?? "muted",
                     Ui.Text(r.Type, 11.5, false, "muted"),
