@@ -63,13 +63,13 @@ public static class Envelope
     /// <summary>Derives the key for this envelope's salt/iterations and decrypts. Throws CryptographicException on a wrong passphrase or tampered file.</summary>
     public static byte[] Decrypt(ReadOnlySpan<byte> envelope, string passphrase)
     {
-        var (salt, iterations, off) = Split(envelope);
+        var (salt, iterations, _) = Split(envelope);
         return Open(envelope, Rfc2898DeriveBytes.Pbkdf2(passphrase, salt, iterations, HashAlgorithmName.SHA256, 32));
     }
 
     public static byte[] Decrypt(ReadOnlySpan<byte> envelope, KeyRing ring)
     {
-        var (salt, iterations, off) = Split(envelope);
+        var (salt, iterations, _) = Split(envelope);
         return Open(envelope, ring.KeyFor(salt, iterations));
     }
 
