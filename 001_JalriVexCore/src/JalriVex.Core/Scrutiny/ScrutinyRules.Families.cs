@@ -202,7 +202,7 @@ public static partial class ScrutinyRules
         {
             new ScrutinyRule("H1", "H", "Every entry dated the last day of the year", Needs.None, "cut-off", YearEnd, "medium", false, false),
             new ScrutinyRule("H2", "H", "Revenue in the last five days reversed in the first fortnight of the next year", Needs.Mapping, "cut-off · SA 240", Backdated, "high", false, false),
-            new ScrutinyRule("H3", "H", "Purchases dated before the year end but created after it", Needs.Trail, "cut-off", Ap, "high", false, false),
+            new ScrutinyRule("H3", "H", "Purchases dated before the year end but created after it", Needs.Trail, "cut-off", BackdatedPurchases, "high", false, false),
             new ScrutinyRule("H4", "H", "Round-sum provisions created on the last day", Needs.Mapping, "AS 29 · clause 26", Forensic, "high", false, false),
             new ScrutinyRule("H5", "H", "Year-end journals as a share of all journals", Needs.None, "SA 240", Closing, "high", false, false),
             new ScrutinyRule("H6", "H", "The last month's expenses against the monthly average", Needs.Mapping, "cut-off", Spike, "high", false, false),

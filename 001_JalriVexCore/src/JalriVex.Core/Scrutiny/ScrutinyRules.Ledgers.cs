@@ -218,7 +218,7 @@ public static partial class ScrutinyRules
 	/// TEST 11 (liability half) — P-17. Backdated purchases: a purchase voucher dated in the year
 	/// that was entered after the year-end.
 	/// </summary>
-	static void Ap(ScrutinyContext c, Sink s)
+	static void BackdatedPurchases(ScrutinyContext c, Sink s)
 	{
 		foreach (var v in c.Vouchers.Where(v => v.Type == "Purchase" && c.InYear(v.Date) && v.EnteredAt?.Date > c.FyEnd))
 			s.Raise($"{v.Label} is dated in the year but was not entered until {D(v.EnteredAt!.Value)}. Goods received before the close and booked after it is the other half of cut-off.",
