@@ -109,6 +109,11 @@ public sealed class ChallanJobTests : IDisposable
         Assert.Contains(book[0], r => r.Any(c => c.Contains("38 days late")));
         var tds = book[3].Single(r => r.Count > 4 && r[0] == "Aug-2024");
         Assert.Equal(["07/09/2024", "38", "12500"], new[] { tds[1], tds[3], tds[4] });
+
+        // Challans of one name in month folders under the chosen folder stay apart, each named by where it sat.
+        var months = new[] { "Aug", "Sep" }.Select(m => (Path.Combine(_dir, m, "ITNS281.pdf"), Pdf(Itns281))).ToList();
+        Assert.Equal([Path.Combine("Aug", "ITNS281.pdf"), Path.Combine("Sep", "ITNS281.pdf")],
+            DuesModule.Read(months, "Acme Traders", null!, _dir).Items.Select(i => i.Filename));
     }
 
     [Fact]

@@ -164,7 +164,10 @@ public static class DuesModule
             string folder = Path.GetDirectoryName(localPath) ?? "";
             if (rootFolder.Length > 0 && folder.StartsWith(rootFolder, StringComparison.OrdinalIgnoreCase))
                 folder = folder[rootFolder.Length..];
-            items.AddRange(DuesModule.ReadFile(bytes, new ChallanContext(Path.GetFileName(localPath), folder, clientName), ocr));
+            // Named by where it sat under the chosen folder; a name already on file is kept as it is.
+            string name = rootFolder.Length > 0 ? Path.GetRelativePath(rootFolder, localPath)
+                : Path.IsPathRooted(localPath) ? Path.GetFileName(localPath) : localPath;
+            items.AddRange(DuesModule.ReadFile(bytes, new ChallanContext(name, folder, clientName), ocr));
             if (progress != null) progress(++done, all.Count);
         }
 

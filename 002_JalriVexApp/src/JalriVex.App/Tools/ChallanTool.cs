@@ -32,7 +32,7 @@ public sealed class ChallanTool
     private bool _busy;
     private TextBlock? _progressLine;
     private ProgressBar? _progressBar;
-    private readonly Dictionary<string, string> _sources = new();     // filename → path on disk
+    private readonly Dictionary<string, string> _sources = new();     // filename under the chosen folder → path on disk
     private readonly HashSet<string> _fromFile = new(StringComparer.OrdinalIgnoreCase);   // the ones already in the file — never attached again
     private string _from = "";
 
@@ -556,7 +556,7 @@ public sealed class ChallanTool
         // Relative paths go back the way they came in: under a chosen folder that makes the workbook say where the
         // challan sat.
         string root = paths.Count > 1 ? CommonRoot(paths) : "";
-        foreach (var p in paths) _sources[Path.GetFileName(p)] = p;
+        foreach (var p in paths) _sources[root.Length > 0 ? Path.GetRelativePath(root, p) : Path.GetFileName(p)] = p;
         Read(() => [.. paths.Select(p => (p, File.ReadAllBytes(p)))], root, paths.Count,
             $"{paths.Count} challan{(paths.Count == 1 ? "" : "s")} you chose" + (root.Length > 0 ? " · " + Path.GetFileName(root.TrimEnd(Path.DirectorySeparatorChar)) : ""));
     }
