@@ -255,7 +255,7 @@ public sealed class AppCoreClassTests : IDisposable
         Assert.Equal(answer == null ? 0 : sections.Sum(s => s.Questions.Count), IfcReport.Coverage(eng).Answered);
         Assert.Equal(answer == "No", IfcReport.Weaknesses(eng).Any(w => w.Material));
         Assert.Equal(modified, report.Blocks.Any(b => b.Heading == IfcReport.BasisHeading(eng)));
-        if (answer == "No")
+        if (answer is "No" or "Partial")
             Assert.Contains(report.Blocks.Single(b => b.Heading == IfcReport.BasisHeading(eng)).Paras,
                 p => p.Text == $"(1) {sections[0].Name}: {first.Label} — No segregation of duties");
         Assert.Contains("Rao Textiles Pvt Ltd", report.Blocks[0].Paras[0].Text);
