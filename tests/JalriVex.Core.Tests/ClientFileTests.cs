@@ -108,6 +108,28 @@ public sealed class ClientFileTests : IDisposable
         Assert.Throws<AuthenticationTagMismatchException>(() => TelvonorStore.Open(path, "not the passphrase"));
     }
 
+    [Fact]
+    public void A_commit_that_fails_is_rolled_back_when_its_transaction_is_disposed()
+    {
+        using var conn = new SqliteConnection("Data Source=" + Path.Combine(_dir, "tx.db"));
+        conn.Open();
+        using (var create = conn.CreateCommand())
+        {
+            create.CommandText = "PRAGMA foreign_keys = ON; CREATE TABLE eng (id TEXT PRIMARY KEY); " +
+                "CREATE TABLE att (eng TEXT REFERENCES eng(id) DEFERRABLE INITIALLY DEFERRED)";
+            create.ExecuteNonQuery();
+        }
+        using (var tx = conn.BeginTransaction())
+        {
+            using var insert = conn.CreateCommand();
+            insert.CommandText = "INSERT INTO att VALUES ('eng_missing')";
+            insert.ExecuteNonQuery();
+            Assert.Throws<SqliteException>(tx.Commit);
+        }
+
+        conn.BeginTransaction().Commit();
+    }
+
     private static ClientDocument Client(byte[]? attachment = null)
     {
         var doc = new ClientDocument { CompanyName = "Acme Traders Pvt Ltd" };

@@ -14,8 +14,8 @@ public sealed class SqliteTransaction : IDisposable
         {
             return;
         }
-        _done = true;
         _conn.Run("COMMIT");
+        _done = true;
     }
 
     public void Rollback()
