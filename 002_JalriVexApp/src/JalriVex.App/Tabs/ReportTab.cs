@@ -57,10 +57,6 @@ public sealed class ReportTab
         RebuildEditor();
         RefreshPaper();
 
-        var (tainted, total) = CatalogTrust.All(Eng);
-        if (Ui.WarningRail(CatalogTrust.Warning(tainted, total, "catalog entries"), "danger") is { } taint)
-            _editor.Children.Insert(0, taint);
-
         // Layout: editor left, paper right -------------------------------
         var split = new Grid { Margin = new System.Windows.Thickness(0, 12, 0, 0) };
         split.ColumnDefinitions.Add(new ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
@@ -161,6 +157,10 @@ public sealed class ReportTab
             case Part.Caro: BuildCaroEditor(); break;
             default: BuildMainEditor(); break;
         }
+
+        var (tainted, total) = CatalogTrust.All(Eng);
+        if (Ui.WarningRail(CatalogTrust.Warning(tainted, total, "catalog entries"), "danger") is { } taint)
+            _editor.Children.Insert(0, taint);
     }
 
     private void BuildMainEditor()
